@@ -1,0 +1,7 @@
+using System.Text.Json;
+using Cytaren.Formats;
+using Cytaren.Core;
+
+namespace Cytaren.Ops.Arrange
+{
+}

@@ -1,0 +1,5 @@
+using Cytaren.Core;
+
+namespace Cytaren.Ops.Arrange
+{
+}

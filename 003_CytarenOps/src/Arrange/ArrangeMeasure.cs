@@ -1,0 +1,6 @@
+using Cytaren.Formats;
+using Cytaren.Core;
+
+namespace Cytaren.Ops.Arrange
+{
+}
