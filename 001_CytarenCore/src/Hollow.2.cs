@@ -297,7 +297,7 @@ public static class Hollow
             if (cutters.Count == 0) return true;
             using var model = Solid.FromMesh(res.Mesh);
             // All tools are joined first, then subtracted once.
-            using var tools = Solid.Batch(cutters, Solid.Op.Add);
+            using var tools = Solid.Batch(cutters, Solid.Op.Union);
             using var cut = model.Minus(tools);
             // res.Mesh is replaced only after the whole cut succeeds, so an exception leaves the
             // uncut shell.

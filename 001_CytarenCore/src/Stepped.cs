@@ -2,8 +2,6 @@ using Clipper2Lib;
 
 namespace Cytaren.Core;
 
-public sealed class SolidException(string message) : Exception(message);
-
 /// <summary>
 /// One cell: a shape in plan, extruded from Z0 to Z1.
 /// </summary>

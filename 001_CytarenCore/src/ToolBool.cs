@@ -231,7 +231,7 @@ public sealed class Solid : IDisposable
     /// Passed straight to manifold_boolean and manifold_batch_boolean, so the order is the
     /// library's operation code.
     /// </summary>
-    public enum Op { Add, Subtract, Intersect }
+    public enum Op { Union, Subtract, Intersect }
 
     /// <summary>Mesh → Solid; throws SolidException if Manifold refuses the mesh.</summary>
     public static Solid FromMesh(Mesh m)
@@ -415,7 +415,7 @@ public sealed class Solid : IDisposable
     /// <summary>The paint this tool solid was built with; carried through transforms.</summary>
     public string ToolPaint;
 
-    public Solid Union(Solid b) => Bool(this, b, Op.Add);
+    public Solid Union(Solid b) => Bool(this, b, Op.Union);
     public Solid Minus(Solid b) => Bool(this, b, Op.Subtract);
     public Solid Intersect(Solid b) => Bool(this, b, Op.Intersect);
 

@@ -845,6 +845,8 @@ public static class MeshInterchange
         }
         Func<string, double> readValue = rd;
         int verts = 0;
+        // The welded point of each of the file's points, so faces keep naming the right ones.
+        List<int> at = new();
         // Only points already read can be named, so a face element listed before the vertex
         // element fails this check.
         Func<int, bool> badPoint = k => k < 0 || k >= verts;
@@ -900,7 +902,7 @@ public static class MeshInterchange
                 if (e.Name == "vertex")
                 {
                     // Every vertex row adds a point, with zero for any missing coordinate.
-                    m.Vert(vx, vy, vz);
+                    at.Add(m.Vert(vx, vy, vz));
                     verts++;
                 }
                 else if (idx != null)
@@ -911,7 +913,7 @@ public static class MeshInterchange
                     }
                     for (int k = 1; k + 1 < idx.Count; k++)
                     {
-                        m.Tri(idx[0], idx[k], idx[k + 1]);
+                        m.Tri(at[idx[0]], at[idx[k]], at[idx[k + 1]]);
                     }
                 }
             }
@@ -967,6 +969,7 @@ public static class MeshInterchange
             throw new InvalidDataException(name + " ends before its points and faces do");
         }
         Mesh m = new();
+        int[] at = new int[nv];
         for (int i = 0; i < nv; i++, cur++)
         {
             string[] w = lines[cur];
@@ -974,7 +977,7 @@ public static class MeshInterchange
             {
                 throw new InvalidDataException(name + " has a point with fewer than three coordinates");
             }
-            m.Vert(P(w[0]), P(w[1]), P(w[2]));
+            at[i] = m.Vert(P(w[0]), P(w[1]), P(w[2]));
         }
         for (int i = 0; i < nf; i++, cur++)
         {
@@ -995,7 +998,7 @@ public static class MeshInterchange
             // faces are a convex fan: the points are taken round the face's outline
             for (int j = 1; j + 1 < k; j++)
             {
-                m.Tri(ix[0], ix[j], ix[j + 1]);
+                m.Tri(at[ix[0]], at[ix[j]], at[ix[j + 1]]);
             }
         }
         return m;

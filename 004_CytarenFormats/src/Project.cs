@@ -173,7 +173,7 @@ public static class Project
     {
         // GetFullPath resolves ".." before the containment test. Root gets exactly one trailing
         // separator, so a sibling folder whose name starts with root's name does not pass.
-        var path = Path.GetFullPath(Path.Combine(root, c.Path.Replace('/', '\\')));
+        var path = Path.GetFullPath(Path.Combine(root, c.Path.Replace('/', Path.DirectorySeparatorChar)));
         if (!path.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                 StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("A part of this project points outside the project: " + c.Path);

@@ -1,0 +1,113 @@
+using Clipper2Lib;
+using Cytaren.Core;
+
+namespace Cytaren.Tests;
+
+public class CoreGeometryTests
+{
+    // A 40 x 40 x 10 slab with a round hole of diameter 10 through it, built as Part.BuildMesh does.
+    static Mesh Slab()
+    {
+        var r = new Region(new List<V2> { new(-20, -20), new(20, -20), new(20, 20), new(-20, 20) });
+        r.Hole(Poly.Cw(Poly.Circle(new V2(0, 0), 5, 32)));
+        var m = new Mesh();
+        m.Prism(r, 0, 10);
+        return m;
+    }
+
+    static double HoleArea => Math.Abs(Poly.Area(Poly.Circle(new V2(0, 0), 5, 32)));
+
+    [Fact]
+    public void SplitByPlaneGivesTwoCappedClosedHalves()
+    {
+        var m = Slab();
+        var res = Cutter.Split(m, new[] { 0.0, 0, 1 }, 4, true);
+        Assert.Equal(0, res.Pos.OpenEdges());
+        Assert.Equal(0, res.Neg.OpenEdges());
+        double full = (1600 - HoleArea) * 10;
+        Assert.Equal(full * 0.6, res.Pos.Volume(), 3);
+        Assert.Equal(full * 0.4, res.Neg.Volume(), 3);
+        // the cap is the ring between the outline and the hole
+        Assert.Equal(1600 - HoleArea, res.CapArea, 3);
+    }
+
+    [Fact]
+    public void StretchInsertsAndRemovesLength()
+    {
+        var m = Slab();
+        var up = Stretch.Insert(m, new[] { 0.0, 0, 1 }, 5, new[] { 0.0, 0, 3 });
+        Assert.Null(up.Refused);
+        Assert.Equal(0, up.Mesh.OpenEdges());
+        up.Mesh.BBox(out var lo, out var hi);
+        Assert.Equal(13, hi[2] - lo[2], 6);
+        Assert.Equal((1600 - HoleArea) * 13, up.Mesh.Volume(), 3);
+
+        var down = Stretch.Remove(up.Mesh, new[] { 0.0, 0, 1 }, 9, 12, new[] { 0.0, 0, 3 });
+        Assert.Null(down.Refused);
+        Assert.Equal(0, down.Mesh.OpenEdges());
+        Assert.Equal((1600 - HoleArea) * 10, down.Mesh.Volume(), 3);
+        // a shift into the plane is refused
+        Assert.NotNull(Stretch.Insert(m, new[] { 0.0, 0, 1 }, 5, new[] { 0.0, 0, -3 }).Refused);
+    }
+
+    [Fact]
+    public void RealSizeKeepsTheHoleRoundWhenTheModelIsStretched()
+    {
+        // The slab printed at 200 % along x: its hole became a 20 x 10 oval.
+        var placed = Slab();
+        for (int i = 0; i < placed.V.Count; i += 3) placed.V[i] *= 2;
+        var unstretch = new[] { 0.5, 0, 0, 0, 1, 0, 0, 0, 1 };
+        var found = RealSize.Find(placed, 15, 0, false, unstretch);
+        var f = Assert.Single(found);
+        Assert.False(f.Peg);
+        Assert.True(f.Through);
+        Assert.StartsWith("round 10", f.Shape);
+
+        var keep = RealSize.Keep(placed, found, unstretch, 1.0);
+        Assert.Single(keep.Kept);
+        Assert.Empty(keep.Left);
+        Assert.Equal(0, keep.Mesh.OpenEdges());
+        // the hole is round again at diameter 10 inside the stretched 80 x 40 slab
+        Assert.Equal((3200 - HoleArea) * 10, keep.Mesh.Volume(), 3);
+    }
+
+    [Fact]
+    public void TextOutlineIsScaledToTheCapitalHeight()
+    {
+        var o = TextPaint.Outline("HO", "DejaVu Sans", 10);
+        var b = Clipper.GetBounds(o);
+        Assert.Equal(10, b.bottom - b.top, 0);
+        // H, the O and the O's hole
+        Assert.Equal(3, o.Count);
+        Assert.Throws<ArgumentException>(() => TextPaint.Outline("H", "No Such Font", 10));
+    }
+
+    [Fact]
+    public void EarcutCoversAPolygonWithAHole()
+    {
+        // 10 x 10 square, 4 x 4 hole, with a collinear point on the outline Earcut skips
+        var pts = new double[] { 0, 0, 5, 0, 10, 0, 10, 10, 0, 10, 3, 3, 3, 7, 7, 7, 7, 3 };
+        var holes = new[] { 5 };
+        var tris = Earcut.Triangulate(pts, holes);
+        Earcut.RemoveSlivers(pts, tris, 1e-4);
+        Earcut.WindPositive(pts, tris);
+        Earcut.CloseGaps(pts, tris, holes);
+        double area = 0;
+        for (int t = 0; t < tris.Count; t += 3)
+        {
+            int a = tris[t], b = tris[t + 1], c = tris[t + 2];
+            double cr = (pts[2 * b] - pts[2 * a]) * (pts[2 * c + 1] - pts[2 * a + 1]) - (pts[2 * c] - pts[2 * a]) * (pts[2 * b + 1] - pts[2 * a + 1]);
+            Assert.True(cr > 0);
+            area += cr / 2;
+        }
+        Assert.Equal(84, area, 9);
+        Assert.Contains(1, tris);
+    }
+
+    [Fact]
+    public void NormOfZeroIsZero()
+    {
+        Assert.Equal(new double[3], G3.Norm(new double[3]));
+        Assert.Equal(new V2(0, 0), new V2(0, 0).Norm);
+    }
+}
