@@ -65,7 +65,9 @@ public static class MarchingCubes
                             long ek = gi[ca] * 3 + axis;
                             if (!verts.TryGetValue(ek, out int id))
                             {
-                                double t = (iso - val[ca]) / (double)(val[cb] - val[ca]);
+                                // Kept off the samples themselves: a sample right at iso would
+                                // otherwise put the points of all its edges on one spot.
+                                double t = Math.Clamp((iso - val[ca]) / (double)(val[cb] - val[ca]), 1e-3, 1 - 1e-3);
                                 double x = i + (ca & 1) + t * ((cb & 1) - (ca & 1));
                                 double y = j + (ca >> 1 & 1) + t * ((cb >> 1 & 1) - (ca >> 1 & 1));
                                 double z = k + (ca >> 2 & 1) + t * ((cb >> 2 & 1) - (ca >> 2 & 1));
