@@ -108,6 +108,10 @@ public partial class App : Application {
     }
 }
 
+// What printing the most copies: whole sets as the plate has them, or any of its shapes.
+// AppSettings.MostMode holds it as a number.
+public enum MostMode { Sets, Pieces }
+
 // User settings, stored as JSON in the roaming application data folder.
 public sealed class AppSettings {
     public double Spacing { get; set; } = 3;

@@ -1,5 +1,8 @@
 using Cytaren.Ops;
 using Cytaren.Ops.Arrange;
+// Cytaren.Ops has a Checks and a Packer of its own.
+using Checks = Cytaren.Ops.Arrange.Checks;
+using Packer = Cytaren.Ops.Arrange.Packer;
 using Cytaren.Shared;
 using Microsoft.Win32;
 using System;
@@ -39,7 +42,7 @@ public partial class MainWindow : Window
         SlicerPresets presets = null;
         var editor = !string.IsNullOrEmpty(set.SlicerPath) && File.Exists(set.SlicerPath) ? set.SlicerPath : null;
         // A given request skips the dialog, and presets then stays null.
-        var req = given ?? OpenModelDialog.Ask(this, files, multiObject: true, AppSettings.Dir, editor, out presets);
+        var req = given ?? OpenModelDialog.Ask(this, files, showCopies: true, AppSettings.Dir, editor, out presets);
         if (req is null) return false;
         Busy(true, "Making a project from " + ModelImport.DisplayName(req) + "...");
         cts = new CancellationTokenSource();
@@ -206,7 +209,7 @@ public partial class MainWindow : Window
             var badge = new TextBlock { FontFamily = (FontFamily)FindResource("Icons"), FontSize = 13, Margin = new Thickness(0, 1, 8, 0) };
             plateMarks[pl.Id] = badge;
             // Problems are counted per plate id, with errors and warnings counted apart.
-            int errs = scan is null ? 0 : scan.Problems.Count(p => p.Plate == pl.Id && p.Level == Severity.Bad), warns = scan is null ? 0 : scan.Problems.Count(p => p.Plate == pl.Id && p.Level == Severity.Warn);
+            int errs = scan is null ? 0 : scan.Problems.Count(p => p.Plate == pl.Id && p.Level == Severity.Error), warns = scan is null ? 0 : scan.Problems.Count(p => p.Plate == pl.Id && p.Level == Severity.Warning);
             Mark(badge, pl, items.Count, errs, warns);
             DockPanel.SetDock(badge, Dock.Left);
             row.Children.Add(badge);

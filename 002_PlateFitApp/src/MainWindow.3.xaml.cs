@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Cytaren.Ops;
 using Cytaren.Ops.Arrange;
+using Checks = Cytaren.Ops.Arrange.Checks;
 using Point = System.Windows.Point;
 
 namespace PlateFit.App;
@@ -210,7 +211,7 @@ public partial class MainWindow
   r.Fill = new FillRequest { Templates = templates, Count = count, KeepOthers = KeepOthersCheck.IsChecked == true };
   await RunArrange(r, count == 0 ? $"Filling plate {Canvas.PlateId}..." : "Adding copies...");
  }
- async Task<ArrangeOutcome?> RunArrange(ArrangeRequest r, string? what, Snapshot? from = null)
+ async Task<ArrangeOutcome?> RunArrange(ArrangeRequest r, string? what = null, Snapshot? from = null)
  {
   if (proj == null || busy) return null;
   CommitRename();
@@ -219,7 +220,7 @@ public partial class MainWindow
   var before = Take();
   // Re-running starts over from the earlier state.
   if (from != null) Restore(from);
-  Busy(true, what ?? (r.Scope == Scope.CurrentPlate ? $"Arranging plate {r.Plate}..."
+  Busy(true, what ?? (r.Scope == Scope.Plate ? $"Arranging plate {r.Plate}..."
    : r.Scope == Scope.AllPlates ? "Arranging every plate..." : "Packing onto the fewest plates..."));
   cts = new CancellationTokenSource();
   var sw = Stopwatch.StartNew();
@@ -248,7 +249,7 @@ public partial class MainWindow
    // 0 when no plate was arranged; the check below relies on that.
    var first = plates.Select(c => c.Plate.Id).FirstOrDefault();
    // The view moves only when the shown plate took no part in this run.
-   if (r.Scope != Scope.CurrentPlate && first > 0 && !plates.Any(c => c.Plate.Id == Canvas.PlateId)) Canvas.PlateId = first;
+   if (r.Scope != Scope.Plate && first > 0 && !plates.Any(c => c.Plate.Id == Canvas.PlateId)) Canvas.PlateId = first;
    Canvas.Selection.Clear();
    // The plate count changed, so the nozzle panel is rebuilt.
    if (dropped > 0) BuildNozzles();
@@ -276,7 +277,7 @@ public partial class MainWindow
      summary = $"Plate {shown.Plate.Id}: {added} cop{(added == 1 ? "y" : "ies")} added{(onThis < added ? $" ({onThis} on this plate)" : "")}, {proj.On(shown.Plate.Id).Count()} objects on it";
      Fact("On plate " + shown.Plate.Id, proj.On(shown.Plate.Id).Count() + " objects");
      Fact("Copies added", added + (onThis < added ? $" ({onThis} on this plate)" : ""));
-     if (added == 0 && GoalMost.IsChecked == true && set.MostMode == MostMode.Sets && r.Fill!.Templates.Count > 1)
+     if (added == 0 && GoalMost.IsChecked == true && set.MostMode == (int)MostMode.Sets && r.Fill!.Templates.Count > 1)
       notes.Add("No whole set more fits; \"any of these, most pieces\" may add some.");
     }
     summary += string.Format(IC, ", gaps {0:0.#} mm", res.Gap);

@@ -10,6 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using Cytaren.Ops;
 using Cytaren.Ops.Arrange;
+using Checks = Cytaren.Ops.Arrange.Checks;
 using Cytaren.Shared;
 
 namespace PlateFit.App;
@@ -87,7 +88,7 @@ public partial class MainWindow : Window
 			((Selector)MostCombo).SelectedIndex = 1;
 			((ToggleButton)MostSpreadCheck).IsChecked = true;
 			var outMost = await RunArrange(Request(),
-				prefix: "Filling plate " + Canvas.PlateId + "...");
+				"Filling plate " + Canvas.PlateId + "...");
 			await Task.Delay(300);
 			Shot(outDir, "05_most.png");
 			log.Add("most: " + StatusText.Text);

@@ -54,7 +54,7 @@ public partial class MainWindow : Window
     {
         public bool Newer;
         public string Version = "";
-        public string Page = "https://plate-fit-studio.example/";
+        public string Page = PageUrl;
         public string Notes = "";
     }
 

@@ -249,7 +249,7 @@ public partial class MainWindow
         if (proj is null || busy || template is null) return;
         int plate = Canvas.PlateId;
         var req = Request();
-        req.Scope = Scope.One; req.Plate = plate; req.Selection = null; req.Overflow = false;
+        req.Scope = Scope.Plate; req.Plate = plate; req.Selection = null; req.Overflow = false;
         req.Fill = new FillRequest { Templates = new List<Item> { template }, Count = 1, KeepOthers = true };
         // The undo depth before the run shows whether the attempt pushed a step of its own.
         int steps = undo.Count;

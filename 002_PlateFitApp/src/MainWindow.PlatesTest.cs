@@ -39,7 +39,7 @@ public partial class MainWindow
             Shot(outDir, "p1_open.png");
 
             // Each plate's condition is shown at once.
-            var result = Checks.Run(proj, Pack(), proj.Plates.Select(p => p.Id), applyAutofix: false);
+            var result = Checks.Run(proj, Pack(), proj.Plates.Select(p => p.Id), outlineOnly: false);
             foreach (var pl in proj.Plates.Where(p => proj.On(p.Id).Any() && !p.Locked))
             {
                 var bad = result.Problems.Any(p => p.Plate == pl.Id && p.Level == Severity.Error);

@@ -357,7 +357,7 @@ public partial class MainWindow : Window
         // If the target already holds other objects, only the moved ones are arranged and the
         // others stay put. If it holds only these, the whole plate is arranged.
         req.Selection = proj.On(target.Id).Count() > sel.Count ? new HashSet<Item>(sel) : null;
-        req.Pack.Goal = Goal.Compact;
+        req.Pack.Goal = Goal.Pack;
         // RunArrange may push its own undo step. It is popped below, and the snapshot from before
         // the move is pushed instead, so the move and its arrangement undo as one step.
         int steps = undo.Count;
@@ -370,7 +370,7 @@ public partial class MainWindow : Window
         if (!ok)
         {
             Restore(before);
-            ShowResult(null);
+            ShowResult(null, null, null);
             RefreshAll();
             Status(r == null
                 ? "Not moved; nothing changed."

@@ -530,7 +530,7 @@ public sealed class BloomRotRecipe : PaintRecipe
         // Map is given this, so it sees the Sem, Grp and masks that RunCore just set.
         col = BloomRotPalette.Map(m, f, this, sc, log);
         byte o = (byte)sc.ForRole("outline");
-        int OL = Encode.ThickenOutlines(f, col, V0, (float)P["out_e"] * .6f, o);
+        int OL = Encode.ThickenOutlines(f, col, V0, (float)P["out_e"] * .6f, o, new byte[0]);
         int CL = CleanIslands(f, col, VArea, P["clean_area"]);
         log($"outline thickened by {OL} vertices, {CL} islands cleaned"); return col;
     }

@@ -5,7 +5,7 @@ namespace Cytaren.Ops;
 
 public sealed class BooleanTool
 {
-    public BoolOp Op { get; set; }
+    public Solid.Op Op { get; set; }
     public string Path { get; set; } = "";
     public double[]? At { get; set; }//[x,y] puts the part's centre there; [x,y,z] does the same and sets the height its centre sits at
     public double Scale { get; set; } = 1;
@@ -205,9 +205,9 @@ public static class BooleanPipeline
                 try { Features.ResolveRefs(new List<Mesh> { rr.Mesh }, false, true); }
                 finally { Features.S = keepS; }
                 p.Obj = rr.Mesh;
-                // Only triangles that survived repair as Original or Reduced keep a source index.
+                // Only triangles that survived repair as Kept or Moved keep a source index.
                 // The rest get -1 and carry no paint or extras back.
-                p.Origin = rr.How.Select((h, t) => h == RepairedHow.Original || h == RepairedHow.Reduced ? rr.Origin[t] : -1).ToArray();
+                p.Origin = rr.How.Select((h, t) => h == RepairedHow.Kept || h == RepairedHow.Moved ? rr.Origin[t] : -1).ToArray();
                 bo.Notes.Add(p.Name + " repaired first: " + rr.Text);
                 log("  " + p.Name + " repaired first: " + rr.Text);
             }
@@ -234,7 +234,7 @@ public static class BooleanPipeline
                 }
                 sub.Add(S(n.Obj));
             }
-            foreach ((BooleanTool t, Mesh m) in tools.Where(t => t.t.Op == BoolOp.Subtract))
+            foreach ((BooleanTool t, Mesh m) in tools.Where(t => t.t.Op == Solid.Op.Subtract))
             {
                 sub.Add(S(m.Transformed(inv)));
             }
@@ -257,14 +257,14 @@ public static class BooleanPipeline
                     s = s.Minus(minus);
                     solids.Add(s);
                 }
-                foreach ((BooleanTool t, Mesh m) in tools.Where(t => t.t.Op == BoolOp.Intersect))
+                foreach ((BooleanTool t, Mesh m) in tools.Where(t => t.t.Op == Solid.Op.Intersect))
                 {
                     s = s.Intersect(S(m.Transformed(inv)));
                     solids.Add(s);
                 }
                 if (i == 0)
                 {
-                    foreach ((BooleanTool t, Mesh m) in tools.Where(t => t.t.Op == BoolOp.Add))
+                    foreach ((BooleanTool t, Mesh m) in tools.Where(t => t.t.Op == Solid.Op.Union))
                     {
                         s = Solid.Bool(s, S(m.Transformed(inv)), Solid.Op.Union);
                         solids.Add(s);

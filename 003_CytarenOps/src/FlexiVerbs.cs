@@ -113,7 +113,7 @@ public static class FlexiPipeline
             Features.S = 1;
             try
             {
-                Features.ResolveRefs(done.Segments, dropDisconnected: false, reseat: true);
+                Features.ResolveRefs(done.Segments, false, true);
             }
             finally { Features.S = strS; }
 
@@ -133,7 +133,7 @@ public static class FlexiPipeline
                 extra.Add(new PartAdd { ObjectId = obj0.Id, ModelFile = c0.Path, Mesh = done.Segments[i].Transformed(untrans),
                     Name = run.PartName + " - segment " + (i + 1).ToString(IC), Extruder = extr,
                     Transform = c0.M, Matrix = p0?.Get("matrix") });
-            ProjectRewrite.Write(path, run.OutputPath!, edits, extras: extra);
+            ProjectRewrite.Write(path, run.OutputPath!, edits, adds: extra);
             log($"wrote {run.OutputPath}");
             // The project is already written, so a failed redraw is only a warning.
             try { PlateThumbnails.Redraw(run.OutputPath!, log); }

@@ -1,5 +1,3 @@
-using Cytaren.Core.Math;
-using Cytaren.Formats.ThreeMf;
 
 namespace Cytaren.Ops;
 

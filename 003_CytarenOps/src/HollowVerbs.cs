@@ -153,7 +153,7 @@ public static class HollowPipeline
             var fixes = Core.MeshDoctor.Repair(part);
             var strS = Features.S;
             Features.S = 1;
-            try { Features.ResolveRefs(new List<Core.Mesh> { fixes.Mesh }, dropDisconnected: false, reseat: true); }
+            try { Features.ResolveRefs(new List<Core.Mesh> { fixes.Mesh }, false, true); }
             finally { Features.S = strS; }
             if (!Core.Solid.IsSolid(fixes.Mesh, out why))
             {
@@ -163,7 +163,7 @@ public static class HollowPipeline
             }
             hp.Repaired = fixes.Text;
             // Where each face of the repaired mesh was before it - the faces MeshDoctor made are synthesized.
-            carry = fixes.How.Select((h, t) => h is RepairedHow.Kept or RepairedHow.Welded ? fixes.Origin[t] : -1).ToArray();
+            carry = fixes.How.Select((h, t) => h is RepairedHow.Kept or RepairedHow.Moved ? fixes.Origin[t] : -1).ToArray();
             part = fixes.Mesh;
             log($"{hp.Name}: repaired first - {fixes.Text}");
         }
@@ -220,7 +220,7 @@ public static class HollowPipeline
             }
             var strS = Features.S;
             Features.S = 1;
-            try { Features.ResolveRefs(new List<Core.Mesh> { after }, dropDisconnected: false, reseat: true); }
+            try { Features.ResolveRefs(new List<Core.Mesh> { after }, false, true); }
             finally { Features.S = strS; }
             // Check runs after ResolveRefs against the snapshot taken before it.
             if (carries) { report.Add(PaintSurvival.Check(new List<Core.Mesh> { after }, before, new PaintSurvival.SourceIndex(Array.Empty<Core.Mesh>()), 1.0, true)); hp.Paint = report; }

@@ -1,6 +1,6 @@
 using System.Globalization;
 using Cytaren.Formats;
-using Features = Cytaren.Core.PinFeatures;
+using Features = Cytaren.Ops.Features;
 
 namespace Cytaren.Ops;
 
@@ -164,7 +164,7 @@ public static class MateFaces
     }
 
     /// <summary>Whether the job has connectors that are not keyed, so they can be placed by hand.</summary>
-    public static bool ByHand(JobSettings js) => js.Connector != ConnectorKind.None && !js.KeyConnector;
+    public static bool ByHand(JobSettings js) => js.Connector != ConnectorType.None && !js.KeyConnector;
 
     /// <summary>
     /// The faces one object could be cut along, as the job is set at the moment.

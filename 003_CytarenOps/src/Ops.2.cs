@@ -73,7 +73,7 @@ public static class RemapPipeline
     /// a plate guess. Triangle data comes from the same Workspace.PartMesh the paint pipeline
     /// uses, so states are in exactly the indices the recolor pass will produce.
     public static RemapInventory Inventory(string path, Action<string>? log = null)
-        => Inventory(Workspace.Open(path, log ?? (_ => { }), keepStage: false));
+        => Inventory(Workspace.Open(path, log ?? (_ => { })));
 
     public static RemapInventory Inventory(Workspace ws)
     {
@@ -243,7 +243,7 @@ public static class RemapPipeline
     {
         log ??= Log.Write; progress ??= (_, _) => { };
         progress(0.02, "Opening project");
-        var ws = Workspace.Open(job.SourcePath, log, keepStage: false);
+        var ws = Workspace.Open(job.SourcePath, log);
         ct.ThrowIfCancellationRequested();
 
         progress(0.10, "Taking stock of the paint");

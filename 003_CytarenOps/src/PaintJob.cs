@@ -149,3 +149,11 @@ public sealed class PaintJob
         return errs;
     }
 }
+
+/// <summary>How the filament_maps of a painted project follow its new slots: all on the first head, or each
+/// slot keeping the map it (or its template filament) had.</summary>
+public enum FilamentMapMode { Reset, CarryOver }
+
+/// <summary>How a larger line-up is laid out: each new filament copied from its template filament, or the old
+/// filaments kept in their places and the new ones appended.</summary>
+public enum ExpandMode { Template, Positional }

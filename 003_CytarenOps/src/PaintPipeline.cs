@@ -597,7 +597,7 @@ public static class PaintPipeline
                     // The Bitmap is disposed before saving over the same path, since
                     // System.Drawing keeps the source file open while the Bitmap lives.
                     using (var cur = new Bitmap(path)) { w = cur.Width; h = cur.Height; }
-                    using var bmp = Core.SurfaceRaster.Draw(m, view, w, h, col, null, 3, null, null, blend: true, unlit: unlit);
+                    using var bmp = Core.SurfaceRaster.Draw(m, view, w, h, col, null, 3, null, null, transparent: true, unlit: unlit);
                     bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
                     done++;
                 }

@@ -4,9 +4,9 @@ using Cytaren.Core;
 namespace Cytaren.Ops;
 
 /// <summary>
-/// How a local seam's curve is laid out: as a flare, or flat.
+/// How a local seam's cut face is laid out: following the line, keeping a step, or flat.
 /// </summary>
-public enum SeamFace { Flare, Flat }
+public enum SeamFace { Follow, Step, Flat, Connected = Follow, PlusFlag = Flat }
 
 /// <summary>
 /// One cut (X/Y/Z): the coordinate where it sits along its axis, and the two angles that

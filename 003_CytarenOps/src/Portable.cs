@@ -5,6 +5,9 @@ using Cytaren.Core;
 using Cytaren.Formats;
 
 namespace Cytaren.Ops {
+    /// <summary>What Portable writes: a PrusaSlicer project or a plain 3MF.</summary>
+    public enum PortableTarget { Prusa, Plain }
+
     public sealed class PortableRun {
         public string OutputPath;
         public int Objects, Volumes, Triangles, Painted;

@@ -36,8 +36,8 @@ public static class ProjectRewrite
         Write(src, dst, edits, rootEdit, settingsEdit, null);
     }
 
-    public static void Write(string src, string dst, IList<MeshEdit> edits, Func<string, string>? rootEdit,
-        Func<string, string>? settingsEdit, IList<PartAdd>? adds)
+    public static void Write(string src, string dst, IList<MeshEdit> edits, Func<string, string>? rootEdit = null,
+        Func<string, string>? settingsEdit = null, IList<PartAdd>? adds = null)
     {
         // New parts each get an object id above every id in the source's model files, a mesh object in their
         // payload file, a component in their container's <components> list in the root, and a model_settings

@@ -213,7 +213,7 @@ public static class Quote
     static string Money(QuoteJob job, double v) => job.Currency + v.ToString("N2", IC);
 
     /// <summary>Plate count from the 3MF itself, so the quoted run and the printed run agree.</summary>
-    static int PlateCount(string path)
+    internal static int PlateCount(string path)
     {
         try
         {

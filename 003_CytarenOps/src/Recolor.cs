@@ -109,7 +109,7 @@ namespace Cytaren.Ops {
                 log("previews -> " + Path.GetFileName(top) + ", " + Path.GetFileName(iso));
             }
 
-            var cfg = new Cfg { TowerX = towerX, TowerY = towerY, Designer = "",
+            var cfg = new Cfg { TowerX = towerX, TowerY = towerY, Designer = "", SlotColors = colors,
                 Description = "Recolored with Cytaren 3D Studio from " + Path.GetFileName(sourcePath) };
             // The writer picks its own file name in dir, so the result may need renaming to the
             // requested path.

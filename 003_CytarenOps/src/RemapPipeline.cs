@@ -8,6 +8,7 @@ using Clipper2Lib;
 
 namespace Cytaren.Ops;
 
+#if false // RemapPart and RemapInventory stand in Ops.2.cs (the copy the build uses)
 /// <summary>One model part and the filament array its paint uses.</summary>
 public sealed class RemapPart
 {
@@ -48,6 +49,8 @@ public sealed class RemapInventory
     public double[] Area = new double[1];
     public string Printer = "";
 }
+
+#endif
 
 public sealed class RemapResult
 {

@@ -350,7 +350,7 @@ public static class ResizePipeline
                         // Features.S is shared static state. It is set per part and put back in
                         // the finally.
                         Features.S = r;
-                        Features.ResolveRefs([r2.Mesh], bare: false);
+                        Features.ResolveRefs([r2.Mesh], false);
                         var before = result[i];
                         var src = new int[r2.Mesh.NT]; var whole = new bool[r2.Mesh.NT];
                         for (int t = 0; t < src.Length; t++)

@@ -678,9 +678,9 @@ public static class RingCuts
                         || c[0] > b.Mx[0] + touch || c[1] > b.Mx[1] + touch || c[2] > b.Mx[2] + touch) continue;
                     // Takes the nearest triangle within touch. Failing that, a centroid inside b
                     // (odd ray crossings) takes b's nearest triangle at any distance.
-                    int tri = b.Bvh.Nearest(c, touch, ref dist, null);
+                    int tri = b.Bvh.Nearest(c, touch, out dist, null);
                     if (tri < 0 && Inside(b, c))
-                        tri = b.Bvh.Nearest(c, 1e30, ref dist, null);
+                        tri = b.Bvh.Nearest(c, 1e30, out dist, null);
                     if (tri >= 0) {
                         int o = b.NodeOf(tri);
                         // Packs the unordered node pair into one key with the smaller id in the
@@ -781,7 +781,7 @@ public static class RingCuts
                     if (oBvh.Count == 0) oBvh.AddRange(other.Select(o => new TriBvh(o, 6)));
                     n++;
                     foreach (var bvh in oBvh)
-                        if (bvh.Raycast(p, dir, 1e30, ref dist, null) >= 0) { hit++; break; }
+                        if (bvh.Raycast(p, dir, 1e30, out dist, null) >= 0) { hit++; break; }
                 }
         }
         // Needs at least 2 hits and one per 500 samples, so 3,000 samples need 6 hits.
@@ -811,4 +811,40 @@ public static class RingCuts
         }
         return touched.Select(r => r.Info.Index).OrderBy(i => i).ToList();
     }
+}
+
+/// <summary>The rings one plane cuts through, and what becomes of each shell it meets.</summary>
+public sealed class RingPlan
+{
+    public List<RingInfo> Rings = new();
+    public Dictionary<Mesh, ShellPlan> Shells = new();
+    public double[]? NegBox, PosBox;      // min xyz, max xyz of what lands on each side
+    public int Moved;
+    public List<int> AlsoCut = new();
+    /// <summary>A shell the plan did not decide on is split plainly.</summary>
+    public ShellPlan For(Mesh m) => Shells.TryGetValue(m, out var s) ? s : new ShellPlan();
+}
+
+/// <summary>One closed section of a plane through one cell.</summary>
+public sealed class RingInfo
+{
+    public int Cell, Index;
+    public double Area;
+    public double[] Center = null!;
+    public bool Picked, Cut, Speck, Tip;
+    public bool Minor => Speck || Tip;
+    public List<RingLoop> Loops = new();
+}
+
+public sealed class RingLoop
+{
+    public double[] Xyz = null!;
+    public bool Hole;
+}
+
+/// <summary>How one shell is cut: kept whole on one side, or split with its parts sent across.</summary>
+public sealed class ShellPlan
+{
+    public bool Whole, WholePos;
+    public bool[]? FlipPos, FlipNeg;
 }

@@ -891,7 +891,7 @@ public static class SeamCuts
             double reach = double.MaxValue; int t = -1; TriBvh src = null;
             foreach (var b in trees)
             {
-                int c = b.Nearest(seam[i], search, ref dd, o);
+                int c = b.Nearest(seam[i], search, out dd, o);
                 if (c >= 0 && dd < reach) { reach = dd; t = c; src = b; }
             }
             if (t >= 0) cut[i] = TriNormal(src.Mesh, t);
@@ -973,8 +973,8 @@ public static class SeamCuts
 
     static double[] TriNormal(Mesh m, int t)
     {
-        var p0 = m.Vtx(m.T[3 * t]);
-        var n = G3.Cross(G3.Sub(m.Vtx(m.T[3 * t + 1]), p0), G3.Sub(m.Vtx(m.T[3 * t + 2]), p0));
+        var p0 = PaintRefs.Vtx(m, m.T[3 * t]);
+        var n = G3.Cross(G3.Sub(PaintRefs.Vtx(m, m.T[3 * t + 1]), p0), G3.Sub(PaintRefs.Vtx(m, m.T[3 * t + 2]), p0));
         double L = Math.Sqrt(G3.Dot(n, n));
         if (L <= 0) return null;
         return G3.Mul(n, 1 / L);
@@ -1128,8 +1128,8 @@ public static class SeamCuts
                 {
                     string paint = b.P[t];
                     if (paint != cap && paint != rim) continue;
-                    var v0 = b.Vtx(b.T[3 * t]);
-                    var n = G3.Cross(G3.Sub(b.Vtx(b.T[3 * t + 1]), v0), G3.Sub(b.Vtx(b.T[3 * t + 2]), v0));
+                    var v0 = PaintRefs.Vtx(b, b.T[3 * t]);
+                    var n = G3.Cross(G3.Sub(PaintRefs.Vtx(b, b.T[3 * t + 1]), v0), G3.Sub(PaintRefs.Vtx(b, b.T[3 * t + 2]), v0));
                     double a = 0.5 * Math.Sqrt(G3.Dot(n, n));
                     area += a;
                     // Caps facing along the plane's normal add their area; the others take it
@@ -1216,8 +1216,8 @@ public static class SeamCuts
         for (int t = 0; t < T; t++)
         {
             if (m.P[t] != flat && m.P[t] != ramp) continue;
-            var p0 = m.Vtx(m.T[3 * t]);
-            var n = G3.Cross(G3.Sub(m.Vtx(m.T[3 * t + 1]), p0), G3.Sub(m.Vtx(m.T[3 * t + 2]), p0));
+            var p0 = PaintRefs.Vtx(m, m.T[3 * t]);
+            var n = G3.Cross(G3.Sub(PaintRefs.Vtx(m, m.T[3 * t + 1]), p0), G3.Sub(PaintRefs.Vtx(m, m.T[3 * t + 2]), p0));
             double dd = G3.Dot(n, F.N), L = Math.Sqrt(G3.Dot(n, n));
             // |dd| < 0.05·L picks out normals within about 3 degrees of lying in the plane.
             if (Math.Abs(dd) < .05 * L) continue;   // Cap faces standing across the plane tell no side
@@ -1238,7 +1238,7 @@ public static class SeamCuts
                 {
                     int u = m.T[3 * inc[k] + j];
                     if (side[u] == 0) { side[u] = side[v]; queue[tail++] = u; }
-                    else if (side[u] != side[v]) return m.Vtx(u);
+                    else if (side[u] != side[v]) return PaintRefs.Vtx(m, u);
                 }
         }
         return null;
@@ -1296,7 +1296,7 @@ public static class SeamCuts
                     c[0] > p.Mx[0] + touch || c[1] > p.Mx[1] + touch || c[2] > p.Mx[2] + touch) continue;
                 // A centre within touch of a piece's surface counts as on it. Otherwise, an odd
                 // number of hits along dir means it is inside.
-                bool inside = p.Tree.Nearest(c, touch, ref dist, null) >= 0;
+                bool inside = p.Tree.Nearest(c, touch, out dist, null) >= 0;
                 if (!inside)
                 {
                     var hs = new List<(double, int)>();

@@ -29,7 +29,7 @@ public static class SpeckMerge
     };
     // the purge is measured on the untouched input, so the figure after the write can be set
     // against it.
-    Workspace first = Workspace.Open(inp);
+    Workspace first = Workspace.Open(inp, log);
     run.PurgeBefore = PurgeEstimate.ForProject(first, LayerUsage.Measure(first)).Text;
 
     string ser = StringPipeline.Extract(inp);
@@ -85,7 +85,7 @@ public static class SpeckMerge
       ProjectRewrite.Write(inp, run.OutputPath, upd);
 
       //and what that merge buys back
-      Workspace latest = Workspace.Open(run.OutputPath);
+      Workspace latest = Workspace.Open(run.OutputPath, log);
       try { run.PurgeAfter = PurgeEstimate.ForProject(latest, LayerUsage.Measure(latest)).Text; }
       finally { latest.Discard(); }
       log($"wrote {run.OutputPath}");

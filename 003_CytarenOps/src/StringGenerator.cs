@@ -58,7 +58,7 @@ public static class StringGenerator
             throw new InvalidOperationException("the project has no placed objects");
         }
 
-        var cands = StringPipeline.Find(md.Stage, md.Objs);
+        var cands = StringPipeline.Find(md.Stage, md.Objs, log);
         // The candidate with the most sheets is taken.
         md.Strings = cands.OrderByDescending(c => c.Sheets).FirstOrDefault();
         // The reference is the object Find() saw holding strings, else the heaviest object.
@@ -637,7 +637,7 @@ public static class StringGenerator
                 {
                     DumpPockets(dump, md.Names[k], md.World[k], near);
                 }
-                var res2 = Pockets.Cut(md.World[k], near, ref pn);
+                var res2 = Pockets.Cut(md.World[k], near, out pn);
                 if (pn == 0)
                 {
                     continue;

@@ -214,3 +214,20 @@ public class PrinterInfo
     public List<Arrange.Filament> TowerFilaments = new();
     public int Nozzles = 1;
 }
+
+/// <summary>What one piece asks of supports, as SupportAnalysis measures it.</summary>
+public class PieceAnalysis
+{
+    public double OverhangMm2;
+    public int Islands;
+    public bool PrintInPlace;
+    public double EmptyFromMm, EmptyToMm;
+    public int FloatingIslands;
+    public double FloatingAreaMm2;
+
+    public string Summary => string.Format(System.Globalization.CultureInfo.InvariantCulture,
+        "{0:F0} mm² overhang{1}{2}{3}", OverhangMm2,
+        FloatingIslands > 0 ? string.Format(System.Globalization.CultureInfo.InvariantCulture, ", {0} floating island(s) ({1:F0} mm²)", FloatingIslands, FloatingAreaMm2) : "",
+        EmptyToMm > EmptyFromMm ? string.Format(System.Globalization.CultureInfo.InvariantCulture, ", nothing between {0:F1} and {1:F1} mm", EmptyFromMm, EmptyToMm) : "",
+        PrintInPlace ? ", parts touching" : "");
+}

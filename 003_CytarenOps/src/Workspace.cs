@@ -344,9 +344,9 @@ public class Workspace
                 }
                 else
                 {
-                    m = Project.GetMesh(Root, c).Transformed(c.M, as1_8: true);
+                    m = Project.GetMesh(Root, c).Transformed(c.M, mirrorPaint: true);
                     if (ownerOf.TryGetValue(c, out var owner) && TurnOf(owner) is { } turn)
-                        m = m.Transformed(turn, as1_8: true);
+                        m = m.Transformed(turn, mirrorPaint: true);
                 }
                 partMeshes[c] = m;                  // cached transformed mesh
             }

@@ -315,7 +315,7 @@ public static class Writer
                 // ZIP timestamps cannot predate 1980, so this is the earliest fixed time an entry
                 // can carry.
                 if (js.DeterministicIds) e.LastWriteTime = ZipEpoch;
-                using var es = e.Open(); using var src = File.OpenRead(Path.Combine(stage, f.Replace('/', '\\'))); src.CopyTo(es);
+                using var es = e.Open(); using var src = File.OpenRead(Path.Combine(stage, f.Replace('/', Path.DirectorySeparatorChar))); src.CopyTo(es);
             }
         // File.Move here does not overwrite, so an existing output must be removed before the
         // rename.

@@ -126,7 +126,7 @@ public static class PieceBodies
         {
             var cap = new PathsD();
             // The polygons come as flat x,y pairs; scaling by S puts the offset width in mm.
-            foreach (var m in printed) foreach (var pg in Cutter.Split(m, up, low + heightMm / S).Polys)
+            foreach (var m in printed) foreach (var pg in Cutter.Split(m, up, low + heightMm / S, false).Polys)
                     {
                         var path = new PathD(pg.Length / 2);
                         for (int i = 0; i < pg.Length; i += 2) path.Add(new PointD(pg[i] * S, pg[i + 1] * S));

@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using Cytaren.Core;
 using Cytaren.Formats;
 using Cytaren.Ops;
-using Render = Cytaren.Ops.Render;
 
 namespace ScaleCut.App;
 

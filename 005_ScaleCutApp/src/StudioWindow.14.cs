@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using Cytaren.Ops;
-using Cytaren.Ops.Features;
+using static Cytaren.Ops.Features;
 
 namespace ScaleCut.App;
 

@@ -12,7 +12,6 @@ using System.Windows.Media.Media3D;
 using Cytaren.Core;
 using Cytaren.Ops;
 using Cytaren.Shared;
-using Mf = Cytaren.Formats.Mesh;
 namespace ScaleCut.App
 {
     public partial class StudioWindow : Window

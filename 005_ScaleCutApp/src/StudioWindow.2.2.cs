@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using Cytaren.Core;
 using Cytaren.Ops;
 using Microsoft.Win32;
-using ScaleCut.Core;
 using WF = System.Windows.Forms;
 using Path = System.IO.Path;
 

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using Cytaren.Core;
 using Cytaren.Ops;
-using Cytaren.Ops.Ui;
 using WinSz = System.Windows.Size;
 using Cytaren;
 using Cytaren.Formats;

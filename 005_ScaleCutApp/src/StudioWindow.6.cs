@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Cytaren.Core;
 using Cytaren.Ops;
-using ScaleCut.Core;
 
 namespace ScaleCut.App;
 

@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using SWF = System.Windows.Forms;
 using Cytaren.Ops;
-using Cytaren.Ops.Features;
+using static Cytaren.Ops.Features;
 using ScaleCut.App;
 
 namespace ScaleCut.App;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using Cytaren.Ops;
-using AreaOps = Cytaren.Ops.Area;
 
 namespace ScaleCut.App
 {

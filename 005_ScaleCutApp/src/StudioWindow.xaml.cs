@@ -17,7 +17,6 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using Cytaren.Formats;
 using Cytaren.Ops;
-using AreaOps = Cytaren.Ops.Area;
 using Media = System.Windows.Media;
 
 namespace ScaleCut.App

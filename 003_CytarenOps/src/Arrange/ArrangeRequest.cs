@@ -40,7 +40,7 @@ namespace Cytaren.Ops.Arrange
             // MemberwiseClone is shallow, so Pack, Selection, ManualMap and Fill are shared with
             // the original. Changing one through the clone changes it for both.
             ArrangeRequest r = (ArrangeRequest)MemberwiseClone();
-            r.Nozzles = map == null ? NozzleMode.Auto : NozzleMode.Assign;
+            r.Nozzles = map == null ? NozzleMode.Auto : NozzleMode.Manual;
             r.ManualMap = map;
             return r;
         }

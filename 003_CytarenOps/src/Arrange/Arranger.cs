@@ -36,7 +36,7 @@ public static class Arranger
             int fillPlate = req.Fill?.Template?.Plate ?? req.Plate;
             var measureItems = (req.Fill != null
                     ? proj.Items.Where(i => i.Plate == fillPlate).Concat(req.Fill.Templates)
-                    : req.Scope == Scope.SinglePlate ? proj.Items.Where(i => i.Plate == req.Plate)
+                    : req.Scope == Scope.Plate ? proj.Items.Where(i => i.Plate == req.Plate)
                     : proj.Items.Where(i => plates.Any(p => p.Id == i.Plate) || i.Plate == 0))
                 .Where(i => !i.IsCopy && !i.LockPosition
                     && (i.HasSupports || (req.MeasurePainted && proj.Printer.MultiNozzle && i.Design.Painted))).ToList();
@@ -67,7 +67,7 @@ public static class Arranger
                             shown.Say(null, string.Format(IC, "Measuring supports in Bambu Studio: {0:0} % done", 100.0 * part)));
                         // Parallel slicing is ProcessorCount / 8 clamped to 1..3: 4 cores give 1,
                         // 16 give 2, 32 or more give 3.
-                        var probe = SupportProbe.Measure(proj, measureItems, turns, req.Slicer, showProg,
+                        var probe = SupportProbe.Measure(proj, measureItems, turns, slicer, showProg,
                             ct, tally, Math.Max(1, Math.Min(3, Environment.ProcessorCount / 8)),
                             req.MeasureBudgetSeconds);
                         outc.Notes.AddRange(probe.Lines);
@@ -131,7 +131,7 @@ public static class Arranger
         }
         else
         {
-            if (req.Scope == Scope.Consolidate)
+            if (req.Scope == Scope.FewestPlates)
             {
                 // Repack everything into as few plates as will hold it: fill plate by plate, in order
                 var left = proj.Items.Where(i => !i.LockPosition && (plates.Any(p => p.Id == i.Plate) || (req.IncludeOffPlate && i.Plate == 0))).ToList();
@@ -156,8 +156,8 @@ public static class Arranger
                 return outc;
             }
             {
-                var targets = req.Scope == Scope.SinglePlate ? plates.Where(p => p.Id == req.Plate).ToList() : plates;
-                if (req.Scope == Scope.SinglePlate && targets.Count == 0)
+                var targets = req.Scope == Scope.Plate ? plates.Where(p => p.Id == req.Plate).ToList() : plates;
+                if (req.Scope == Scope.Plate && targets.Count == 0)
                     throw new InvalidOperationException(proj.PlateById(req.Plate)?.Locked == true ? $"Plate {req.Plate} is locked in Bambu Studio." : $"No plate {req.Plate}.");
                 foreach (var pl in targets)
                 {

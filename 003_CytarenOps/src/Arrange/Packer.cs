@@ -1095,7 +1095,7 @@ public sealed class Packer
             Debug("narrowed", fineState);
         }
 
-        if (S.Anchor == Anchor.FrontLeft || S.Goal == Goal.Spread)
+        if (S.Anchor == Anchor.Center || S.Goal == Goal.Spread)
         {
             Center(fineState);
             Debug("centered", fineState);

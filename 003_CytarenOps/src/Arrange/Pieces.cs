@@ -1,4 +1,3 @@
-using Cytaren.Core.Geom;
 
 namespace Cytaren.Ops.Arrange;
 

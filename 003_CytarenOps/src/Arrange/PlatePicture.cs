@@ -166,7 +166,7 @@ public static class PlatePicture
                            (pl != null && pl.ManualMap && pl.Maps.Length > 0 && pr.MultiNozzle
                                ? "  -  nozzles: " + string.Join("  ", pl.Maps.Select((n, i) => (i + 1) + "=" + (pr.NozzleById(n)?.Name ?? "?")))
                                : ""));
-            g.DrawString(title, font, brush, pad, pad + (float)(bed.H * sc) + 6);
+            g.DrawString(title, font, brush, (float)pad, (float)pad + (float)(bed.H * sc) + 6);
         }
         return bmp;
     }

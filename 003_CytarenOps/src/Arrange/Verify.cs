@@ -117,7 +117,7 @@ public static class Verify {
         return rep;
     }
 
-    static string Slice(string exe, string args, string od, CancellationToken ct) {
+    internal static string Slice(string exe, string args, string od, CancellationToken ct) {
         var rj = Path.Combine(od, "result.json");
         // Up to two attempts; a slice counts once result.json is complete.
         for (int attempt = 1; attempt <= 2; attempt++) {
@@ -440,7 +440,7 @@ public static class Verify {
     }
 
     // Read X, Y, E, I and J off a G0-G3 line, up to any comment.
-    static void ParseMove(string s, ref double x, ref double y, ref double e, ref bool hasE, ref double i, ref double j) {
+    internal static void ParseMove(string s, ref double x, ref double y, ref double e, ref bool hasE, ref double i, ref double j) {
         int end = s.IndexOf(';');
         if (end < 0) end = s.Length;
         // Index 3 skips the "Gn " prefix. Each token is a letter followed by a number, and unknown
