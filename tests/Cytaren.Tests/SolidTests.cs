@@ -97,6 +97,25 @@ public class SolidTests
     }
 
     [Fact]
+    public void BoxesTouchingAlongAnEdgeJoinIntoAClosedSolid()
+    {
+        using var a = Solid.Box(0, 0, 0, 10, 10, 10);
+        using var b = Solid.Box(10, 10, 0, 20, 20, 10);
+        using var u = Solid.Batch([a, b], Solid.Op.Union);
+        Assert.Equal(2000, u.Volume, 1e-9);
+        Assert.Equal(0, u.ToMesh().OpenEdges());
+    }
+
+    [Fact]
+    public void ToolShapesHaveTheirVolume()
+    {
+        using var ring = Solid.Extrude([[0, 0, 10, 0, 10, 10, 0, 10], [2, 2, 8, 2, 8, 8, 2, 8]], 3);
+        Assert.Equal(192, ring.Volume, 1e-9);
+        using var ball = Solid.LevelSet((x, y, z) => Math.Sqrt(x * x + y * y + z * z) - 5, [-6, -6, -6], [6, 6, 6], 0.5);
+        Assert.Equal(4.0 / 3 * Math.PI * 125, ball.Volume, 0.02 * 524);
+    }
+
+    [Fact]
     public void AnOpenMeshIsRefused()
     {
         var m = Cube(10);
