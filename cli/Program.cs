@@ -111,7 +111,7 @@ public static class Program
                 : type.GetMethod("FromJson", BindingFlags.Public | BindingFlags.Static, [typeof(string)]) is { } from
                     ? from.Invoke(null, [File.ReadAllText(file)])!
                     : JsonSerializer.Deserialize(File.ReadAllText(file), type,
-                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true })!;
+                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true, Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } })!;
         }
         else job = Activator.CreateInstance(type)!;
         foreach (var (key, value) in opts)
@@ -135,7 +135,7 @@ public static class Program
         if (key != null) return Convert(opts[key], p.ParameterType, key);
         if (p.HasDefaultValue) return p.DefaultValue;
         if (p.ParameterType.IsValueType && Nullable.GetUnderlyingType(p.ParameterType) == null
-            && p.ParameterType != typeof(int) && p.ParameterType != typeof(double) && !p.ParameterType.IsEnum
+            && p.ParameterType != typeof(int) && p.ParameterType != typeof(double) && p.ParameterType != typeof(bool) && !p.ParameterType.IsEnum
             || p.ParameterType == typeof(string))
             throw new UsageException("missing --" + p.Name);
         return p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null;

@@ -213,7 +213,7 @@ public static class BooleanPipeline
             }
             if (parts.Contains(p))
             {
-                p.Extras = ProjectRewrite.ReadExtras(File.ReadAllText(Path.Combine(stage, p.C.Path.Replace('/', '\\'))), p.C.ObjectId);
+                p.Extras = ProjectRewrite.ReadExtras(File.ReadAllText(Path.Combine(stage, p.C.Path.Replace('/', Path.DirectorySeparatorChar))), p.C.ObjectId);
             }
         }
 

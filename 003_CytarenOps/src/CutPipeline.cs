@@ -104,6 +104,8 @@ public static class CutPipeline
         Action<double, string> progress, CancellationToken ct, RunOptions how, MateFaces.Sink faces)
     {
         CheckJob(ws, js);
+        // the warnings the cutting and the connectors write go to this run's log
+        using var lines = log != null ? Log.To(log) : null;
         if (write) Writer.CheckSettingsSource(ws, js, log);
         Directory.CreateDirectory(dir);
         var cache = how.Cache;

@@ -301,3 +301,153 @@ public sealed class RepairRun
     public bool AllFixed => Parts.All(p => (p.After ?? p.Before).Clean && p.Solid);
     public bool PaintOk => Parts.All(p => p.Paint == null || p.Paint.Ok);
 }
+
+/// <summary>Check every mesh of a model or project with MeshDoctor and mend the ones that are not closed solids (repair).</summary>
+public static class RepairPipeline
+{
+    public static RepairRun Run(RepairJob job, Action<string>? log = null, CancellationToken ct = default)
+    {
+        log ??= _ => { };
+        var path = Path.GetFullPath(job.InputPath);
+        if (!File.Exists(path)) throw new FileNotFoundException("not found: " + path);
+        var ext = Path.GetExtension(path).ToLowerInvariant();
+        // Like hollow, the output keeps the input's extension; a check alone writes nothing.
+        var run = new RepairRun { OutputPath = job.CheckOnly ? null : string.IsNullOrWhiteSpace(job.OutputPath)
+            ? Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path) + " (repaired)" + ext)
+            : Path.GetFullPath(job.OutputPath) };
+        if (!string.IsNullOrEmpty(job.MapPath)) run.MapPath = Path.GetFullPath(job.MapPath);
+        var options = new RepairOptions { WeldTolerance = job.WeldTolerance, SnapTolerance = job.SnapTolerance, MaxHoleEdges = job.MaxHoleEdges };
+        PaintRefs.Reset();
+        Core.Solid.ResetSources();
+        var rows = new List<(Core.Mesh Before, MeshDoctor.RepairResult? Result)>();
+
+        if (ext != ".3mf")
+        {
+            var mesh = MeshFile.Read(path);
+            var rp = new RepairedPart { ModelFile = Path.GetFileName(path), MeshId = "1", Name = Path.GetFileNameWithoutExtension(path) };
+            run.Parts.Add(rp);
+            var fixedMesh = RepairOne(rp, mesh, Identity, job, options, log);
+            rows.Add((mesh, rp.Result));
+            if (fixedMesh != null) MeshFile.Write(run.OutputPath!, fixedMesh, rp.Name);
+        }
+        else
+        {
+            var root = StringPipeline.Extract(path);
+            try
+            {
+                var edits = new List<MeshEdit>();
+                var done = new HashSet<string>();
+                foreach (var obj in Project.Load(root).Where(o => o.ItemM != null))
+                    foreach (var comp in obj.Comps)
+                    {
+                        ct.ThrowIfCancellationRequested();
+                        // A mesh shared by several components is checked once, with the transform of the first one found.
+                        if (!done.Add(comp.Path + "#" + comp.ObjectId)) continue;
+                        obj.Parts.TryGetValue(comp.ObjectId, out var meta);
+                        var local = Project.GetMesh(root, comp);
+                        var M = MeshInterchange.Mul(comp.M, obj.ItemM!);
+                        var rp = new RepairedPart { ModelFile = comp.Path, MeshId = comp.ObjectId, Name = meta?.Get("name") ?? obj.Name ?? comp.ObjectId };
+                        run.Parts.Add(rp);
+                        var part = local.Transformed(M);
+                        var fixedMesh = RepairOne(rp, part, M, job, options, log);
+                        rows.Add((part, rp.Result));
+                        if (fixedMesh == null) continue;
+                        var carry = Carry(rp.Result!);
+                        edits.Add(new MeshEdit
+                        {
+                            ModelFile = rp.ModelFile, MeshId = rp.MeshId, Mesh = fixedMesh, OldTriangles = local.NT,
+                            // Faces kept or moved take the extras of their source face; turned and new faces get none.
+                            Extras = (src, t) => t < carry.Length && carry[t] >= 0 && carry[t] < src.Count ? src[carry[t]] : null,
+                        });
+                    }
+                if (edits.Count > 0) ProjectRewrite.Write(path, run.OutputPath!, edits);
+            }
+            finally { StringPipeline.Cleanup(root); }
+        }
+
+        if (run.Parts.All(p => p.Result == null)) run.OutputPath = null;
+        log(run.OutputPath != null ? $"wrote {run.OutputPath}" : run.AnyProblem ? "checked only - no file written" : "nothing to repair - no file written");
+        if (run.MapPath != null) Draw(rows, run.MapPath, Path.GetFileName(path), log);
+        return run;
+    }
+
+    static readonly double[] Identity = [1.0, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0];
+
+    // Where each face of the repaired mesh was before it - the faces MeshDoctor turned or made have no source.
+    static int[] Carry(MeshDoctor.RepairResult r) => r.How.Select((h, t) => h is RepairedHow.Kept or RepairedHow.Moved ? r.Origin[t] : -1).ToArray();
+
+    /// <summary>Diagnoses one part in plate space and, unless the job only checks, mends it; returns the mended mesh
+    /// back in its own frame, or null when it was left as it was.</summary>
+    static Core.Mesh? RepairOne(RepairedPart rp, Core.Mesh part, double[] M, RepairJob job, RepairOptions options, Action<string> log)
+    {
+        rp.Before = MeshDoctor.Diagnose(part);
+        rp.Solid = Core.Solid.IsSolid(part, out var why);
+        rp.WhyNotSolid = rp.Solid ? null : why;
+        log($"{rp.Name}: {rp.Before.Text}{(rp.Solid ? "" : " - not a closed solid: " + why)}");
+        if (job.CheckOnly || rp.Before.Clean && rp.Solid) return null;
+
+        var fixes = MeshDoctor.Repair(part, options);
+        var strS = Features.S;
+        Features.S = 1;
+        try { Features.ResolveRefs(new List<Core.Mesh> { fixes.Mesh }, false, true); }
+        finally { Features.S = strS; }
+        rp.Result = fixes;
+        rp.After = MeshDoctor.Diagnose(fixes.Mesh);
+        rp.Solid = Core.Solid.IsSolid(fixes.Mesh, out why);
+        rp.WhyNotSolid = rp.Solid ? null : why;
+        // Painted or otherwise marked source faces that no face of the result comes from.
+        var from = new HashSet<int>(fixes.Origin);
+        rp.AttrsDropped = Enumerable.Range(0, part.NT).Count(t => !from.Contains(t) && (part.P.Count == part.NT && part.P[t] != null || part.OtherAt(t) != null));
+        if (part.P.Count == part.NT && part.P.Any(p => p != null))
+        {
+            // Every kept or moved face must still carry its source face's paint.
+            var carry = Carry(fixes);
+            rp.Paint = new PaintSurvival.Report();
+            for (int t = 0; t < fixes.Mesh.NT; t++)
+            {
+                var want = carry[t] < 0 ? null : part.P[carry[t]];
+                if (want == null) continue;
+                rp.Paint.Kept++;
+                var now = fixes.Mesh.P.Count == fixes.Mesh.NT ? fixes.Mesh.P[t] : null;
+                if (now == want) continue;
+                if (now == null) rp.Paint.Lost++; else rp.Paint.Wrong++;
+            }
+        }
+        log($"  repaired: {fixes.Text}{(rp.Solid ? "" : " - still not a closed solid: " + why)}");
+        if (rp.AttrsDropped > 0) log($"  {rp.AttrsDropped} painted face(s) dropped with the faces they were on");
+        if (rp.Paint != null) log("  " + rp.Paint.Text);
+        return fixes.Mesh.Transformed(StringPipeline.Invert(M));
+    }
+
+    static readonly (MeshProblem Flag, System.Drawing.Color Color, string Name)[] Keys =
+    [
+        (MeshProblem.Open, System.Drawing.Color.Red, "open edges"), (MeshProblem.NonManifold, System.Drawing.Color.Orange, "edges on 3+ faces"),
+        (MeshProblem.Flipped, System.Drawing.Color.Magenta, "wound opposite ways"), (MeshProblem.InsideOut, System.Drawing.Color.RoyalBlue, "inside out"),
+        (MeshProblem.Degenerate, System.Drawing.Color.Brown, "collapsed"), (MeshProblem.Doubled, System.Drawing.Color.Purple, "doubled"),
+    ];
+    static readonly System.Drawing.Color FilledColor = System.Drawing.Color.LimeGreen;
+
+    /// <summary>The problem faces of every part before, and where repairs were made the faces still wrong or filled after.</summary>
+    static void Draw(List<(Core.Mesh Before, MeshDoctor.RepairResult? Result)> parts, string file, string caption, Action<string> log)
+    {
+        System.Drawing.Color[] tint(Core.Mesh m, MeshReport r, RepairedHow[]? how)
+        {
+            var colors = new System.Drawing.Color[m.NT];
+            for (int t = 0; t < m.NT; t++)
+                colors[t] = r.Problems.TryGetValue(t, out var p) ? Keys.First(k => p.HasFlag(k.Flag)).Color
+                    : how != null && how[t] == RepairedHow.Filled ? FilledColor : System.Drawing.Color.Empty;
+            return colors;
+        }
+        var rows = new List<ErrorMap.Row> { new() { Title = "before repair" } };
+        foreach (var (m, _) in parts) rows[0].Layers.Add(new() { M = m, Tri = tint(m, MeshDoctor.Diagnose(m), null) });
+        if (parts.Any(p => p.Result != null))
+        {
+            rows.Add(new() { Title = "after repair" });
+            foreach (var (m, r) in parts)
+                rows[1].Layers.Add(r == null ? new() { M = m, Tri = tint(m, MeshDoctor.Diagnose(m), null) }
+                    : new() { M = r.Mesh, Tri = tint(r.Mesh, MeshDoctor.Diagnose(r.Mesh), r.How) });
+        }
+        ErrorMap.Render(file, rows, Keys.Select(k => (k.Color, k.Name)).Append((FilledColor, "filled")).ToList(), caption);
+        log("map: " + file);
+    }
+}

@@ -253,7 +253,7 @@ public static class StringGenerator
         {
             foreach (var k in ks)
             {
-                parts[k].Suspended = suspended.Contains(k);
+                parts[k].Suspended = suspended.Contains(k) || suspended.Contains(md.Names[k]);
             }
         }
         else

@@ -43,18 +43,33 @@ public sealed class ConnectorWindow : Window
         public double Zoom;               // pixels per face unit
         double ox, oy;                    // the face's Box corner at (ox, oy) on screen, v upwards
 
-        public Point ToScreen(double u, double v) => new(ox + (u - State.Face.Box[0]) * Zoom, oy - (v - State.Face.Box[1]) * Zoom);
-        public double[] ToFace(Point p) => new[] { State.Face.Box[0] + (p.X - ox) / Zoom, State.Face.Box[1] + (oy - p.Y) / Zoom };
+        public Point ToScreen(double u, double v) { Fit(); return new(ox + (u - State.Face.Box[0]) * Zoom, oy - (v - State.Face.Box[1]) * Zoom); }
 
-        protected override void OnRender(DrawingContext dc)
+        /// <summary>The face point under p; within half a pixel of a spot of the FreeSpots grid it is that spot exactly.</summary>
+        public double[] ToFace(Point p)
         {
-            dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, ActualWidth, ActualHeight));
-            if (State == null) return;
+            Fit();
+            var b = State.Face.Box;
+            double u = b[0] + (p.X - ox) / Zoom, v = b[1] + (oy - p.Y) / Zoom, step = Step(State.Face);
+            double su = b[0] + (Math.Round((u - b[0]) / step - 0.5) + 0.5) * step, sv = b[1] + (Math.Round((v - b[1]) / step - 0.5) + 0.5) * step;
+            return (ToScreen(su, sv) - p).Length <= 0.5 ? new[] { su, sv } : new[] { u, v };
+        }
+
+        // The whole face box fits the view with a margin, v upwards.
+        void Fit()
+        {
             var b = State.Face.Box;
             const double pad = 24;
             Zoom = Math.Max(1e-9, Math.Min((ActualWidth - 2 * pad) / Math.Max(1e-9, b[2] - b[0]), (ActualHeight - 2 * pad) / Math.Max(1e-9, b[3] - b[1])));
             ox = (ActualWidth - (b[2] - b[0]) * Zoom) / 2;
             oy = (ActualHeight + (b[3] - b[1]) * Zoom) / 2;
+        }
+
+        protected override void OnRender(DrawingContext dc)
+        {
+            dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, ActualWidth, ActualHeight));
+            if (State == null) return;
+            Fit();
             // Where both pieces have the face is where the two fills overlap.
             DrawLoops(dc, State.Face.OutlineNeg, Color.FromArgb(70, 37, 99, 235));
             DrawLoops(dc, State.Face.OutlinePos, Color.FromArgb(70, 249, 115, 22));
@@ -218,13 +233,19 @@ public sealed class ConnectorWindow : Window
     {
         var others = pins.ToList();
         var b = face.Box;
-        double step = Math.Max(1.0 / face.S, Math.Max(b[2] - b[0], b[3] - b[1]) / 60);
+        double step = Step(face);
         var spots = new List<double[]>();
-        for (double v = b[1] + step / 2; v < b[3]; v += step)
-            for (double u = b[0] + step / 2; u < b[2]; u += step)
+        for (int j = 0; b[1] + (j + 0.5) * step < b[3]; j++)
+            for (int i = 0; b[0] + (i + 0.5) * step < b[2]; i++)
+            {
+                double u = b[0] + (i + 0.5) * step, v = b[1] + (j + 0.5) * step;
                 if (face.Why(u, v, size, others, out _) == null) spots.Add(new[] { u, v });
+            }
         return spots;
     }
+
+    // The spot grid: every millimetre, or 60 spots across a big face.
+    static double Step(MateFace face) => Math.Max(1.0 / face.S, Math.Max(face.Box[2] - face.Box[0], face.Box[3] - face.Box[1]) / 60);
 
     public void Press(Point at, bool shift)
     {
@@ -241,15 +262,11 @@ public sealed class ConnectorWindow : Window
             Canvas.InvalidateVisual();
             return;
         }
-        string why;
+        string why = null;
         var z = chosenSize != null ? Current.Face.SizeNamed(chosenSize) : Current.Face.LargestAt(p[0], p[1], Current.Pins, out why);
-        why = z == null ? null : Current.Face.Why(p[0], p[1], z.Name, Current.Pins, out _);
-        if (z == null || why != null)
-        {
-            if (z == null) Current.Face.LargestAt(p[0], p[1], Current.Pins, out why);
-            Say(why);
-            return;
-        }
+        if (z != null) why = Current.Face.Why(p[0], p[1], z.Name, Current.Pins, out _);
+        else why ??= "This job has no connector sizes.";
+        if (why != null) { Say(why); return; }
         Remember();
         Current.Pins.Add(new LockedPin { U = p[0], V = p[1], Size = z.Name });
         Current.ByHand = true;

@@ -208,7 +208,7 @@ public partial class StudioWindow : Window
     {
         WrapPanel give = new() { Margin = new Thickness(0, 0, 0, 2) };
         AutomationProperties.SetAutomationId(Btn(give, "Plan the cuts and preview", async (_, _) => await PlanAndPreview(), "Primary",
-            help: "Plans cuts for every object that is bigger than the plate, then shows the pieces on their plates"), "PlanAndPreview");
+            tip: "Plans cuts for every object that is bigger than the plate, then shows the pieces on their plates"), "PlanAndPreview");
         p.Children.Add(give);
         Hint(p, "Or place the cuts yourself on the Cuts step.", 0).Margin = new Thickness(0, 0, 0, 8);
     }

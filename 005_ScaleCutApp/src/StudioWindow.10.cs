@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -182,7 +183,12 @@ public partial class StudioWindow : Window
 
     // A part's filament number; 1 when none is found
     static int PartExt(SrcPart part, string objectExtruder)
-    { int n = Render.PartFilament(part, objectExtruder); return n > 0 ? n : 1; }
+    {
+        // The part's own "extruder" wins; 0 or none follows the object's.
+        int n = int.TryParse(part?.Get("extruder"), NumberStyles.Integer, IC, out int own) && own > 0 ? own
+              : int.TryParse(objectExtruder, NumberStyles.Integer, IC, out int obj) ? obj : 0;
+        return n > 0 ? n : 1;
+    }
 
     // Gallery shows the plates, Assembly the assembly guide. Neither mode is a 3D view of the cut workspace,
     // so both hide its controls.

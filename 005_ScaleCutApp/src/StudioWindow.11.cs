@@ -401,7 +401,7 @@ public partial class StudioWindow : Window
         dragButton = null;
         if (faceMode)
         {
-            if (click) await FaceClick(p);
+            if (click) await CutAlongFace(p);
             return;
         }
         if (traceMode)

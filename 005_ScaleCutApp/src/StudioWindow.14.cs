@@ -46,13 +46,13 @@ public partial class StudioWindow
         {
             // The same loading the Studio does when it is given a 3mf or a project
             string path = Path.GetFullPath(file);
-            if (path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) await OpenJobPath(path, keepPreview: false);
+            if (path.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) await OpenJobPath(path, addRecent: false);
             else
             {
-                await OpenProjectPath(path, planAfter: true, alreadyClosed: false);
+                await OpenProjectPath(path, freshJob: true, asked: false);
                 // A missing, unreadable, zero or negative scale falls back to 200.
                 if (!double.TryParse(scaleText ?? "200", NumberStyles.Float, IC, out double pSc) || pSc <= 0) pSc = 200.0;
-                if (ws != null) { job.ScaleMode = ScaleMode.Fixed; job.ScaleValue = pSc; RebindAll(redrawCuttable: false); await AutoPlan(true); }
+                if (ws != null) { job.ScaleMode = ScaleMode.Fixed; job.ScaleValue = pSc; RebindAll(keepResults: false); await AutoPlan(true); }
             }
             check(ws != null, "opened: " + StatusText.Text);
             if (ws == null) { await finish(); return; }
@@ -70,7 +70,7 @@ public partial class StudioWindow
                 hp.Planes.Add(new PlaneSpec { Axis = 2, Pos = (pinfo.Mn[2] + pinfo.Mx[2]) / 2 });
             }
             string id = hp.ObjectId;        // the object is found again by its id
-            RebindAll(redrawCuttable: false);
+            RebindAll(keepResults: false);
             // History starts empty here, so the undo checks below see only the test's own steps.
             ResetHistory();
             // The plan and the row are looked up by id each time, so checks after undo, redo and
@@ -263,7 +263,7 @@ public partial class StudioWindow
             await Task.Delay(500); StepScroll.ScrollToBottom(); await Task.Delay(500);
             Snap(Path.Combine(outDir, "4_joints_step_kept.png"));
             // A preview run: the kept pins are cut where they are put
-            await DoRun(build: false);
+            await DoRun(write: false);
             check(lastResult != null, "the Preview ran: " + StatusText.Text);
             if (lastResult != null)
             {
@@ -344,7 +344,7 @@ public partial class StudioWindow
             RebindSettingsOnly();
             // The job is saved with its output path before the build starts.
             job.Save(Path.Combine(outDir, "selftest_job.json"));
-            await DoRun(build: true);
+            await DoRun(write: true);
             check(File.Exists(job.OutputPath), "the build wrote a file");
             check(!StatusText.Text.Contains("CHECK FOUND"), "the built file passes its check: " + StatusText.Text);
             if (lastResult != null)

@@ -37,7 +37,7 @@ namespace ScaleCut.App
             Directory.CreateDirectory(outDir);
             WindowState = WindowState.Normal;
             Left = 20; Top = 20; Width = 1600; Height = 960;
-            await OpenJobPath(jobPath, silent: true);
+            await OpenJobPath(jobPath, addRecent: false);
             var lab = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "3D Prints");
             job.OutputPath = Path.Combine(lab, "RoboOctopus_200pct_cut.3mf");
             job.SettingsSourcePath = Path.Combine(lab, "RoboOctopus_0.24mm_High_Quality.3mf");
@@ -81,7 +81,7 @@ namespace ScaleCut.App
             await Task.Delay(2500);
             Snap(P("04_scale.png"), scale: TraceSmoothMm);
             // 05 — pieces and connectors
-            await DoRun(mesh: false);
+            await DoRun(write: false);
             SelectObject(objectRows[0], 0, true);
             yaw = -90; pitch = 28;
             ViewPieces.IsChecked = true;
@@ -181,7 +181,7 @@ namespace ScaleCut.App
             if (!string.IsNullOrEmpty(modelPath) && File.Exists(modelPath))
             {
                 var dlg = new OpenModelDialog(null, new[] { Path.GetFullPath(modelPath) },
-                    sampleExtra: false, settingsDir: SettingsDir, lastDir: null)
+                    showCopies: false, settingsDir: SettingsDir)
                 { WindowStartupLocation = WindowStartupLocation.Manual, Left = -20000, Top = -20000, ShowActivated = false };
                 dlg.Show();
                 await dlg.Ready;

@@ -14,6 +14,17 @@ namespace ScaleCut.App
 {
 	public partial class StudioWindow
 	{
+		/* Opens a project; a model is made into one first. freshJob starts a new job on it, asked means
+		   the user was already offered to save the work. */
+		private async Task<bool> OpenProjectPath(string path, bool freshJob, bool asked = false)
+		{
+			if (ModelImport.NeedsImport(path)) return await OpenModels(new[] { path });
+			if (freshJob && !asked && !OfferToSave("opening another project")) return false;
+			bool opened = false;
+			await RunBusy("Open project", async ct => opened = await LoadWorkspace(path, freshJob || job.ObjectsAsPlaced, freshJob));
+			return opened;
+		}
+
 		/* Reads the project in the background and brings the current job in line with it. */
 		private async Task<bool> LoadWorkspace(string path, bool placed, bool freshJob)
 		{
@@ -97,7 +108,6 @@ namespace ScaleCut.App
 
 			job.SourcePath = w.SourcePath;
 			job.SyncObjects(w);
-			Render.SetColors(w.Printer.FilamentColors);
 			RebindAll(false, 0, 0);
 			ResetHistory();
 
@@ -122,6 +132,12 @@ namespace ScaleCut.App
 			// The token only stops the write before it starts, not once it is running.
 			List<string> files = await Task.Run(() => Exporter.WriteStl(res.Pieces, dir), ct);
 			Status("Wrote " + files.Count + " STL files to " + dir);
+		}
+
+		/* One tree per part of the object, with the mesh it is built over. */
+		private static List<Tuple<TriBvh, Mesh>> FaceTargets(Workspace w, SrcObject so)
+		{
+			return so.Comps.Select(c => { Mesh m = w.PartMesh(c); return Tuple.Create(new TriBvh(m), m); }).ToList();
 		}
 
 		/* Lays the selected cut on the model face under the clicked point. */
@@ -179,7 +195,7 @@ namespace ScaleCut.App
 			{
 				// Passes the nearest hit so far as the range limit, so later meshes report only
 				// nearer hits; 1e30 stands for no limit before the first hit.
-				int tri = target.Item1.Raycast(origin, direction, best < double.MaxValue ? best : 1e30, ref distance, null);
+				int tri = target.Item1.Raycast(origin, direction, best < double.MaxValue ? best : 1e30, out distance, null);
 				if (tri >= 0 && distance < best)
 				{
 					best = distance;

@@ -165,7 +165,7 @@ namespace ScaleCut.App {
 				block.Children.Add(new TextBlock{Text="Plate "+p,FontWeight=FontWeights.SemiBold,Margin=new Thickness(2,0,0,4)});
 				string pic=Path.Combine(res.PreviewDir,"plate_"+p+"_iso.png");
 				if(res.Extras.PlatesDrawn&&File.Exists(pic))
-					block.Children.Add(new Image{Source=LoadImage(pic),Width=300,Stretch=Stretch.Uniform});
+					block.Children.Add(new Image{Source=LoadImage(pic),Width=300,Stretch=System.Windows.Media.Stretch.Uniform});
 				else block.Children.Add(new Border{Width=300,Height=266,Background=Th.B("SurfaceAlt"),CornerRadius=new CornerRadius(6),Child=new TextBlock{Text="Drawing the picture …",Style=St("Muted"),FontSize=12,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center}});
 				foreach(var pc in res.Pieces.Where(q=>q.Plate==p-1))
 					block.Children.Add(new TextBlock{Text=Names.Short(pc.Name),Style=St("Muted"),FontSize=11.5,TextTrimming=TextTrimming.CharacterEllipsis,TextWrapping=TextWrapping.NoWrap,MaxWidth=300});

@@ -58,7 +58,7 @@ public partial class StudioWindow : Window
             new(SupportMode.Auto,          "Only where needed"),
             new(SupportMode.On,            "On for every piece"),
             new(SupportMode.Off,           "Off for every piece"),
-        ], hint: "“Only where needed” turns supports on for pieces with floating regions that have no print-in-place parts.", labelWidth: 190);
+        ], tip: "“Only where needed” turns supports on for pieces with floating regions that have no print-in-place parts.", width: 190);
         Num(supports, "Overhang threshold", nameof(job.SupportAngle), "°");
 
         var fine = Advanced(supports, "Support style");
@@ -88,7 +88,7 @@ public partial class StudioWindow : Window
             new(BrimMode.Outer,         "Outer brim"),
             new(BrimMode.Ears,          "Mouse ears"),
             new(BrimMode.None,          "No brim"),
-        ], hint: "Tall pieces standing on a cut face often benefit from a brim.", labelWidth: 190);
+        ], tip: "Tall pieces standing on a cut face often benefit from a brim.", width: 190);
         Num(build, "Brim width", nameof(job.BrimWidthMm), "mm");
         Num(build, "Infill", nameof(job.PieceInfillPercent), "%", null, true);
         Choices(build, "Infill pattern", nameof(job.PieceInfillPattern),
@@ -98,12 +98,12 @@ public partial class StudioWindow : Window
             new("tri-hexagon", "Tri-hexagon"), new("honeycomb", "Honeycomb"), new("3dhoneycomb", "3D honeycomb"),
             new("crosshatch", "Cross hatch"), new("lightning", "Lightning"), new("zig-zag", "Rectilinear"),
             new("alignedrectilinear", "Aligned rectilinear"), new("line", "Line"), new("concentric", "Concentric"),
-        ], hint: "Gyroid is strong in every direction and is what Bambu Studio uses by default.", labelWidth: 170);
+        ], tip: "Gyroid is strong in every direction and is what Bambu Studio uses by default.", width: 170);
         Num(build, "Wall loops", nameof(job.PieceWallLoops), null, null, true);
         Num(build, "Top shell layers", nameof(job.PieceTopLayers), null, "Solid layers on top of every piece. Blank = the project's.", true);
         Num(build, "Bottom shell layers", nameof(job.PieceBottomLayers), null, "Solid layers at the bottom of every piece - a cut face printed face down is a bottom. Blank = the project's.", true);
         Num(build, "Warn about walls thinner than", nameof(job.ThinWallNozzleMm), "mm",
-            hint: "After cutting, every piece's walls are measured at the final size against this nozzle and the thin spots are listed - a scale-down thins every wall. 0 = do not check.");
+            tip: "After cutting, every piece's walls are measured at the final size against this nozzle and the thin spots are listed - a scale-down thins every wall. 0 = do not check.");
 
         var lines = Advanced(build, "Per-object overrides");
         overridesGrid = MakeGrid(lines, HeavyFromMm);
@@ -124,9 +124,9 @@ public partial class StudioWindow : Window
         var hollow = Card(p, "Hollow",
             "For lamps, light boxes and light weight. With normal sparse infill a hollow shell usually prints MORE plastic (two extra walls round the cavity), so leave it at 0 otherwise.");
         Num(hollow, "Wall thickness", nameof(job.HollowWallMm), "mm",
-            hint: "0 = print solid. Hollowing runs before the cuts, so every piece gets a wall and a capped cross-section; the cavity's roof is shaped to print without supports.");
+            tip: "0 = print solid. Hollowing runs before the cuts, so every piece gets a wall and a capped cross-section; the cavity's roof is shaped to print without supports.");
         Num(hollow, "Drain holes per shell", nameof(job.HollowDrainHoles),
-            hint: "Bored at the lowest points. 0 leaves the cavity sealed.");
+            tip: "Bored at the lowest points. 0 leaves the cavity sealed.");
         Num(hollow, "Drain hole diameter", nameof(job.HollowDrainDiaMm), "mm");
 
         // Printer ---------------------------------------------------------------------------
@@ -169,13 +169,13 @@ public partial class StudioWindow : Window
         var plates = Card(p, "Plates");
         Num(plates, "Gap between pieces", nameof(job.PieceGapMm), "mm");
         Num(plates, "Packing rotation step", nameof(job.RotationStepDeg), "°",
-            hint: "Smaller steps pack tighter but take longer.");
+            tip: "Smaller steps pack tighter but take longer.");
         Check(plates, "Keep room for a prime tower on every plate", nameof(job.PrimeTower));
         Choices(plates, "Prime tower corner", nameof(job.TowerCorner),
         [
             new(TowerCorner.BackLeft,  "Back left",  "Next to the waste chute of Bambu printers"),
             new(TowerCorner.BackRight, "Back right", "Where version 3.0 and older put it"),
-        ], hint: "Back left keeps the tower next to the waste chute of Bambu printers.", labelWidth: 150);
+        ], tip: "Back left keeps the tower next to the waste chute of Bambu printers.", width: 150);
         Num(plates, "Prime tower area", nameof(job.TowerSizeMm), "mm");
         Num(plates, "Prime tower minimum X", nameof(job.TowerMinX), "mm");
         Hint(plates, "Pieces and the tower also stay off the areas the printer keeps clear: the X1 / P1 calibration corner and the H2 series' load line (shown in red on the Plate view).", 4);
@@ -276,8 +276,8 @@ public partial class StudioWindow : Window
         Check(output, "Render cut-face previews", nameof(job.RenderFaces));
 
         var actions = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        Btn(actions, "Build 3MF…", Build_Click, style: "Primary", icon: "\uE74E");
-        Btn(actions, "Open in Bambu Studio", OpenBambu_Click, icon: "\uE8A7");
+        Btn(actions, "Build 3MF…", Build_Click, style: "Primary", glyph: "\uE74E");
+        Btn(actions, "Open in Bambu Studio", OpenBambu_Click, glyph: "\uE8A7");
         output.Children.Add(actions);
 
         var result = Card(p, "Result");
@@ -311,17 +311,17 @@ public partial class StudioWindow : Window
             // If the plate view is already on, setting IsChecked raises nothing, so the scene is
             // redrawn directly.
             if (ViewPlate.IsChecked != true) ViewPlate.IsChecked = true;
-            else UpdateScene(frame: true);
+            else UpdateScene(refit: true);
         };
 
         var tools = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-        Btn(tools, "Check file", Verify_Click, style: "Chip", icon: "\uE9D9",
+        Btn(tools, "Check file", Verify_Click, style: "Chip", glyph: "\uE9D9",
             tip: "Re-read the output: bounds, overlaps, closed meshes, paint");
-        Btn(tools, "Export STLs…", ExportStl_Click, style: "Chip", icon: "\uE896",
+        Btn(tools, "Export STLs…", ExportStl_Click, style: "Chip", glyph: "\uE896",
             tip: "One STL per piece in print orientation (no color)");
-        Btn(tools, "Assembly guide", OpenGuide_Click, style: "Chip", icon: "\uE8A5");
-        Btn(tools, "Show in folder", OpenFolder_Click, style: "Chip", icon: "\uE838");
-        Btn(tools, "Assembled view", OpenAssembled_Click, style: "Chip", icon: "\uE8B9",
+        Btn(tools, "Assembly guide", OpenGuide_Click, style: "Chip", glyph: "\uE8A5");
+        Btn(tools, "Show in folder", OpenFolder_Click, style: "Chip", glyph: "\uE838");
+        Btn(tools, "Assembled view", OpenAssembled_Click, style: "Chip", glyph: "\uE8B9",
             tip: "Open the pieces put back together in Bambu Studio (needs “assembled view” checked)");
         result.Children.Add(tools);
 
@@ -329,14 +329,14 @@ public partial class StudioWindow : Window
         var verify = Card(p, "Slice check", "Slices every plate with Bambu Studio's command line for print time and filament.");
         Num(verify, "Filament price", nameof(job.FilamentPricePerKg), "/ kg");
         Num(verify, "Printer time", nameof(job.PrinterCostPerHour), "/ h",
-            hint: "What an hour of printing costs you (power and wear, or your shop's hourly rate). 0 leaves it out of the total.");
+            tip: "What an hour of printing costs you (power and wear, or your shop's hourly rate). 0 leaves it out of the total.");
         PathBox(verify, "bambu-studio.exe", nameof(job.BambuStudioPath), save: false,
             filter: "bambu-studio.exe|bambu-studio.exe|Programs|*.exe",
             tip: "Any Bambu Studio build works, for example a faster self-built one.");
         slicerText = Hint(verify, "");
 
         var vbar = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-        Btn(vbar, "Slice all plates", Slice_Click, icon: "\uE768");
+        Btn(vbar, "Slice all plates", Slice_Click, glyph: "\uE768");
         verify.Children.Add(vbar);
 
         sliceSummary = new TextBlock { Style = St("Label"), Margin = new Thickness(0, 4, 0, 4) };

@@ -91,7 +91,7 @@ public partial class StudioWindow : System.Windows.Window
         p.Children.Add(sp);
         return sp;
     }
-    private System.Windows.Controls.Border Segmented(System.Windows.Controls.Panel p, string path, Choice[] items) {
+    private System.Windows.Controls.Border Segmented(System.Windows.Controls.Panel p, string path, params Choice[] items) {
         var host = new System.Windows.Controls.Border {
             Style = St("SegmentHost"), Margin = new System.Windows.Thickness(0, 0, 0, 8)
         };

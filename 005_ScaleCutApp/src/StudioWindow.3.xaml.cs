@@ -219,7 +219,7 @@ public partial class StudioWindow : Window
           + " % to see this cut's numbers.";
         return;
       }
-      PlaneStats st = await Task.Run(() => Planner.EvaluateObject(w, so, pl, S, trimPartEnds: true));
+      PlaneStats st = await Task.Run(() => Planner.EvaluateObject(w, so, pl, S));
       if (ver != statsVersion) return;
       if (pl.Rings != null) st.TinyLoops = 0;
       verdictPanel.Children.Clear();

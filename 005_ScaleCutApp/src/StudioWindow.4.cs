@@ -69,7 +69,7 @@ public partial class StudioWindow : Window
         scaleGrid = MakeGrid(adv, 320);
         scaleGrid.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("Objects"));
         scaleGrid.Columns.Add(Col("Object", nameof(ObjectRow.Name), true, true));
-        scaleGrid.Columns.Add(Col("Scale", nameof(ObjectRow.ScaleOverride), false, false));
+        scaleGrid.Columns.Add(Col("Scale", nameof(ObjectPlan.ScaleOverride), false, false));
         scaleGrid.CellEditEnding += (_, _) => AfterGridEdit();
         return s;
     }

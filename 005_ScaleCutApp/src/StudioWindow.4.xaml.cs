@@ -29,7 +29,7 @@ public partial class StudioWindow : Window
         int n = 0;
         // Each failed check adds one to n, and n becomes the exit code, so 0 means every check
         // passed.
-        void ok(bool c, string what) { if (!c) n++; Log((c ? "ropetest: ok  " : "ropetest: BAD ") + what); }
+        void ok(bool c, string what) { if (!c) n++; LogAsync((c ? "ropetest: ok  " : "ropetest: BAD ") + what); }
         await OpenJobPath(jobPath);
         ShowStep(2);
         SelectObject(objectRows[0]);
@@ -83,7 +83,7 @@ public partial class StudioWindow : Window
 
         // What to trace along: points on the mesh, found by casting in from outside the
         // ring, with a wobble along the plane's normal.
-        var surf = src.Comps.Select(c => new TriBvh(c.V, c.I)).ToList();
+        var surf = src.Comps.Select(c => new TriBvh(ws.PartMesh(c))).ToList();
         var aim = new List<double[]>(); var aimOut = new List<double[]>();
         for (int k = 0; k < 240; k++)
         {
@@ -109,10 +109,9 @@ public partial class StudioWindow : Window
         target = scene; dist = Math.Max(60, big * S * 4.5);
         Func<double[], Point> screen = D =>
         {
-            var p = viewport.Camera.Project(ToMetre(target, D), 600, 600);
-            // Maps projected -1..1 to 0..600 pixels, with y flipped because screen y grows
-            // downward. A projected (0, 0) lands at (300, 300), the view's centre.
-            return new Point((p.X + 1) * 300, (1 - p.Y) * 300);
+            // The same projection the view draws with, from model units to view pixels.
+            CurrentView.Project(ToScene(D[0], D[1], D[2], info, S), out Point p, out _);
+            return p;
         };
         Action<double[]> hover = o =>
         {
@@ -139,7 +138,7 @@ public partial class StudioWindow : Window
         await Task.Delay(1200);
         // (3, 3) is the view's corner, away from the model.
         PressAt(new Point(3, 3), MouseButton.Left);
-        await ReleaseAt(new Point(3, 3), MouseButton.Left);
+        await ReleaseAt(new Point(3, 3), MouseButton.Left, true);
         ok(trace.Count == 0, "a press off the model starts nothing");
 
         // Right-drag turns the model. It is drawn on the overlay, so the line has to stop
@@ -147,7 +146,7 @@ public partial class StudioWindow : Window
         double yaw0 = yaw;
         PressAt(screen(aim[0]), MouseButton.Right);
         MoveTo(new Point(screen(aim[0]).X + 40, screen(aim[0]).Y));
-        await ReleaseAt(new Point(screen(aim[0]).X + 40, screen(aim[0]).Y), MouseButton.Right);
+        await ReleaseAt(new Point(screen(aim[0]).X + 40, screen(aim[0]).Y), MouseButton.Right, true);
         ok(yaw != yaw0 && trace.Count == 0, "right-drag turns the model and draws nothing");
 
         // The ring is drawn in six strokes. Every stroke has to lay something; the
@@ -167,7 +166,7 @@ public partial class StudioWindow : Window
                     MoveTo(screen(aim[k]));
                 // The last stroke ends at aim.Count, which wraps to aim[0], so its release lands
                 // back on the start.
-                await ReleaseAt(screen(aim[end % aim.Count]), MouseButton.Left);
+                await ReleaseAt(screen(aim[end % aim.Count]), MouseButton.Left, true);
             };
             hover(aimOut[(begin + end) / 2 % aim.Count]);
             // Only the first stroke waits long enough for the view to settle after the turn.
@@ -201,7 +200,7 @@ public partial class StudioWindow : Window
             {
                 var pt = screen(trace.Anchor);
                 PressAt(pt, MouseButton.Left);
-                await ReleaseAt(pt, MouseButton.Left);
+                await ReleaseAt(pt, MouseButton.Left, true);
                 ok(trace.Closed, "a click on the green start closes the line");
             }
             else
@@ -260,7 +259,7 @@ public partial class StudioWindow : Window
         PressAt(s0, MouseButton.Left);
         MoveTo(new Point(s0.X, s0.Y - 10));
         MoveTo(new Point(s0.X, s0.Y - TraceHandleMm));
-        await ReleaseAt(new Point(s0.X, s0.Y - TraceHandleMm), MouseButton.Left);
+        await ReleaseAt(new Point(s0.X, s0.Y - TraceHandleMm), MouseButton.Left, true);
         var moved = trace.Points[trace.Handles[h]];
         ok(Math.Sqrt(G3.Dist2(moved, was)) * S > 0.5, $"dragging moves it {Math.Sqrt(G3.Dist2(moved, was)) * S:F1} mm");
         double near = double.MaxValue;
@@ -284,7 +283,7 @@ public partial class StudioWindow : Window
         int n0 = trace.Handles.Count, hr = mid();
         s0 = screen(trace.Points[trace.Handles[hr]]);
         PressAt(s0, MouseButton.Right);
-        await ReleaseAt(s0, MouseButton.Right);
+        await ReleaseAt(s0, MouseButton.Right, true);
         ok(trace.Handles.Count == n0 - 1, "right-click takes a handle away");
 
         // and a click on the line, where the taken handle was, puts one back
@@ -295,7 +294,7 @@ public partial class StudioWindow : Window
         if (!TraceHidden(TraceScene(trace.Points[wantIn])) && Overlay.HandleAt(screen(trace.Points[wantIn])) < 0)
         {
             var sp = screen(trace.Points[wantIn]);
-            PressAt(sp, MouseButton.Left); await ReleaseAt(sp, MouseButton.Left);
+            PressAt(sp, MouseButton.Left); await ReleaseAt(sp, MouseButton.Left, true);
             ok(trace.Handles.Count == n0, "a click on the line makes a new one");
         }
         await Task.Delay(300); Snap(Path.Combine(outDir, "t3_handles.png"));
@@ -395,7 +394,7 @@ public partial class StudioWindow : Window
             {
                 var s = screen(trace.Points[trace.Handles[m]]);
                 PressAt(s, MouseButton.Left); MoveTo(new Point(s.X, s.Y + 5));
-                await ReleaseAt(new Point(s.X, s.Y + 5), MouseButton.Left);
+                await ReleaseAt(new Point(s.X, s.Y + 5), MouseButton.Left, true);
                 moved2++;
             }
         }

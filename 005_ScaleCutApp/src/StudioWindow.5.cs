@@ -7,6 +7,7 @@ using System.Windows.Media;
 using Cytaren.Core;
 using Cytaren.Formats;
 using Cytaren.Ops;
+using StudioSettings = Cytaren.Ops.JobSettings;
 
 namespace ScaleCut.App;
 
@@ -21,7 +22,7 @@ public partial class StudioWindow : Window
     {
         var stack = new StackPanel();
 
-        var pick = Card(stack);
+        var pick = Card(stack, null);
         cutsObjectCombo = new ComboBox { ItemsSource = objectRows, DisplayMemberPath = "Name", FontWeight = FontWeights.SemiBold };
         // Selection changes made while suppressSelection is set are ignored, so code can set the
         // combo itself without re-running SelectObject.
@@ -37,15 +38,15 @@ public partial class StudioWindow : Window
                 "Auto-plan cuts equal tiles that line up - for signs, panels, maps and other big flat models"));
 
         gridPanel = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
-        Num(gridPanel, "Tiles across (X)", nameof(StudioSettings.GridColumns), hint: "0 = as few as fit the plate");
-        Num(gridPanel, "Tiles deep (Y)", nameof(StudioSettings.GridRows), hint: "0 = as few as fit the plate");
-        Num(gridPanel, "Tiles up (Z)", nameof(StudioSettings.GridLayers), hint: "0 = as few as fit the plate");
+        Num(gridPanel, "Tiles across (X)", nameof(StudioSettings.GridColumns), tip: "0 = as few as fit the plate");
+        Num(gridPanel, "Tiles deep (Y)", nameof(StudioSettings.GridRows), tip: "0 = as few as fit the plate");
+        Num(gridPanel, "Tiles up (Z)", nameof(StudioSettings.GridLayers), tip: "0 = as few as fit the plate");
         Hint(gridPanel, "0 = as few tiles as fit the plate. Every candidate grid is cut and test-packed, so a tile that only fits on paper is never chosen.", 0);
         pick.Children.Add(gridPanel);
 
         var auto = new WrapPanel();
         // false plans only the selected object; true plans every included object without cuts.
-        Btn(auto, "Auto-plan", async (_, _) => await AutoPlan(false), "Primary", icon: "\uE945",
+        Btn(auto, "Auto-plan", async (_, _) => await AutoPlan(false), "Primary", glyph: "\uE945",
             tip: "Plan cuts for this object: fits the plate, avoids moving joints and slivers, prefers hidden seams");
         Btn(auto, "Auto-plan all", async (_, _) => await AutoPlan(true),
             tip: "Plan every included object that doesn't have cuts yet");
@@ -57,13 +58,13 @@ public partial class StudioWindow : Window
         {
             int ax = a;
             // Axis index 0, 1, 2 maps to the letter at that position in "XYZ".
-            Btn(add, "XYZ".Substring(a, 1), (_, _) => AddPlane(ax), "Chip", icon: "\uE710");
+            Btn(add, "XYZ".Substring(a, 1), (_, _) => AddPlane(ax), "Chip", glyph: "\uE710");
         }
         // Both buttons toggle: each passes the negation of its current mode flag.
-        drawButton = Btn(add, "Draw a cut", (_, _) => SetDrawMode(!drawMode), "Chip", icon: "\uE70F",
+        drawButton = Btn(add, "Draw a cut", (_, _) => SetDrawMode(!drawMode), "Chip", glyph: "\uE70F",
             tip: "Drag a line across the model in the 3D view. The cut goes straight back from your line, " +
                  "through the rings you crossed; hold Shift to keep it exactly as drawn instead of squaring it up");
-        traceButton = Btn(add, "Trace a cut", (_, _) => SetTraceMode(!traceMode), "Chip", icon: "\uE76D",
+        traceButton = Btn(add, "Trace a cut", (_, _) => SetTraceMode(!traceMode), "Chip", glyph: "\uE76D",
             tip: "Trace a line around the model with the mouse, turning it as you go. The cut follows your line, so its seam can run along a crease or a color edge");
         pick.Children.Add(add);
         BuildTracePanel(pick);
@@ -216,7 +217,7 @@ public partial class StudioWindow : Window
         // inside flatEditor.
         editor = outer;
         appliesCombo = Field<ComboBox>(editor, "Applies to", new ComboBox(),
-            tip: "Limit this cut to the pieces on one side of an earlier cut (e.g. quarter only the bottom half).", valueWidth: 190);
+            tip: "Limit this cut to the pieces on one side of an earlier cut (e.g. quarter only the bottom half).", width: 190);
         appliesCombo.SelectionChanged += (_, _) => PlaneEditorChanged("applies");
         standCombo = Field<ComboBox>(editor, "Print orientation", new ComboBox
         {
@@ -224,7 +225,7 @@ public partial class StudioWindow : Window
             {
                 "As designed", "\u2212 side piece stands on this face", "+ side piece stands on this face"
             }
-        }, tip: "Lay a piece on its flat cut face (clean bottom, fewer supports).", valueWidth: 190);
+        }, tip: "Lay a piece on its flat cut face (clean bottom, fewer supports).", width: 190);
         standCombo.SelectionChanged += (_, _) => PlaneEditorChanged("stand");
 
         editor.Children.Add(new Border { Height = 1, Background = Th.B("Line"), Margin = new Thickness(0, 10, 0, 10) });
@@ -238,7 +239,7 @@ public partial class StudioWindow : Window
             "Print-in-place hinges and sockets are detected from the cross-section.");
         Field<Slider>(adv, "Hide seams on edges & color lines",
             new Slider { Minimum = 0, Maximum = 2, SmallChange = .1, LargeChange = .5, TickFrequency = .5, IsSnapToTickEnabled = false },
-            tip: "How strongly the planner prefers cut positions whose outline runs along creases, panel lines or color changes (0 = ignore).", valueWidth: 150)
+            tip: "How strongly the planner prefers cut positions whose outline runs along creases, panel lines or color changes (0 = ignore).", width: 150)
             .SetBinding(Slider.ValueProperty, Bind(nameof(StudioSettings.SeamPreference), UpdateSourceTrigger.PropertyChanged));
         Num(adv, "Automatic cuts may tilt up to", nameof(StudioSettings.AutoPlanTiltDeg), "°",
             "0 keeps every automatic cut square to the axes. A tilted cut can follow a " +

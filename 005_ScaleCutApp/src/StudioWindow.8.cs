@@ -484,28 +484,7 @@ public partial class StudioWindow
         // what is exported.
         var res = lastResult;
         string dir = dlg.SelectedPath;
-        await RunBusy("Export STLs", async ct =>
-        {
-            int done = 0, skipped = 0;
-            foreach (Piece piece in res.Pieces)
-            {
-                ct.ThrowIfCancellationRequested();
-                // Only volume pieces that can be rebuilt from their source data are written. All
-                // others are counted as skipped.
-                if (piece.Kind != PieceKind.Volume ||
-                    !Stl.FromSource(res.Kind!, DataDir(res)!, piece, out Solid s))
-                {   skipped++;
-                    continue;
-                }
-                // Characters Windows forbids in file names become '_', so piece names like "a/b"
-                // still save.
-                string safe = string.Concat(piece.Name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
-                await Task.Run(() => Stl.SaveStl(s, Path.Combine(dir, safe + ".stl")), ct);
-                done++;
-            }
-            Status($"Wrote {done} STL file(s) to {dir}"
-                   + (skipped > 0 ? $" ({skipped} piece(s) had no source file to copy from)" : "") + ".");
-        });
+        await RunBusy("Export STLs", ct => WriteStlFiles(res, dir, ct));
     }
 
     private void OpenGuide_Click(object sender, RoutedEventArgs e)

@@ -119,7 +119,7 @@ public partial class StudioWindow : Window
         { scaleShown = row is not null && ws is not null ? CutPipeline.ScaleFor(ws, job, row.Plan) : 0; }
         catch
         { scaleShown = 0; }
-        UpdateSizeRow(reset: false);
+        UpdateSizeRow(force: false);
         if (changed) { UpdateStale(); ScheduleLive(); }
     }
     private string AppliesText(ObjectPlan plan, int i)

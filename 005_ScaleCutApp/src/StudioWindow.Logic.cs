@@ -79,7 +79,7 @@ public partial class StudioWindow
         current = null;
         // objIndex is clamped to the last row. For example, objIndex 5 with 3 rows selects row 2.
         SelectObject(objectRows.Count > 0 ? objectRows[Math.Min(objIndex, objectRows.Count - 1)] : null,
-                     planeIndex, keepPieceFocus: !keepResults);
+                     planeIndex, refit: !keepResults);
         UpdateScaleResults();
         UpdateProjectCard();
         UpdateLockCard();
@@ -301,7 +301,7 @@ public partial class StudioWindow
         if (!OfferToSave("opening a model")) return false;
         SlicerPresets presets = null;
         // A given request skips the dialog, and presets then stays null.
-        ImportRequest req = given ?? OpenModelDialog.Ask(this, files, bambu: false, SettingsDir, null, out presets);
+        ImportRequest req = given ?? OpenModelDialog.Ask(this, files, showCopies: false, SettingsDir, null, out presets);
         if (req == null) return false;
         ImportResult result = null;
         await RunBusy("Open model", async ct =>

@@ -41,8 +41,7 @@ namespace ScaleCut.App
             if (pl.SeamFace.GetValueOrDefault() == SeamFace.Connected)
             {
                 // The finish is a closed band, handled by the ring analysis.
-                var r = await Task.Run(() => RingCut.Analyze(w, so, some:
-                    rr => !Job.SameObject(current.Seam, new Seam { Ring = rr.Index, Face = SeamFace.Connected, ObjectId = so.ObjectId })));
+                var r = await Task.Run(() => RingCuts.Analyze(w, so, planes, i, S));
                 // A newer request raised statsVersion. This result is stale.
                 if (ver != statsVersion) return;
                 verdictPanel.Children.Clear();
@@ -65,10 +64,8 @@ namespace ScaleCut.App
             var before = seamAnalysis ?? Task.FromResult<SeamPlan>(null);
             var task = Task.Run(async () =>
             {
-                var prev = await before;
-                return SeamCut.Analyze(w, so, some: r => r.SeamLength > 0,
-                    parallel: Cytaren.Ops.Parallelism.Run(job.Speed), existing: prev,
-                    cachePlanes: planes, cachePeers: job.PeersCutTogether);
+                await before;
+                return SeamCuts.Analyze(w, so, planes, i, S);
             });
             // Stored before awaiting, so a call made meanwhile chains onto this one.
             seamAnalysis = task;
@@ -80,10 +77,7 @@ namespace ScaleCut.App
             Action<double[], string, Media.Color> mark = (at, label, color) =>
             {
                 if (at == null) return;
-                Overlay.Marks.Add(
-                    new Cytaren.Ops.ScreenMark { X = at[0], Y = at[1], Z = at[2], Nx = at[3], Ny = at[4], Nz = at[5],
-                        GridSpacing = rings != null ? 0 : info.Scale, Label = label, ColorArgb = ColorArgb(color),
-                        Slot = rings != null ? SlotOnRing(at) : 0 });
+                Overlay.Marks.Add(new ViewMark { At = ToScene(at[0], at[1], at[2], info, S), Text = label, Color = color });
             };
             if (a.Separated)
                 verdictPanel.Children.Add(Pill("Divides the object in two", "good"));
@@ -134,7 +128,7 @@ namespace ScaleCut.App
         async Task RopeSelfTest(string jobPath, string outDir, string says)
         {
             Directory.CreateDirectory(outDir);
-            try { await RopeSelfTestSteps(jobPath, outDir, says); }
+            try { await RopeTest(jobPath, outDir, says); }
             catch (Exception ex)
             {
                 LogAsync("ropetest: FAIL " + ex);

@@ -212,7 +212,7 @@ namespace ScaleCut.App
       foreach (var bv in traceTrees) {
         // Each tree is searched only up to the best hit so far, so later parts can only replace it
         // with a nearer one. 1e30 stands for no limit on the first tree.
-        if (bv.Raycast(o, dir, best < double.MaxValue ? best : 1e30, ref tt, null) >= 0 && tt < best) best = tt;
+        if (bv.Raycast(o, dir, best < double.MaxValue ? best : 1e30, out tt, null) >= 0 && tt < best) best = tt;
       }
       // dir is unit length, so best is the distance from the eye in model units.
       return best < double.MaxValue ? G3.Add(o, G3.Mul(dir, best)) : null;
@@ -234,7 +234,7 @@ namespace ScaleCut.App
       double tMax = dist - Layer / S;                  // stop a layer short of the point itself
       if (tMax <= 0) return false;
       double t = 0;
-      foreach (var bv in traceTrees) if (bv.Raycast(eye, dir, tMax, ref t, null) >= 0) return true;
+      foreach (var bv in traceTrees) if (bv.Raycast(eye, dir, tMax, out t, null) >= 0) return true;
       return false;
     }
 

@@ -41,7 +41,7 @@ public partial class StudioWindow
             System.Windows.Application.Current.Shutdown(rc);
         }
 
-        bool opened = await OpenProjectPath(projectPath, silent: true);
+        bool opened = await OpenProjectPath(projectPath, freshJob: true);
         check(opened && ws != null && objectRows.Count > 0, "the project opened: " + StatusText.Text);
         // Everything below works on the first object row, so a project that did not open ends the
         // test here.
@@ -173,7 +173,7 @@ public partial class StudioWindow
                     below, posSlider.Value, Overlay.GripText));
             Snap(Path.Combine(outDir, "5_grip_on_a_face.png"), null, 1);
 
-            await ReleaseAt(grip, MouseButton.Left);
+            await ReleaseAt(grip, MouseButton.Left, true);
             // The slider is in scaled mm, but the plane's Pos is in raw model units from Mn, so
             // the face at 10 reads as Mn[2] + 10.
             check(!planeDragging && Math.Abs(row.Plan.Planes[0].Pos - (info.Mn[2] + 10.0)) < 1e-9,
@@ -188,13 +188,13 @@ public partial class StudioWindow
         check(faceMode && ViewHint.Text == FaceHintText, "On a face is on, and the view says what to do");
         // a corner of the view, beside the model
         Point empty = new Point(6, Viewport.ActualHeight - 6);
-        await FaceClick(empty);
+        await CutAlongFace(empty);
         check(faceMode && StatusText.Text.Contains("shows no model"),
             "a click beside the model says so and waits for another: " + StatusText.Text);
 
         // a point on the top of the step at 28 mm
         CurrentView.Project(ToScene(info.Mn[0] + 70, info.Mn[1] + 30, info.Mn[2] + 28, info, S), out Point real, out double dscr);
-        await FaceClick(real);
+        await CutAlongFace(real);
         await Task.Delay(800);
         PlaneSpec top = row.Plan.Planes[0];
         // A hit turns the eyedropper off and lays the cut flat across Z with no tilt.
@@ -362,7 +362,7 @@ public partial class StudioWindow
         return ConnectorType.PrintedPins;
     }
 
-    void BuildConnectorGuide(StackPanel card, StackPanel cards, ConnectorType[] order)
+    void BuildConnectorGuide(StackPanel card, StackPanel cards, params ConnectorType[] order)
     {
         connectorCards = cards;
         connectorOrder.Clear();

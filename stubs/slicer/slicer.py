@@ -235,6 +235,7 @@ def project_settings(machine, process, filaments, colors, plates):
         "printer_settings_id": machine.get("name", ""), "print_settings_id": process.get("name", ""),
         "filament_settings_id": [f.get("name", "") for f in filaments], "filament_ids": [f.get("filament_id", "") for f in filaments],
         "filament_colour": colors, "filament_map": ["1"] * n, "filament_map_mode": "Auto For Flush",
+        "filament_self_index": [str(i + 1) for i in range(n)],
         "flush_volumes_matrix": matrix_ * max(1, len(s.get("nozzle_diameter", ["0.4"]))), "flush_multiplier": ["1"],
         "wipe_tower_x": [fmt(num(process.get("wipe_tower_x"), 165))] * plates,
         "wipe_tower_y": [fmt(num(process.get("wipe_tower_y"), 215))] * plates,

@@ -86,7 +86,7 @@ public static class SupportProbe
         });
         foreach (var d in firsts.Select(i => i.Design).Where(d => d.Measured != null && d.Measured.Count > 0))
             res.Lines.Add(string.Format(IC, "supports of {0} measured at {1} turn{2} in {3:0} s", d.Name, d.Measured.Count, d.Measured.Count == 1 ? "" : "s", d.MeasureSeconds));
-        if (failed > 0) res.Lines.Add(failed + " support measurement(s) failed: those turns keep the extra room for supports");
+        if (failed > 0) res.Lines.Add(failed + " support measurement(s) failed, so those turns were not measured");
         if (skipped > 0) res.Lines.Add(string.Format(IC, "measuring stopped after {0:0} s: {1} turn(s) not measured", budgetSeconds, skipped));
         return res;
     }
