@@ -64,4 +64,5 @@ internal sealed class ObjectCut
     public Dictionary<Features.PinSpec, int> PinCounts = new();
     public Dictionary<string, int> Hardware = new();
     public double VolumeCm3;
+    public PaintSurvival.Report PaintCheck = new(), OtherPaintCheck = new();
 }

@@ -155,6 +155,8 @@ public static class CutPipeline
                 foreach (var kv in one.PinCounts) res.PinCounts[kv.Key] = res.PinCounts.GetValueOrDefault(kv.Key) + kv.Value;
                 foreach (var kv in one.Hardware) res.Hardware[kv.Key] = res.Hardware.GetValueOrDefault(kv.Key) + kv.Value;
                 res.ExpectedVolumeCm3 += one.VolumeCm3;
+                res.PaintCheck.Add(one.PaintCheck);
+                res.OtherPaintCheck.Add(one.OtherPaintCheck);
                 filaments.UnionWith(ws.Derived("filaments:" + so.Id, () => FilamentsOf(so, ws.PartMesh)));
                 tallest = Math.Max(tallest, one.Pieces.Where(p => !p.IsPins).Select(p => p.SizeZ).DefaultIfEmpty(0).Max());
                 group++;
@@ -274,7 +276,10 @@ public static class CutPipeline
 
         var pieces = cells.Values.Where(p => p.Parts.Any(q => q.Printed)).ToList();
         for (int i = 0; i < pieces.Count; i++)
+        {
             pieces[i].Name = pieces.Count == 1 ? so.Name : so.Name + "_cut_" + (i + 1).ToString(IC);
+            Orient(js, pieces[i], frames);
+        }
         pieces = PieceBodies.Separate(pieces, log);
         foreach (var pc in pieces) pc.UpdateBox();
 
@@ -344,6 +349,8 @@ public static class CutPipeline
         }
         if (faces != null) return one;
 
+        var paintSrc = new PaintSurvival.SourceIndex(so.Comps.Select(ws.PartMesh));
+        var otherSrc = new PaintSurvival.OtherIndex(so.Comps.Select(ws.PartMesh));
         foreach (var pc in pieces)
         {
             var done = new List<Features.HoleReq>();
@@ -351,8 +358,18 @@ public static class CutPipeline
             pc.Plugs = done.Count(r => r.Plug);
             pc.Holes = done.Count(r => !r.Plug);
             Inserts.Apply(pc, drills[pc], S, one.Warnings);
+            // the paint the cut split is put back on the pieces, and checked against the source
+            var parts = pc.Parts.Select(p => p.M).ToList();
+            var before = PaintSurvival.Snapshot(parts);
+            var otherBefore = PaintSurvival.SnapshotOther(parts);
             if (js.PaintCutFaces) Features.PaintCaps(pc.PrintedMeshes, k => frames[k]);
-            Features.ResolveRefs(pc.Parts.Select(p => p.M).ToList(), false);
+            Features.ResolveRefs(parts, false, js.KeepSplitPaint);
+            one.PaintCheck.Add(PaintSurvival.Check(parts, before, paintSrc, S, js.KeepSplitPaint));
+            one.OtherPaintCheck.Add(PaintSurvival.CheckOther(parts, otherBefore, otherSrc, S));
+            // turned for printing once the connectors are in
+            if (pc.Rot != null)
+                foreach (var p in pc.Parts)
+                    p.M = p.M.Transformed(new[] { pc.Rot[0], pc.Rot[3], pc.Rot[6], pc.Rot[1], pc.Rot[4], pc.Rot[7], pc.Rot[2], pc.Rot[5], pc.Rot[8], 0, 0, 0 });
             pc.UpdateBox();
             int open = pc.PrintedMeshes.Sum(m => m.OpenEdges());
             if (open > 0)
@@ -577,5 +594,55 @@ public static class CutPipeline
             n++;
         }
         return n;
+    }
+
+    /// <summary>How the piece is turned for printing: as designed, its largest cut face down, or whichever of its
+    /// cut faces and sides down needs the least support. Rot's rows are the new axes, its last row is up.</summary>
+    static void Orient(JobSettings js, Piece pc, List<PlaneFrame> frames)
+    {
+        if (js.Orientation == OrientMode.AsDesigned) return;
+        var printed = pc.PrintedMeshes;
+        // each cut face this piece has, with its area and the way it faces out of the piece
+        var faces = new List<(double[] Up, double Area, string Note)>();
+        for (int k = 0; k < frames.Count; k++)
+        {
+            string tag = "CAP:" + k;
+            double area = 0;
+            foreach (var m in printed)
+                for (int t = 0; t < m.NT; t++)
+                    if (m.P[t] == tag)
+                    {
+                        var a = PaintRefs.Vtx(m, m.T[3 * t]);
+                        var n = G3.Cross(G3.Sub(PaintRefs.Vtx(m, m.T[3 * t + 1]), a), G3.Sub(PaintRefs.Vtx(m, m.T[3 * t + 2]), a));
+                        area += Math.Sqrt(G3.Dot(n, n)) / 2;
+                    }
+            // the piece on the positive side has its cut face looking back along the normal
+            bool pos = (pc.Cell & (1 << k)) != 0;
+            if (area > 0) faces.Add((pos ? frames[k].N : G3.Mul(frames[k].N, -1), area, "cut " + (k + 1).ToString(IC) + " face down"));
+        }
+        if (js.Orientation == OrientMode.BestFace)
+        {
+            if (faces.Count == 0) return;
+            var best = faces.OrderByDescending(f => f.Area).First();
+            pc.Rot = Turn(best.Up); pc.OrientNote = best.Note;
+            return;
+        }
+        var tries = new List<(double[] Up, string Note)> { (new[] { 0.0, 0, 1 }, "") };
+        tries.AddRange(faces.Select(f => (f.Up, f.Note)));
+        string[] sides = ["left side down", "right side down", "front down", "back down", "upside down"];
+        double[][] ups = [[1, 0, 0], [-1, 0, 0], [0, 1, 0], [0, -1, 0], [0, 0, -1]];
+        for (int i = 0; i < ups.Length; i++) tries.Add((ups[i], sides[i]));
+        var pick = tries.OrderBy(t => SupportAnalysis.OverhangArea(printed, Turn(t.Up), pc.S, js.SupportAngle)).First();
+        if (pick.Note.Length == 0) return;
+        pc.Rot = Turn(pick.Up); pc.OrientNote = pick.Note;
+    }
+
+    /// <summary>A turn that points the given direction up.</summary>
+    static double[] Turn(double[] up)
+    {
+        up = G3.Norm(up);
+        var x = G3.Norm(G3.Cross(Math.Abs(up[2]) < 0.9 ? new[] { 0.0, 0, 1 } : new[] { 0.0, 1, 0 }, up));
+        var y = G3.Cross(up, x);
+        return [x[0], x[1], x[2], y[0], y[1], y[2], up[0], up[1], up[2]];
     }
 }

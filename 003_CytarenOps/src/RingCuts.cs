@@ -83,7 +83,7 @@ public static class RingCuts
             var split = Cutter.Split(w.Key, F.N, F.D, true, $"CAP:{k}",
                 r.FlipPos == null ? null : (Func<bool, List<int>, List<double>, bool>)((isPos, tris, V) =>
                     isPos ? r.FlipPos![nextPos++] : r.FlipNeg![nextNeg++]),
-                new SectionProbe());
+                null);
             if (split.Neg.NT > 0) nw.Add(new KeyValuePair<Mesh, int>(split.Neg, w.Value));
             // The positive half adds bit k to the cell. C# masks an int shift count to five bits,
             // so the bits cover planes 0 to 31.

@@ -154,17 +154,17 @@ public sealed class ConnectorWindow : Window
         side.Children.Add(info);
         side.Children.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.Gray, Margin = new Thickness(0, 0, 0, 8),
             Text = "Click to add a connector, drag to move it, right-click or Delete to remove it, arrow keys to nudge it. Ctrl+Z undoes." });
-        void Button(string text, Action act)
+        void AddButton(string text, Action act)
         {
             var b = new Button { Content = text, Margin = new Thickness(0, 0, 0, 6), Padding = new Thickness(8, 4, 8, 4) };
             b.Click += (_, _) => act();
             side.Children.Add(b);
         }
-        Button("Undo", () => Undo());
-        Button("Remove all on this face", RemoveAll);
-        Button("Back to automatic", BackToAutomatic);
-        Button("Done", Accept);
-        Button("Cancel", Close);
+        AddButton("Undo", () => Undo());
+        AddButton("Remove all on this face", RemoveAll);
+        AddButton("Back to automatic", BackToAutomatic);
+        AddButton("Done", Accept);
+        AddButton("Cancel", Close);
 
         Canvas.MouseLeftButtonDown += (_, e) => { Canvas.Focus(); Canvas.CaptureMouse(); Press(e.GetPosition(Canvas), Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)); };
         Canvas.MouseMove += (_, e) => Move(e.GetPosition(Canvas), Keyboard.Modifiers.HasFlag(ModifierKeys.Shift));

@@ -58,7 +58,7 @@ public partial class StudioWindow : Window
             new(SupportMode.Auto,          "Only where needed"),
             new(SupportMode.On,            "On for every piece"),
             new(SupportMode.Off,           "Off for every piece"),
-        ], tip: "“Only where needed” turns supports on for pieces with floating regions that have no print-in-place parts.", width: 190);
+        ], tip: "“Only where needed” turns supports on for pieces with floating regions that have no print-in-place parts.");
         Num(supports, "Overhang threshold", nameof(job.SupportAngle), "°");
 
         var fine = Advanced(supports, "Support style");
@@ -88,7 +88,7 @@ public partial class StudioWindow : Window
             new(BrimMode.Outer,         "Outer brim"),
             new(BrimMode.Ears,          "Mouse ears"),
             new(BrimMode.None,          "No brim"),
-        ], tip: "Tall pieces standing on a cut face often benefit from a brim.", width: 190);
+        ], tip: "Tall pieces standing on a cut face often benefit from a brim.");
         Num(build, "Brim width", nameof(job.BrimWidthMm), "mm");
         Num(build, "Infill", nameof(job.PieceInfillPercent), "%", null, true);
         Choices(build, "Infill pattern", nameof(job.PieceInfillPattern),
@@ -98,7 +98,7 @@ public partial class StudioWindow : Window
             new("tri-hexagon", "Tri-hexagon"), new("honeycomb", "Honeycomb"), new("3dhoneycomb", "3D honeycomb"),
             new("crosshatch", "Cross hatch"), new("lightning", "Lightning"), new("zig-zag", "Rectilinear"),
             new("alignedrectilinear", "Aligned rectilinear"), new("line", "Line"), new("concentric", "Concentric"),
-        ], tip: "Gyroid is strong in every direction and is what Bambu Studio uses by default.", width: 170);
+        ], tip: "Gyroid is strong in every direction and is what Bambu Studio uses by default.");
         Num(build, "Wall loops", nameof(job.PieceWallLoops), null, null, true);
         Num(build, "Top shell layers", nameof(job.PieceTopLayers), null, "Solid layers on top of every piece. Blank = the project's.", true);
         Num(build, "Bottom shell layers", nameof(job.PieceBottomLayers), null, "Solid layers at the bottom of every piece - a cut face printed face down is a bottom. Blank = the project's.", true);
@@ -175,7 +175,7 @@ public partial class StudioWindow : Window
         [
             new(TowerCorner.BackLeft,  "Back left",  "Next to the waste chute of Bambu printers"),
             new(TowerCorner.BackRight, "Back right", "Where version 3.0 and older put it"),
-        ], tip: "Back left keeps the tower next to the waste chute of Bambu printers.", width: 150);
+        ], tip: "Back left keeps the tower next to the waste chute of Bambu printers.");
         Num(plates, "Prime tower area", nameof(job.TowerSizeMm), "mm");
         Num(plates, "Prime tower minimum X", nameof(job.TowerMinX), "mm");
         Hint(plates, "Pieces and the tower also stay off the areas the printer keeps clear: the X1 / P1 calibration corner and the H2 series' load line (shown in red on the Plate view).", 4);

@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using System.Text.RegularExpressions;
 using Cytaren.Core;
 using Cytaren.Formats;
 using Cytaren.Ops;
@@ -18,15 +20,27 @@ public class CutTests : IDisposable
         return m;
     }
 
-    // The job as ScaleCut's "Save job" writes it: the block at 200 %, cut across the middle of its length.
+    // The job as ScaleCut's "Save job" writes it: the block, painted with filament 2, at 200 %, cut across the
+    // middle of its length, each piece printed with its cut face down.
     (Workspace ws, JobSettings js) Job()
     {
         var stl = Path.Combine(dir, "block.stl");
         MeshFile.Write(stl, Box(90, 40, 30));
         var made = ModelImport.Run(new ImportRequest { Models = [stl], Machine = "Bambu Lab X1 Carbon 0.4 nozzle" },
             output: Path.Combine(dir, "block.3mf"));
-        var ws = Workspace.Open(made.ProjectPath, null);
-        var js = new JobSettings { ScaleMode = ScaleMode.PercentOfCurrent, ScaleValue = 200, OutputPath = Path.Combine(dir, "cut.3mf") };
+        var painted = Path.Combine(dir, "painted.3mf");
+        using (var src = ZipFile.OpenRead(made.ProjectPath))
+        using (var dst = ZipFile.Open(painted, ZipArchiveMode.Create))
+            foreach (var e in src.Entries)
+            {
+                var text = new StreamReader(e.Open()).ReadToEnd();
+                if (e.FullName.StartsWith("3D/Objects/")) text = Regex.Replace(text, "<triangle ([^/]*)/>", "<triangle $1 paint_color=\"8\"/>");
+                using var w = new StreamWriter(dst.CreateEntry(e.FullName).Open());
+                w.Write(text);
+            }
+        var ws = Workspace.Open(painted, null);
+        var js = new JobSettings { ScaleMode = ScaleMode.PercentOfCurrent, ScaleValue = 200, Orientation = OrientMode.BestFace,
+            OutputPath = Path.Combine(dir, "cut.3mf") };
         js.ApplyPrinter(ws.Printer);
         js.SyncObjects(ws);
         var info = ws.Info(ws.Objects[0].Id);
@@ -44,13 +58,14 @@ public class CutTests : IDisposable
 
         var pieces = res.Pieces.Where(p => !p.IsPins).ToList();
         Assert.Equal(2, pieces.Count);
-        Assert.All(pieces, p => Assert.Equal(90, p.SizeX, 0.5));
+        Assert.All(pieces, p => Assert.Equal(90, p.SizeZ, 0.5));
         Assert.All(pieces, p => Assert.True(p.Plate >= 0 && p.SizeZ <= js.MaxHeight));
         Assert.Empty(res.Unplaced);
         var pair = Assert.Single(res.Pairs);
         Assert.NotEmpty(pair.Pins);
         Assert.Equal(pair.Pins.Count, pieces.Sum(p => p.Holes) / 2);
         Assert.Contains(res.Pieces, p => p.IsPins);
+        Assert.True(res.PaintCheck.Ok && res.PaintCheck.Split > 0, res.PaintCheck.Text);
 
         var check = Verifier.Run(js.OutputPath, js, null);
         Assert.True(check.Errors == 0, string.Join("\n", check.Lines));
