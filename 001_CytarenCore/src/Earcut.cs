@@ -46,7 +46,7 @@ public static class Earcut
     }
 
     /// <summary>
-    /// Drops triangles thinner than eps times their longest edge: the zero-area ones ear clipping
+    /// Drops triangles thinner than eps (height over the longest edge): the zero-area ones ear clipping
     /// leaves along hole bridges and collinear runs.
     /// </summary>
     public static void RemoveSlivers(double[] data, List<int> tris, double eps)
@@ -59,9 +59,9 @@ public static class Earcut
             double acx = data[2 * c] - data[2 * a], acy = data[2 * c + 1] - data[2 * a + 1];
             double bcx = data[2 * c] - data[2 * b], bcy = data[2 * c + 1] - data[2 * b + 1];
             double l2 = Math.Max(abx * abx + aby * aby, Math.Max(acx * acx + acy * acy, bcx * bcx + bcy * bcy));
-            // |cross| / longest edge is twice the height over the longest edge.
+            // |cross| / longest edge is the height over the longest edge.
             double cr = Math.Abs(abx * acy - aby * acx);
-            if (cr <= eps * l2) continue;
+            if (cr <= eps * Math.Sqrt(l2)) continue;
             keep.Add(a); keep.Add(b); keep.Add(c);
         }
         tris.Clear(); tris.AddRange(keep);

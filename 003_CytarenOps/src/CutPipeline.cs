@@ -179,10 +179,19 @@ public static class CutPipeline
         if (write)
         {
             progress?.Invoke(0.95, "Writing " + Path.GetFileName(js.OutputPath));
-            Writer.Write(ws, js, res);
             res.OutputPath = Path.GetFullPath(js.OutputPath);
-            res.OutputPaths = [res.OutputPath];
-            log?.Invoke("wrote " + res.OutputPath);
+            res.OutputPaths = [];
+            // Bambu Studio opens no more than MaxPlates plates, so a longer build goes into one project per that many
+            int files = Math.Max(1, (res.Plates + ProjectFile.MaxPlates - 1) / ProjectFile.MaxPlates);
+            for (int f = 0; f < files; f++)
+            {
+                string path = f == 0 ? res.OutputPath
+                    : Path.Combine(Path.GetDirectoryName(res.OutputPath)!, Path.GetFileNameWithoutExtension(res.OutputPath) + "_" + (f + 1).ToString(IC) + Path.GetExtension(res.OutputPath));
+                if (files == 1) Writer.Write(ws, js, res);
+                else WritePart(ws, js, res, f * ProjectFile.MaxPlates, path);
+                res.OutputPaths.Add(path);
+                log?.Invoke("wrote " + path);
+            }
         }
         if (!how.DeferExtras) CheckThinWalls(res, js, log, ct);
         progress?.Invoke(1, "Done");
@@ -224,6 +233,9 @@ public static class CutPipeline
         double S = ScaleFor(ws, js, plan);
         SetFeatures(js, S);
         var planes = plan.Planes.Select(p => p.ForCutting()).ToList();
+        // an object left without cuts that does not fit a plate is planned here, as Auto-plan would
+        if (planes.Count == 0 && !new Packer(js).FitsEmptyPlate(so.Comps.Where(so.IsPrinted).Select(ws.PartMesh).ToList(), S))
+            planes = Planner.Plan(ws, so, S, js, log, ct);
         var frames = Frames(ws, so, planes);
         log?.Invoke(string.Format(IC, "{0}: scale {1:0.###}, {2} cut(s)", so.Name, S, planes.Count));
 
@@ -408,6 +420,25 @@ public static class CutPipeline
             pins.Extra["wall_loops"] = js.PinWallLoops.ToString(IC);
             pins.UpdateBox();
             pieces.Add(pins);
+        }
+        // one block per connector size with its hole, to try the fit before printing everything
+        if (js.FitTestCoupons && one.PinCounts.Count > 0)
+        {
+            var coupons = new Piece { Name = "Fit_Test_Coupons_" + so.Name, Src = new SrcObject { Id = so.Id + "_coupons", Name = "Fit_Test_Coupons", Extruder = so.Extruder },
+                S = S, IsCoupon = true, SupportSetting = "off" };
+            double x = 0;
+            foreach (var sp in one.PinCounts.Keys.GroupBy(p => p.Name).Select(g => g.First()))
+            {
+                double w = (sp.D + 2 * js.MinWallMm + 6) / S, h = (sp.Depth + 2) / S;
+                var box = Features.Box(x, 0, 0, x + w, w, h, [null, null, null, null, null, "CAP:0"]);
+                var F = PlaneFrame.Make(2, h, 0, 0, new[] { x + w / 2, w / 2, h });
+                coupons.Holes += Features.ApplyHoles([box], [new Features.HoleReq { Plane = 0, Dir = -1, F = F, U = x + w / 2, V = w / 2, D = sp.D, Spec = sp }], coupons.Name);
+                Features.ResolveRefs([box], false);
+                coupons.Parts.Add(new OutPart { M = box });
+                x += w + 3 / S;
+            }
+            coupons.UpdateBox();
+            pieces.Add(coupons);
         }
         one.Pieces = pieces;
         return one;
@@ -644,5 +675,37 @@ public static class CutPipeline
         var x = G3.Norm(G3.Cross(Math.Abs(up[2]) < 0.9 ? new[] { 0.0, 0, 1 } : new[] { 0.0, 1, 0 }, up));
         var y = G3.Cross(up, x);
         return [x[0], x[1], x[2], y[0], y[1], y[2], up[0], up[1], up[2]];
+    }
+
+    /// <summary>Writes the plates from `first` on, up to MaxPlates of them, as a project of their own.</summary>
+    static void WritePart(Workspace ws, JobSettings js, BuildResult res, int first, string path)
+    {
+        int n = Math.Min(ProjectFile.MaxPlates, res.Plates - first);
+        int all = Packer.ColumnCount(res.Plates), cols = Packer.ColumnCount(n);
+        var here = res.Pieces.Where(p => p.Plate >= first && p.Plate < first + n).ToList();
+        var was = here.Select(p => (p.Plate, p.Tx, p.Ty)).ToList();
+        string output = js.OutputPath;
+        try
+        {
+            // the plates are laid out again as this project's own grid
+            foreach (var pc in here)
+            {
+                int at = pc.Plate - first;
+                pc.Tx += (at % cols - pc.Plate % all) * js.BedW * 1.2;
+                pc.Ty -= (at / cols - pc.Plate / all) * js.BedD * 1.2;
+                pc.Plate = at;
+            }
+            js.OutputPath = path;
+            Writer.Write(ws, js, new BuildResult
+            {
+                Pieces = here, Plates = n, Towers = res.Towers.Skip(first).Take(n).ToList(), Pairs = res.Pairs, Warnings = res.Warnings,
+                PinCounts = res.PinCounts, Hardware = res.Hardware, PreviewDir = res.PreviewDir, PictureOffset = first,
+            });
+        }
+        finally
+        {
+            js.OutputPath = output;
+            for (int i = 0; i < here.Count; i++) (here[i].Plate, here[i].Tx, here[i].Ty) = was[i];
+        }
     }
 }

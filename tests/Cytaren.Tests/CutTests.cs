@@ -33,7 +33,8 @@ public class CutTests : IDisposable
         using (var dst = ZipFile.Open(painted, ZipArchiveMode.Create))
             foreach (var e in src.Entries)
             {
-                var text = new StreamReader(e.Open()).ReadToEnd();
+                using var r = new StreamReader(e.Open());
+                var text = r.ReadToEnd();
                 if (e.FullName.StartsWith("3D/Objects/")) text = Regex.Replace(text, "<triangle ([^/]*)/>", "<triangle $1 paint_color=\"8\"/>");
                 using var w = new StreamWriter(dst.CreateEntry(e.FullName).Open());
                 w.Write(text);
