@@ -77,6 +77,7 @@ public class MatePair
     public List<Features.PinPos> Pins = new();
     public List<KeyPos> Keys = new();
     public KeyShape KeyShape;
+    public bool KeysSlideAlongU;
     public string Label;
     public string PinText => Keys.Count(k => k.Made) > 0
         ? Keys.Count(k => k.Made) + " " + KeyShape.ToString().ToLowerInvariant() + " key(s)"

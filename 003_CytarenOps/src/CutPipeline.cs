@@ -207,7 +207,7 @@ public static class CutPipeline
         Features.HoleExtra = js.HoleExtraDepthMm;
         Features.MouthCh = js.MouthChamferMm;
         Features.WallMin = js.MinWallMm;
-        Features.PaintBand = js.PaintBandMm;
+        Features.PaintBand = js.PaintCutFaces ? js.PaintBandMm : 0;
         Features.UseTeardrop = js.TeardropHoles;
         Features.TargetPins = js.PinsPerIsland;
         Features.MaxPins = js.MaxPinsPerIsland;
@@ -233,9 +233,6 @@ public static class CutPipeline
         double S = ScaleFor(ws, js, plan);
         SetFeatures(js, S);
         var planes = plan.Planes.Select(p => p.ForCutting()).ToList();
-        // an object left without cuts that does not fit a plate is planned here, as Auto-plan would
-        if (planes.Count == 0 && !new Packer(js).FitsEmptyPlate(so.Comps.Where(so.IsPrinted).Select(ws.PartMesh).ToList(), S))
-            planes = Planner.Plan(ws, so, S, js, log, ct);
         var frames = Frames(ws, so, planes);
         log?.Invoke(string.Format(IC, "{0}: scale {1:0.###}, {2} cut(s)", so.Name, S, planes.Count));
 
@@ -271,6 +268,13 @@ public static class CutPipeline
         if (js.KeyConnector && planes.Count > 0)
         {
             var keyFaces = Keys.PlanFaces(cells, planes, frames, js, S);
+            // keys locked in the plan stay where they were
+            foreach (var f in keyFaces)
+                if (plan.Mates?.FirstOrDefault(m => m.Plane == f.Plane && m.CellNeg == f.CellNeg && m.CellPos == f.CellPos && m.Keys.Count > 0) is { } locked)
+                {
+                    f.Keys = locked.Keys.Select(k => new KeyPos { A = k.A, S0 = k.S0, S1 = k.S1, TabOnNeg = k.TabOnNeg }).ToList();
+                    f.SlideAlongU = locked.KeysSlideAlongU;
+                }
             if (keyFaces.Any(f => f.Keys.Count > 0))
             {
                 var again = new List<(Component, List<KeyValuePair<Mesh, int>>)>();
@@ -283,7 +287,7 @@ public static class CutPipeline
             }
             foreach (var f in keyFaces)
                 if (cells.TryGetValue(f.CellNeg, out var a) && cells.TryGetValue(f.CellPos, out var b))
-                    one.Pairs.Add(new MatePair { Plane = f.Plane, A = a, B = b, Keys = f.Keys, KeyShape = js.KeyShape });
+                    one.Pairs.Add(new MatePair { Plane = f.Plane, A = a, B = b, Keys = f.Keys, KeyShape = js.KeyShape, KeysSlideAlongU = f.SlideAlongU });
         }
 
         var pieces = cells.Values.Where(p => p.Parts.Any(q => q.Printed)).ToList();
@@ -298,7 +302,8 @@ public static class CutPipeline
         // connectors on every face two pieces share
         var reqs = pieces.ToDictionary(p => p, p => new List<Features.HoleReq>());
         var drills = pieces.ToDictionary(p => p, p => new List<Inserts.Drill>());
-        if (Features.Specs.Length > 0 && !js.KeyConnector)
+        var labels = new List<Features.LabelSpec>();
+        if (!js.KeyConnector)
         {
             var grids = new Dictionary<Piece, Features.VoxGrid>();
             Features.VoxGrid Grid(Piece p)
@@ -334,7 +339,18 @@ public static class CutPipeline
                             : auto.Where(p => p.Spec != null && (more == null || more(p.U, p.V) == null)).ToList();
                         var pair = new MatePair { Plane = k, A = A, B = B, Pins = pins };
                         one.Pairs.Add(pair);
-                        if (pins.Count == 0) { one.Warnings.Add(A.Name + " | " + B.Name + ": no connector fits this face, glue it flat"); continue; }
+                        if (js.MateLabels)
+                        {
+                            pair.Label = one.Pairs.Count.ToString(IC);
+                            var label = Label(pair.Label, js, k, F, all, allB, pins, A.PrintedMeshes, B.PrintedMeshes);
+                            if (label != null) labels.Add(label);
+                            else one.Warnings.Add(A.Name + " | " + B.Name + ": no room for the face label " + pair.Label);
+                        }
+                        if (pins.Count == 0)
+                        {
+                            if (Features.Specs.Length > 0) one.Warnings.Add(A.Name + " | " + B.Name + ": no connector fits this face, glue it flat");
+                            continue;
+                        }
                         // a teardrop's tip points up on faces that print standing
                         double tu = F.U[2], tv = F.W[2], tl = Math.Sqrt(tu * tu + tv * tv);
                         bool tear = Features.UseTeardrop && tl > 0.3;
@@ -374,7 +390,7 @@ public static class CutPipeline
             var parts = pc.Parts.Select(p => p.M).ToList();
             var before = PaintSurvival.Snapshot(parts);
             var otherBefore = PaintSurvival.SnapshotOther(parts);
-            if (js.PaintCutFaces) Features.PaintCaps(pc.PrintedMeshes, k => frames[k]);
+            if (js.PaintCutFaces || labels.Count > 0) Features.PaintCaps(pc.PrintedMeshes, k => frames[k], labels);
             Features.ResolveRefs(parts, false, js.KeepSplitPaint);
             one.PaintCheck.Add(PaintSurvival.Check(parts, before, paintSrc, S, js.KeepSplitPaint));
             one.OtherPaintCheck.Add(PaintSurvival.CheckOther(parts, otherBefore, otherSrc, S));
@@ -610,7 +626,7 @@ public static class CutPipeline
     public static int LockConnectors(JobSettings js, BuildResult result)
     {
         int n = 0;
-        foreach (var face in result.Pairs.Where(p => p.A.Plan != null && p.Pins.Count > 0)
+        foreach (var face in result.Pairs.Where(p => p.A.Plan != null && (p.Pins.Count > 0 || p.Keys.Any(k => k.Made)))
                      .GroupBy(p => (p.A.Plan.ObjectId, p.Plane, NegCell: p.A.Cell, PosCell: p.B.Cell)))
         {
             var plan = js.Objects.FirstOrDefault(o => o.ObjectId == face.Key.ObjectId);
@@ -621,6 +637,8 @@ public static class CutPipeline
             {
                 Plane = face.Key.Plane, CellNeg = face.Key.NegCell, CellPos = face.Key.PosCell,
                 Pins = face.SelectMany(p => p.Pins).Select(p => new LockedPin { U = p.U, V = p.V, Size = p.Spec.Name }).ToList(),
+                Keys = face.SelectMany(p => p.Keys).Where(k => k.Made).Select(k => new LockedKey { A = k.A, S0 = k.S0, S1 = k.S1, TabOnNeg = k.TabOnNeg }).ToList(),
+                KeysSlideAlongU = face.First().KeysSlideAlongU,
             });
             n++;
         }
@@ -707,5 +725,27 @@ public static class CutPipeline
             js.OutputPath = output;
             for (int i = 0; i < here.Count; i++) (here[i].Plate, here[i].Tx, here[i].Ty) = was[i];
         }
+    }
+
+    /// <summary>The number painted on both faces of a joint, at a free spot of the face, or null when none is free.</summary>
+    static Features.LabelSpec Label(string text, JobSettings js, int k, PlaneFrame F, List<Mesh> A, List<Mesh> B,
+        List<Features.PinPos> pins, List<Mesh> printedA, List<Mesh> printedB)
+    {
+        const double px = 0.2;
+        var outline = TextPaint.Outline(text, null, js.LabelHeightMm);
+        var box = Clipper2Lib.Clipper.GetBounds(outline);
+        double w = box.right - box.left, h = box.bottom - box.top;
+        double[] R2 = [1, 0], U2 = [0, 1];
+        var at = Features.FindLabelSpot(A, B, k, F, pins, w, h, R2, U2, 1, printedA, printedB);
+        if (at == null) return null;
+        int nr = (int)Math.Ceiling(w / px) + 2, nc = (int)Math.Ceiling(h / px) + 2;
+        var mask = new bool[nr, nc];
+        for (int r = 0; r < nr; r++)
+            for (int c = 0; c < nc; c++)
+            {
+                var p = new Clipper2Lib.PointD((r + 0.5 - nr / 2.0) * px, (nc / 2.0 - c - 0.5) * px);
+                mask[r, c] = outline.Count(o => Clipper2Lib.Clipper.PointInPolygon(p, o) == Clipper2Lib.PointInPolygonResult.IsInside) % 2 == 1;
+            }
+        return new Features.LabelSpec { Plane = k, State = js.LabelFilament, U = at[0], V = at[1], R2 = R2, U2 = U2, Mask = mask, MmPerPx = px };
     }
 }

@@ -1073,7 +1073,7 @@ public static class Features
             var tri = Earcut.Triangulate(p, holeIdx.ToArray());
             // Only the zero-area slivers go: a thin but real triangle between two mouths that line up
             // is part of the cap, and dropping it would open the cap.
-            Earcut.RemoveSlivers(p, tri, 1e-9);
+            Earcut.RemoveSlivers(p, tri, 1e-12);
             Earcut.WindPositive(p, tri);
             Earcut.CloseGaps(p, tri, holeIdx.ToArray());
             for (int t = 0; t < tri.Count; t += 3)
