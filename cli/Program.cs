@@ -134,10 +134,7 @@ public static class Program
         var key = opts.Keys.FirstOrDefault(k => Key(p.Name!) == k) ?? opts.Keys.FirstOrDefault(k => Key(p.Name!).StartsWith(k));
         if (key != null) return Convert(opts[key], p.ParameterType, key);
         if (p.HasDefaultValue) return p.DefaultValue;
-        if (p.ParameterType.IsValueType && Nullable.GetUnderlyingType(p.ParameterType) == null
-            && p.ParameterType != typeof(int) && p.ParameterType != typeof(double) && p.ParameterType != typeof(bool) && !p.ParameterType.IsEnum
-            || p.ParameterType == typeof(string))
-            throw new UsageException("missing --" + p.Name);
+        if (p.ParameterType == typeof(string)) throw new UsageException("missing --" + p.Name);
         return p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null;
     }
 

@@ -30,6 +30,16 @@ public class JobsATests : IDisposable
         finally { Console.SetOut(was); }
     }
 
+    [Fact]
+    public void UsageErrorsExitWith2()
+    {
+        var stl = Stl("cube.stl", Box(0, 0, 0, 20, 20, 20));
+        Assert.Equal(2, Cli("nosuchverb"));
+        Assert.Equal(2, Cli("hollow", "--input", stl, "--nosuchsetting", "1"));
+        Assert.Equal(2, Cli("hollow", "--input", stl, "--wall", "thick"));
+        Assert.Equal(2, Cli("recolor", "--output", Path.Combine(dir, "out.3mf")));
+    }
+
     static Mesh Box(double x0, double y0, double z0, double w, double d, double h)
     {
         var m = new Mesh();
