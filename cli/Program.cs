@@ -75,13 +75,16 @@ public static class Program
     static object Cut(Dictionary<string, string?> opts)
     {
         var js = (JobSettings)Job(typeof(JobSettings), opts);
-        var ws = Workspace.Open(js.SourcePath, Log);
+        var ws = Workspace.Open(js.SourcePath, Log, js.ObjectsAsPlaced);
+        js.SyncObjects(ws);
         bool write = js.OutputPath != "";
         string dir = Path.Combine(Path.GetTempPath(), "cytaren-preview");
         var res = CutPipeline.Run(ws, js, dir, write, Log, null, CancellationToken.None, new RunOptions());
+        // open edges the model already had are notes, as the app's check takes them
+        var inherited = res.Pieces.Where(p => p.InheritedOpenEdges > 0).GroupBy(p => p.Name).ToDictionary(g => g.Key, g => g.Max(p => p.InheritedOpenEdges));
         if (write && js.VerifyAfterBuild)
             foreach (string file in res.OutputPaths)
-                if (Verifier.Run(file, js, Log).Errors > 0) throw new Exception("the check found problems in " + file);
+                if (Verifier.Run(file, js, Log, inherited).Errors > 0) throw new Exception("the check found problems in " + file);
         return res;
     }
 

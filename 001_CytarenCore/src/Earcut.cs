@@ -46,24 +46,55 @@ public static class Earcut
     }
 
     /// <summary>
-    /// Drops triangles thinner than eps (height over the longest edge): the zero-area ones ear clipping
-    /// leaves along hole bridges and collinear runs.
+    /// Removes triangles thinner than eps (height over the longest edge): the near-zero-area ones ear
+    /// clipping leaves along hole bridges and collinear runs. A sliver's longest edge is flipped with
+    /// the triangle across it, so the cap stays closed; one with nothing across it stays, unless it
+    /// repeats a vertex.
     /// </summary>
     public static void RemoveSlivers(double[] data, List<int> tris, double eps)
     {
-        var keep = new List<int>(tris.Count);
+        double Cross(int a, int b, int c) =>
+            (data[2 * b] - data[2 * a]) * (data[2 * c + 1] - data[2 * a + 1]) - (data[2 * c] - data[2 * a]) * (data[2 * b + 1] - data[2 * a + 1]);
+        double Len2(int a, int b) => Math.Pow(data[2 * b] - data[2 * a], 2) + Math.Pow(data[2 * b + 1] - data[2 * a + 1], 2);
+        // The height over the longest edge; k is where that edge starts.
+        double Height(int t, out int k)
+        {
+            k = 0;
+            for (int e = 1; e < 3; e++) if (Len2(tris[t + e], tris[t + (e + 1) % 3]) > Len2(tris[t + k], tris[t + (k + 1) % 3])) k = e;
+            double l = Math.Sqrt(Len2(tris[t + k], tris[t + (k + 1) % 3]));
+            return l == 0 ? 0 : Math.Abs(Cross(tris[t], tris[t + 1], tris[t + 2])) / l;
+        }
+        var edge = new Dictionary<(int, int), int>();
+        void Index(int t) { for (int e = 0; e < 3; e++) edge[(tris[t + e], tris[t + (e + 1) % 3])] = t; }
+        for (int t = 0; t + 2 < tris.Count; t += 3) Index(t);
+        var drop = new HashSet<int>();
         for (int t = 0; t + 2 < tris.Count; t += 3)
         {
-            int a = tris[t], b = tris[t + 1], c = tris[t + 2];
-            double abx = data[2 * b] - data[2 * a], aby = data[2 * b + 1] - data[2 * a + 1];
-            double acx = data[2 * c] - data[2 * a], acy = data[2 * c + 1] - data[2 * a + 1];
-            double bcx = data[2 * c] - data[2 * b], bcy = data[2 * c + 1] - data[2 * b + 1];
-            double l2 = Math.Max(abx * abx + aby * aby, Math.Max(acx * acx + acy * acy, bcx * bcx + bcy * bcy));
-            // |cross| / longest edge is the height over the longest edge.
-            double cr = Math.Abs(abx * acy - aby * acx);
-            if (cr <= eps * Math.Sqrt(l2)) continue;
-            keep.Add(a); keep.Add(b); keep.Add(c);
+            double h = Height(t, out int k);
+            if (h > eps) continue;
+            int a = tris[t + k], b = tris[t + (k + 1) % 3], c = tris[t + (k + 2) % 3];
+            if (a == b || b == c || c == a) { drop.Add(t); continue; }
+            if (!edge.TryGetValue((b, a), out int u) || u == t || drop.Contains(u)) continue;
+            int d = tris[u] != a && tris[u] != b ? tris[u] : tris[u + 1] != a && tris[u + 1] != b ? tris[u + 1] : tris[u + 2];
+            // Quad a-d-b-c turns into (a,d,c),(d,b,c), wound as before and thicker than the sliver.
+            double s = Cross(a, b, c) + Cross(b, a, d);
+            if (Cross(a, d, c) * s <= 0 || Cross(d, b, c) * s <= 0) continue;
+            double hu = Height(u, out _);
+            tris[t] = a; tris[t + 1] = d; tris[t + 2] = c;
+            tris[u] = d; tris[u + 1] = b; tris[u + 2] = c;
+            if (Math.Min(Height(t, out _), Height(u, out _)) <= Math.Min(h, hu))
+            {
+                tris[t] = a; tris[t + 1] = b; tris[t + 2] = c;
+                tris[u] = b; tris[u + 1] = a; tris[u + 2] = d;
+                continue;
+            }
+            edge.Remove((a, b)); edge.Remove((b, a));
+            Index(t); Index(u);
         }
+        if (drop.Count == 0) return;
+        var keep = new List<int>(tris.Count);
+        for (int t = 0; t + 2 < tris.Count; t += 3)
+            if (!drop.Contains(t)) { keep.Add(tris[t]); keep.Add(tris[t + 1]); keep.Add(tris[t + 2]); }
         tris.Clear(); tris.AddRange(keep);
     }
 

@@ -1071,9 +1071,7 @@ public static class Features
 
             var p = ps.ToArray();
             var tri = Earcut.Triangulate(p, holeIdx.ToArray());
-            // Only the zero-area slivers go: a thin but real triangle between two mouths that line up
-            // is part of the cap, and dropping it would open the cap.
-            Earcut.RemoveSlivers(p, tri, 1e-12);
+            Earcut.RemoveSlivers(p, tri, 0.0001);
             Earcut.WindPositive(p, tri);
             Earcut.CloseGaps(p, tri, holeIdx.ToArray());
             for (int t = 0; t < tri.Count; t += 3)

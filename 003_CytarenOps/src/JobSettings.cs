@@ -58,7 +58,7 @@ public class JobSettings
     public bool FitTestCoupons { get; set; } = false;
     /// <summary>How each piece is turned before printing.</summary>
     public OrientMode Orientation { get; set; }
-    public SupportMode SupportMode { get; set; } = SupportMode.None;
+    public SupportMode SupportMode { get; set; } = SupportMode.Off;
     public bool SupportOnPlateOnly { get; set; } = false;
     public BrimMode Brim { get; set; } = BrimMode.None;
     public double? PieceInfillPercent { get; set; }
@@ -440,33 +440,23 @@ public class JobSettings
     public ObservableCollection<ObjectPlan> Objects { get; set; } = [];
 }
 
-/// <summary>What joins two pieces across a cut. The later names are other words for the same kinds.</summary>
-public enum ConnectorType
-{
-    PrintedPins, Plugs, SnapFit, SteelDowels, Magnets, ScrewInserts, Dovetail, Puzzle, None, Auto,
-    Pins = PrintedPins, Peg = PrintedPins, Joints = PrintedPins, Tongue = PrintedPins,
-    HexRod = Plugs, Snap = SnapFit, Nail = SnapFit, Dowels = SteelDowels, RoundDowel = SteelDowels,
-    MagnetSocket = Magnets, Insert = ScrewInserts, TSlotInsert = ScrewInserts, Trace = None,
-}
+/// <summary>What joins two pieces across a cut.</summary>
+public enum ConnectorType { PrintedPins, Plugs, SnapFit, SteelDowels, Magnets, ScrewInserts, Dovetail, Puzzle, None, Auto }
 
 /// <summary>What ScaleValue means: a percentage of the size in the project, of the raw model, or the longest side in mm.</summary>
-public enum ScaleMode
-{
-    PercentOfCurrent, PercentOfOriginal, LongestSideMm,
-    Uniform = PercentOfCurrent, Fixed = PercentOfCurrent, Percent = PercentOfOriginal, LongestSide = LongestSideMm,
-}
+public enum ScaleMode { PercentOfCurrent, PercentOfOriginal, LongestSideMm }
 
-public enum CutPlanMode { Free, Grid, Individual = Free, ByBox = Free, TileGrid = Grid }
+public enum CutPlanMode { Free, Grid, Individual }
 
-public enum OrientMode { AsDesigned, BestFace, FewestSupports, Keep = AsDesigned }
+public enum OrientMode { AsDesigned, BestFace, FewestSupports }
 
-public enum SupportMode { FollowProject, Auto, On, Off, None = Off }
+public enum SupportMode { FollowProject, Auto, On, Off }
 
 public enum BrimMode { FollowProject, Auto, Outer, Ears, None }
 
 public enum KeyShape { Dovetail, Puzzle }
 
-public enum TowerCorner { BackLeft, BackRight, FrontLeft, FrontRight, Back = BackLeft }
+public enum TowerCorner { BackLeft, BackRight, FrontLeft, FrontRight }
 
 /// <summary>One object's own choice of supports, over the job's.</summary>
 public enum PieceSupport { Auto, On, Off }

@@ -176,7 +176,7 @@ public static class MateFaces
         // The settings are cloned so the caller's job is not changed.
         js = js.Clone();
         foreach (var o in js.Objects) o.Include = o.ObjectId == objectId;
-        js.Orientation = OrientMode.Keep;
+        js.Orientation = OrientMode.AsDesigned;
         var sink = new Sink();
         if (!js.Objects.Any(o => o.Include && o.Planes.Count > 0) || !ByHand(js)) return sink.Faces;
 

@@ -6,7 +6,7 @@ namespace Cytaren.Ops;
 /// <summary>
 /// How a local seam's cut face is laid out: following the line, keeping a step, or flat.
 /// </summary>
-public enum SeamFace { Follow, Step, Flat, Connected = Follow, PlusFlag = Flat }
+public enum SeamFace { Follow, Step, Flat }
 
 /// <summary>
 /// One cut (X/Y/Z): the coordinate where it sits along its axis, and the two angles that

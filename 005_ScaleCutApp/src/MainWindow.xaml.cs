@@ -185,10 +185,10 @@ public partial class StudioWindow : Window
         // is refused.
         if (scale * r.Info.Longest > 5000) { StatusText.Text = string.Create(IC, $"{r.Name} would come out {scale * r.Info.Longest / 1000:F1} m long: the most is {5} m."); UpdateSizeRow(true); return; }
         CommitEdits();
-        if (job.ScaleMode == ScaleMode.LongestSide) job.ScaleMode = ScaleMode.Uniform;
+        if (job.ScaleMode == ScaleMode.LongestSideMm) job.ScaleMode = ScaleMode.PercentOfCurrent;
         // Outside Percent mode the value is relative to the item's own scale: scale 3 with
         // ItemScale 2 gives 150. The 1e-12 floor avoids dividing by zero.
-        double pct = Math.Round(job.ScaleMode == ScaleMode.Percent ? scale * 100 : scale / Math.Max(1e-12, r.Info.ItemScale) * 100, 4);
+        double pct = Math.Round(job.ScaleMode == ScaleMode.PercentOfOriginal ? scale * 100 : scale / Math.Max(1e-12, r.Info.ItemScale) * 100, 4);
         // An object with its own scale takes the value alone; otherwise the job value moves every
         // object, as the hint says.
         if (r.Plan.ScaleOverride is not null) r.Plan.ScaleOverride = pct;

@@ -44,7 +44,7 @@ public partial class StudioWindow : Window
             if (s.Seam != null && !(traceMode && s == traceEditing))
                 g.Children.Add(BandAlong(s.Seam.Select(q => ToScene(q[0], q[1], q[2], info, S)).ToList(), true, i == sel ? Color.FromRgb(0xF9, 0x73, 0x16) : Color.FromRgb(0x25, 0x63, 0xEB)));
             // A planted seam cut on both faces is a rim, never a slab.
-            if (s.Seam != null && s.SeamFace != SeamFace.PlusFlag) continue;
+            if (s.Seam != null && s.SeamFace != SeamFace.Flat) continue;
             PlaneFrame f = s.Frame(mid);
             // The origin is the object's middle with the plane's own axis set to its position, so
             // the sheet is centred on the object at the cut.

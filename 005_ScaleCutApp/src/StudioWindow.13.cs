@@ -70,7 +70,7 @@ namespace ScaleCut.App
                   "nor when an edit of it is undone straight away");
 
             ClearPlanes();
-            job.Connector = ConnectorType.Trace;
+            job.Connector = ConnectorType.None;
             // A nearly level side view, so a horizontal line on screen is expected to give an
             // untilted cut.
             yaw = -90; pitch = 5; UpdateScene(true);
@@ -307,7 +307,7 @@ namespace ScaleCut.App
         /// </summary>
         async Task BuildAndFinish(string outDir, int pieces, Action<bool, string> check, Func<int> rc)
         {
-            job.Connector = ConnectorType.Tongue; job.MateLabels = true;
+            job.Connector = ConnectorType.PrintedPins; job.MateLabels = true;
             // Made absolute so the output path does not depend on the working directory during the
             // build.
             job.OutputPath = Path.Combine(Path.GetFullPath(outDir), "selftest_build.3mf");
@@ -435,7 +435,7 @@ namespace ScaleCut.App
                   "opening the same files the same way finds the project made before");
 
             // Scale in %, as the page has it.
-            job.ScaleMode = ScaleMode.Percent; job.ScaleValue = scale;
+            job.ScaleMode = ScaleMode.PercentOfOriginal; job.ScaleValue = scale;
             RebindAll(false, 0, 0);
             SelectObject(objectRows[0], 0, true);
             ShowStep(1);

@@ -52,12 +52,12 @@ public partial class StudioWindow
                 await OpenProjectPath(path, freshJob: true, asked: false);
                 // A missing, unreadable, zero or negative scale falls back to 200.
                 if (!double.TryParse(scaleText ?? "200", NumberStyles.Float, IC, out double pSc) || pSc <= 0) pSc = 200.0;
-                if (ws != null) { job.ScaleMode = ScaleMode.Fixed; job.ScaleValue = pSc; RebindAll(keepResults: false); await AutoPlan(true); }
+                if (ws != null) { job.ScaleMode = ScaleMode.PercentOfCurrent; job.ScaleValue = pSc; RebindAll(keepResults: false); await AutoPlan(true); }
             }
             check(ws != null, "opened: " + StatusText.Text);
             if (ws == null) { await finish(); return; }
             // A fresh start keeps nothing
-            if (!MateFaces.ByHand(job)) job.Connector = ConnectorType.Joints;
+            if (!MateFaces.ByHand(job)) job.Connector = ConnectorType.PrintedPins;
             foreach (ObjectPlan op in job.Objects) op.Mates = null;
             // With no object that has planes, the first object gets one plane through its middle
             ObjectPlan hp = job.Objects.FirstOrDefault(o => o.Include && o.Planes.Count > 0);

@@ -108,7 +108,7 @@ namespace ScaleCut.App
             await Task.Delay(1500);
             Snap(P("08_assembly_guide.png"), scale: TraceSmoothMm);
             // 10 — tile-grid projects only: the whole model with no plane selected
-            if (job.PlanMode == CutPlanMode.TileGrid)
+            if (job.PlanMode == CutPlanMode.Grid)
             {
                 ViewModel.IsChecked = true; ShowStep(2);
                 SelectObject(objectRows[0], 0, true);

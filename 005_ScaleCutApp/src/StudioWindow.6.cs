@@ -25,25 +25,25 @@ public partial class StudioWindow
         var q1 = Card(page, "Connectors", null);
         var options = OptionCards(q1, "Connector", new[]
         {
-            new Choice(ConnectorType.Pins, "Printed pins",
+            new Choice(ConnectorType.PrintedPins, "Printed pins",
                 "Loose pins printed with the job; holes on both faces. Easiest to print."),
             new Choice(ConnectorType.Plugs, "Plugs on the piece",
                 "Pegs printed onto one piece (the face that prints facing up), holes in the other. Nothing to lose."),
-            new Choice(ConnectorType.Snap, "Snap-fit pins",
+            new Choice(ConnectorType.SnapFit, "Snap-fit pins",
                 "Barbed split pins that lock into a grooved socket - no glue."),
             new Choice(ConnectorType.Dovetail, "Dovetail keys",
                 "Keys molded across every cut face, alternating sides. They slide together and line up exactly."),
             new Choice(ConnectorType.Puzzle, "Puzzle keys",
                 "Round knobs molded across every cut face, alternating sides. They slide together like jigsaw pieces."),
-            new Choice(ConnectorType.Insert, "Screws & inserts",
+            new Choice(ConnectorType.ScrewInserts, "Screws & inserts",
                 "A pocket for a heat-set insert in one piece, a counterbored screw hole in the other. Bolted, and it comes apart again."),
-            new Choice(ConnectorType.Dowels, "Steel dowel pins", "Holes only; buy dowel pins."),
+            new Choice(ConnectorType.SteelDowels, "Steel dowel pins", "Holes only; buy dowel pins."),
             new Choice(ConnectorType.Magnets, "Magnets", "Pockets for disc magnets so pieces can come apart."),
             new Choice(ConnectorType.None, "None", "Flat faces for plain gluing."),
         });
         BuildConnectorGuide(q1, options,
-            ConnectorType.Pins, ConnectorType.Plugs, ConnectorType.Snap, ConnectorType.Dovetail,
-            ConnectorType.Puzzle, ConnectorType.Insert, ConnectorType.Dowels, ConnectorType.Magnets, ConnectorType.None);
+            ConnectorType.PrintedPins, ConnectorType.Plugs, ConnectorType.SnapFit, ConnectorType.Dovetail,
+            ConnectorType.Puzzle, ConnectorType.ScrewInserts, ConnectorType.SteelDowels, ConnectorType.Magnets, ConnectorType.None);
 
         // ---- Q2: sizes (pins & snap) ----
         var sizes = Card(page, "Sizes", null);
@@ -179,12 +179,12 @@ public partial class StudioWindow
         // together, so checking one is enough.
         if (pinSizesCard == null) return;
         var ct = job.Connector;
-        pinSizesCard.Visibility = Shown(ct is ConnectorType.Pins or ConnectorType.Plugs or ConnectorType.Snap);
-        snapCard.Visibility = Shown(ct == ConnectorType.Snap);
+        pinSizesCard.Visibility = Shown(ct is ConnectorType.PrintedPins or ConnectorType.Plugs or ConnectorType.SnapFit);
+        snapCard.Visibility = Shown(ct == ConnectorType.SnapFit);
         keysCard.Visibility = Shown(job.KeyConnector);
         keyAnglePanel.Visibility = Shown(ct == ConnectorType.Dovetail);
-        insertsCard.Visibility = Shown(ct == ConnectorType.Insert);
-        dowelCard.Visibility = Shown(ct == ConnectorType.Dowels);
+        insertsCard.Visibility = Shown(ct == ConnectorType.ScrewInserts);
+        dowelCard.Visibility = Shown(ct == ConnectorType.SteelDowels);
         magnetCard.Visibility = Shown(ct == ConnectorType.Magnets);
         // Fit has nothing to set with no connector, and key joints carry their own gap field on
         // the Keys card.

@@ -27,18 +27,18 @@ namespace ScaleCut.App
             double hole;
             switch (job.Connector)
             {
-                case ConnectorType.Peg: case ConnectorType.Nail: case ConnectorType.HexRod:
+                case ConnectorType.PrintedPins: case ConnectorType.SnapFit: case ConnectorType.Plugs:
                     // Pins with a zero or negative diameter or length are ignored. With none left,
                     // no room is required.
                     var sizes = job.PinSizes.Where(p => p.D > 0 && p.L > 0).ToList();
                     if (sizes.Count == 0) return 0;
                     hole = sizes.Min(p => p.D);
                     break;
-                case ConnectorType.RoundDowel: hole = job.DowelDiameterMm; break;
-                case ConnectorType.MagnetSocket: hole = job.MagnetDiameterMm; break;
+                case ConnectorType.SteelDowels: hole = job.DowelDiameterMm; break;
+                case ConnectorType.Magnets: hole = job.MagnetDiameterMm; break;
                 // Clearance is subtracted here because it is added back below, so the insert hole
                 // is used as given.
-                case ConnectorType.TSlotInsert: hole = Inserts.Find(job.InsertSize).InsertHoleMm - 2 * job.ClearanceHorizontalMm; break;
+                case ConnectorType.ScrewInserts: hole = Inserts.Find(job.InsertSize).InsertHoleMm - 2 * job.ClearanceHorizontalMm; break;
                 // Zero means no room check, and callers skip the warning.
                 default: return 0;
             }

@@ -355,7 +355,7 @@ public partial class StudioWindow
             }
         }
         catch (Exception e) { App.LogError(e); }
-        return new JobSettings { TowerCorner = TowerCorner.Back };
+        return new JobSettings { TowerCorner = TowerCorner.BackLeft };
     }
 
     /// <summary>Remember the look of the current job as the starting point for new projects.</summary>

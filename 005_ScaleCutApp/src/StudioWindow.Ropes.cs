@@ -38,7 +38,7 @@ namespace ScaleCut.App
             var planes = o.Planes.Select(p => p.Clone()).ToList(); var pl = planes[i];
             Overlay.Marks.Clear(); Overlay.InvalidateVisual();
 
-            if (pl.SeamFace.GetValueOrDefault() == SeamFace.Connected)
+            if (pl.SeamFace.GetValueOrDefault() == SeamFace.Follow)
             {
                 // The finish is a closed band, handled by the ring analysis.
                 var r = await Task.Run(() => RingCuts.Analyze(w, so, planes, i, S));

@@ -271,7 +271,7 @@ public partial class StudioWindow
         // recommendation.
         RebindSettingsOnly();
         check(marked() == "Puzzle", "tiles in an even grid: recommended " + marked() + " (" + connectorWhy.Text + ")");
-        job.PlanMode = CutPlanMode.ByBox;
+        job.PlanMode = CutPlanMode.Free;
         RebindSettingsOnly();
 
         // --- how tight, and that the numbers are editable ----------------------------------------------

@@ -32,6 +32,20 @@ public class CoreGeometryTests
     }
 
     [Fact]
+    public void GridCutGivesClosedPiecesThatAddUp()
+    {
+        // Cut along x at two places, then every piece along y, as the Grid plan does.
+        var pieces = new List<Mesh> { Slab() };
+        foreach (var n in new[] { new[] { 1.0, 0, 0 }, new[] { 0.0, 1, 0 } })
+            foreach (double d in new[] { -7.0, 9 })
+                pieces = pieces.SelectMany(p => { var r = Cutter.Split(p, n, d, true); return new[] { r.Pos, r.Neg }; })
+                               .Where(p => p.NT > 0).ToList();
+        Assert.Equal(9, pieces.Count);
+        Assert.All(pieces, p => Assert.Equal(0, p.OpenEdges()));
+        Assert.Equal((1600 - HoleArea) * 10, pieces.Sum(p => p.Volume()), 3);
+    }
+
+    [Fact]
     public void StretchInsertsAndRemovesLength()
     {
         var m = Slab();
