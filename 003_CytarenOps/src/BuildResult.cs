@@ -25,6 +25,7 @@ public class Piece
     public bool Separated;
     public List<OutPart> Parts = new();
     public List<Mesh> PrintedMeshes => Parts.Where(p => p.Printed).Select(p => p.M).ToList();
+    public double VolumeCm3 => Parts.Where(x => x.Printed).Sum(x => Math.Abs(x.M.Volume())) * S * S * S / 1000;
 
     // its box in the source's coordinates, and the point it is placed about
     public double[] Mn = new double[3], Mx = new double[3], C = new double[3];

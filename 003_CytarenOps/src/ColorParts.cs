@@ -222,7 +222,7 @@ public static class ColorPartsPipeline
         if (!into.TryGetValue(key, out var list)) into[key] = list = new List<Mesh>();
         list.Add(plate);
     }
-    static string Safe(string s)
+    internal static string Safe(string s)
     {
         foreach (var c in Path.GetInvalidFileNameChars()) s = s.Replace(c, '_');
         return s;

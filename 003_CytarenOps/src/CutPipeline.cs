@@ -85,11 +85,7 @@ public static class CutPipeline
     }
 
     /// <summary>A name that can stand in a file name.</summary>
-    public static string Safe(string s)
-    {
-        foreach (var c in Path.GetInvalidFileNameChars()) s = s.Replace(c, '_');
-        return s;
-    }
+    public static string Safe(string s) => ColorPartsPipeline.Safe(s);
 
     public static BuildResult Run(Workspace ws, JobSettings js, string dir, bool write, Action<string> log,
         Action<double, string> progress, CancellationToken ct, RunOptions how = null)

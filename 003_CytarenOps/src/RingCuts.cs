@@ -823,6 +823,8 @@ public sealed class RingPlan
     public List<int> AlsoCut = new();
     /// <summary>A shell the plan did not decide on is split plainly.</summary>
     public ShellPlan For(Mesh m) => Shells.TryGetValue(m, out var s) ? s : new ShellPlan();
+    /// <summary>The cut face: the cut rings together.</summary>
+    public double CutArea => Rings.Where(r => r.Cut).Sum(r => r.Area);
 }
 
 /// <summary>One closed section of a plane through one cell.</summary>
@@ -833,6 +835,8 @@ public sealed class RingInfo
     public double[] Center = null!;
     public bool Picked, Cut, Speck, Tip;
     public bool Minor => Speck || Tip;
+    /// <summary>Picked, but the object stays joined around it, so it is not cut.</summary>
+    public bool Blocked => Picked && !Cut;
     public List<RingLoop> Loops = new();
 }
 
