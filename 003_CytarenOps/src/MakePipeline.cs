@@ -186,11 +186,7 @@ public static class MakePipeline
         // ---- the .akliffl
         progress(0.85, "Writing project");
         var name = string.IsNullOrEmpty(job.Name) ? Path.GetFileNameWithoutExtension(job.OutputPath) : job.Name;
-        // The parts' colours are recorded as the project's filament slots, extruder k in slot k.
-        if (!string.Equals(job.Shape, "chain", StringComparison.OrdinalIgnoreCase))
-            cfg.SlotColors = Enumerable.Range(1, parts.Max(p => p.Extruder))
-                .Select(k => parts.FirstOrDefault(p => p.Extruder == k)?.Color ?? "#FFFFFF").ToList();
-        var packed = Pack.Write(parts, cfg, dir, name!, job.DonorPath, finished, log);
+        var packed = Pack.Write(parts, cfg, dir, name!, job.DonorPath, finished, log, recordColors: !string.Equals(job.Shape, "chain", StringComparison.OrdinalIgnoreCase));
         var wanted = Path.GetFullPath(job.OutputPath);
         // Pack.Write chooses its own file name inside dir. If that differs from the requested
         // path, the file is moved there and replaces any existing file. A difference only in

@@ -27,8 +27,13 @@ public static class Pack
 
     // Write a single-part project (the one-object cases). center=false keeps the
     // model where it was placed.
-    public static string Write(List<Part> parts, Cfg c, string outDir, string name, string donor, List<PieceRender.Piece> pieces, Action<string> log, bool center = true)
+    public static string Write(List<Part> parts, Cfg c, string outDir, string name, string donor, List<PieceRender.Piece> pieces, Action<string> log, bool center = true,
+        bool recordColors = false)
     {
+        // The parts' colours become the project's filament slots, extruder k in slot k.
+        if (recordColors)
+            c.SlotColors = Enumerable.Range(1, parts.Max(p => p.Extruder))
+                .Select(k => parts.FirstOrDefault(p => p.Extruder == k)?.Color ?? "#FFFFFF").ToList();
         var o = new PackObj(name);
         o.Parts.AddRange(parts);
         if (center)

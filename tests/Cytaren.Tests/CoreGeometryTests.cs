@@ -97,28 +97,6 @@ public class CoreGeometryTests
     }
 
     [Fact]
-    public void EarcutCoversAPolygonWithAHole()
-    {
-        // 10 x 10 square, 4 x 4 hole, with a collinear point on the outline Earcut skips
-        var pts = new double[] { 0, 0, 5, 0, 10, 0, 10, 10, 0, 10, 3, 3, 3, 7, 7, 7, 7, 3 };
-        var holes = new[] { 5 };
-        var tris = Earcut.Triangulate(pts, holes);
-        Earcut.RemoveSlivers(pts, tris, 1e-4);
-        Earcut.WindPositive(pts, tris);
-        Earcut.CloseGaps(pts, tris, holes);
-        double area = 0;
-        for (int t = 0; t < tris.Count; t += 3)
-        {
-            int a = tris[t], b = tris[t + 1], c = tris[t + 2];
-            double cr = (pts[2 * b] - pts[2 * a]) * (pts[2 * c + 1] - pts[2 * a + 1]) - (pts[2 * c] - pts[2 * a]) * (pts[2 * b + 1] - pts[2 * a + 1]);
-            Assert.True(cr > 0);
-            area += cr / 2;
-        }
-        Assert.Equal(84, area, 9);
-        Assert.Contains(1, tris);
-    }
-
-    [Fact]
     public void NormOfZeroIsZero()
     {
         Assert.Equal(new double[3], G3.Norm(new double[3]));

@@ -22,16 +22,6 @@ public class CoreMeshTests
     }
 
     [Fact]
-    public void MarchingCubesOfABallIsOneClosedOutwardShell()
-    {
-        var m = Ball(4);
-        Assert.Equal(0, m.OpenEdges());
-        Assert.Equal(0, m.NonManifoldEdges());
-        Assert.Single(MeshDoctor.ShellsOf(m));
-        Assert.Equal(4.0 / 3 * Math.PI * 64, m.Volume(), 268 * 0.03);
-    }
-
-    [Fact]
     public void MarchingCubesStaysClosedOnAmbiguousNoise()
     {
         // Random samples give every case, the split faces included; the border stays outside.

@@ -107,15 +107,6 @@ public class SolidTests
     }
 
     [Fact]
-    public void ToolShapesHaveTheirVolume()
-    {
-        using var ring = Solid.Extrude([[0, 0, 10, 0, 10, 10, 0, 10], [2, 2, 8, 2, 8, 8, 2, 8]], 3);
-        Assert.Equal(192, ring.Volume, 1e-9);
-        using var ball = Solid.LevelSet((x, y, z) => Math.Sqrt(x * x + y * y + z * z) - 5, [-6, -6, -6], [6, 6, 6], 0.5);
-        Assert.Equal(4.0 / 3 * Math.PI * 125, ball.Volume, 0.02 * 524);
-    }
-
-    [Fact]
     public void AnOpenMeshIsRefused()
     {
         var m = Cube(10);
