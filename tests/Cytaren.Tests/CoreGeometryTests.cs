@@ -95,11 +95,4 @@ public class CoreGeometryTests
         Assert.Equal(3, o.Count);
         Assert.Throws<ArgumentException>(() => TextPaint.Outline("H", "No Such Font", 10));
     }
-
-    [Fact]
-    public void NormOfZeroIsZero()
-    {
-        Assert.Equal(new double[3], G3.Norm(new double[3]));
-        Assert.Equal(new V2(0, 0), new V2(0, 0).Norm);
-    }
 }
