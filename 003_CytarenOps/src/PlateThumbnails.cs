@@ -26,7 +26,9 @@ public static class PlateThumbnails
             var plateOf = PlateOf(Path.Combine(stage, "Metadata", "model_settings.config"));
             var drawn = new List<string>();
             var count = 0;
-            foreach (var plate in objs.GroupBy(o => plateOf.TryGetValue(o.Id, out var p) ? p : 1))
+            // every instance of every object, on the plate that lists it
+            foreach (var plate in objs.SelectMany(o => o.Instances.Select((m, i) => (o, m, i)))
+                .GroupBy(x => plateOf.TryGetValue((x.o.Id, x.i), out var p) ? p : 1))
             {
                 if (want != null && !want.Contains(plate.Key)) continue;
                 // one mesh for the plate, each triangle with its paint tree and its part's filament
@@ -36,12 +38,12 @@ public static class PlateThumbnails
                 var ext = new List<int>();
                 var sm = new SurfaceMesh();
                 var treeOf = new Dictionary<string, int>();
-                foreach (var o in plate)
+                foreach (var (o, item, _) in plate)
                     foreach (var c in o.Comps.Where(o.IsPrinted))
                     {
                         o.Parts.TryGetValue(c.ObjectId, out var sp);
                         if (!int.TryParse(sp?.Get("extruder") ?? o.Extruder, out var e) || e < 1) e = 1;
-                        var mesh = Project.GetMesh(stage, c).Transformed(c.M).Transformed(o.ItemM);
+                        var mesh = Project.GetMesh(stage, c).Transformed(c.M).Transformed(item);
                         var first = verts.Count / 3;
                         foreach (var x in mesh.V) verts.Add((float)x);
                         for (var t = 0; t < mesh.NT; t++)
@@ -117,17 +119,17 @@ public static class PlateThumbnails
         return drawn;
     }
 
-    /// <summary>Object id → plate id, from the plates model_settings lists.</summary>
-    static Dictionary<string, int> PlateOf(string modelSettings)
+    /// <summary>(object id, instance id) → plate id, from the plates model_settings lists.</summary>
+    static Dictionary<(string, int), int> PlateOf(string modelSettings)
     {
-        var map = new Dictionary<string, int>();
+        var map = new Dictionary<(string, int), int>();
         if (!File.Exists(modelSettings)) return map;
         foreach (var pl in XDocument.Load(modelSettings).Descendants("plate"))
         {
             string? Meta(XElement el, string key) => el.Elements("metadata").FirstOrDefault(m => (string?)m.Attribute("key") == key)?.Attribute("value")?.Value;
             if (!int.TryParse(Meta(pl, "plater_id"), out var id)) continue;
             foreach (var mi in pl.Elements("model_instance"))
-                if (Meta(mi, "object_id") is { } oid) map.TryAdd(oid, id);
+                if (Meta(mi, "object_id") is { } oid && int.TryParse(Meta(mi, "instance_id") ?? "0", out var ii)) map.TryAdd((oid, ii), id);
         }
         return map;
     }

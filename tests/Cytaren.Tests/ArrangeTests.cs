@@ -235,13 +235,45 @@ public class ArrangeTests : IDisposable
     }
 
     [Fact]
-    public void PlatePictureDrawsAPng()
+    public void SavingRedrawsEveryInstanceOnThePlatePicture()
     {
-        var p = ArrangeProject.Load(MakeProject(dir, "picture.3mf", 1, (1, 60, 60), (1, 150, 150)));
-        var png = Path.Combine(dir, "plate.png");
-        PlatePicture.Save(p, 1, png, 400);
-        using var img = System.Drawing.Image.FromFile(png);
-        Assert.Equal(400, img.Width);
+        var path = MakeProject(dir, "picture.3mf", 1, (1, 60, 60), (1, 150, 150), (1, 60, 150));
+        using (var z = ZipFile.Open(path, ZipArchiveMode.Update))
+        {
+            // Cube 2's placement becomes a second instance of cube 1, as the slicer's "add instance" writes it.
+            string Read(string e) { using var r = new StreamReader(z.GetEntry(e)!.Open()); return r.ReadToEnd(); }
+            void Put(string e, string text) { z.GetEntry(e)!.Delete(); using var w = new StreamWriter(z.CreateEntry(e).Open()); w.Write(text); }
+            Put("3D/3dmodel.model", Read("3D/3dmodel.model").Replace("<item objectid=\"3\"", "<item objectid=\"2\""));
+            Put("Metadata/model_settings.config", Read("Metadata/model_settings.config").Replace(
+                "value=\"3\"/>\n      <metadata key=\"instance_id\" value=\"0\"", "value=\"2\"/>\n      <metadata key=\"instance_id\" value=\"1\""));
+            using var blank = new System.Drawing.Bitmap(256, 256);
+            using (var w = z.CreateEntry("Metadata/top_1.png").Open()) blank.Save(w, System.Drawing.Imaging.ImageFormat.Png);
+        }
+        var p = ArrangeProject.Load(path);
+        p.Items[0].X += 10;
+        var saved = Path.Combine(dir, "saved.3mf");
+        Assert.Equal(1, ArrangeWriter.Write(p, saved, redrawThumbnails: true).PlatesRedrawn);
+        using var zr = ZipFile.OpenRead(saved);
+        using var img = new System.Drawing.Bitmap(zr.GetEntry("Metadata/top_1.png")!.Open());
+        // Each cube is a patch of drawn pixels of its own: count them by flood fill.
+        var seen = new bool[img.Width, img.Height];
+        var bg = img.GetPixel(0, 0);
+        int shapes = 0;
+        for (int x = 0; x < img.Width; x++)
+            for (int y = 0; y < img.Height; y++)
+            {
+                if (seen[x, y] || img.GetPixel(x, y) == bg) continue;
+                shapes++;
+                var todo = new Stack<(int, int)>(new[] { (x, y) });
+                while (todo.TryPop(out var q))
+                {
+                    var (u, v) = q;
+                    if (u < 0 || v < 0 || u >= img.Width || v >= img.Height || seen[u, v] || img.GetPixel(u, v) == bg) continue;
+                    seen[u, v] = true;
+                    todo.Push((u + 1, v)); todo.Push((u - 1, v)); todo.Push((u, v + 1)); todo.Push((u, v - 1));
+                }
+            }
+        Assert.Equal(3, shapes);
     }
 
     [Fact]
