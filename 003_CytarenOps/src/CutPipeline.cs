@@ -188,6 +188,7 @@ public static class CutPipeline
                 res.OutputPaths.Add(path);
                 log?.Invoke("wrote " + path);
             }
+            if (js.WriteAssembledView) WriteAssembled(ws, js, res, log);
         }
         if (!how.DeferExtras) CheckThinWalls(res, js, log, ct);
         progress?.Invoke(1, "Done");
@@ -721,6 +722,40 @@ public static class CutPipeline
             js.OutputPath = output;
             for (int i = 0; i < here.Count; i++) (here[i].Plate, here[i].Tx, here[i].Ty) = was[i];
         }
+    }
+
+    /// <summary>Every finished piece put back where it belongs in the model, on one plate, as `output.assembled.3mf`.</summary>
+    static void WriteAssembled(Workspace ws, JobSettings js, BuildResult res, Action<string> log)
+    {
+        // the pieces as the assembly picture takes them, the turn for printing undone
+        var pieces = res.Pieces.Where(q => !q.IsPins && !q.IsCoupon && q.Src != null).Select(pc =>
+        {
+            var R = pc.Rot;
+            var back = new Piece { Name = pc.Name, Src = pc.Src, S = pc.S, Plate = 0, Extra = pc.Extra, Parts = pc.Parts.Select(p => new OutPart
+                { Src = p.Src, M = R == null ? p.M : p.M.Transformed([R[0], R[1], R[2], R[3], R[4], R[5], R[6], R[7], R[8], 0, 0, 0]) }).ToList() };
+            back.UpdateBox();
+            return back;
+        }).ToList();
+        if (pieces.Count == 0) return;
+        // the model, scaled, stands in the middle of the plate
+        var lo = Enumerable.Range(0, 3).Select(k => pieces.Min(pc => pc.S * pc.Mn[k])).ToArray();
+        var hi = Enumerable.Range(0, 3).Select(k => pieces.Max(pc => pc.S * pc.Mx[k])).ToArray();
+        foreach (var pc in pieces)
+        {
+            pc.Tx = pc.S * pc.C[0] + js.BedW / 2 - (lo[0] + hi[0]) / 2;
+            pc.Ty = pc.S * pc.C[1] + js.BedD / 2 - (lo[1] + hi[1]) / 2;
+            pc.Tz = pc.S * pc.C[2] - lo[2];
+        }
+        string output = js.OutputPath;
+        bool guide = js.WriteAssemblyGuide;
+        try
+        {
+            js.OutputPath = Path.ChangeExtension(output, null) + ".assembled.3mf";
+            js.WriteAssemblyGuide = false;
+            Writer.Write(ws, js, new BuildResult { Pieces = pieces, Plates = 1 });
+            log?.Invoke("wrote " + js.OutputPath);
+        }
+        finally { js.OutputPath = output; js.WriteAssemblyGuide = guide; }
     }
 
     /// <summary>The number painted on both faces of a joint, at a free spot of the face, or null when none is free.</summary>

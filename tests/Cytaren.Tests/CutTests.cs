@@ -72,6 +72,35 @@ public class CutTests : IDisposable
         Assert.True(check.Errors == 0, string.Join("\n", check.Lines));
         Assert.Equal(3, Workspace.Open(js.OutputPath, null).Objects.Count);
         Assert.True(File.Exists(Path.ChangeExtension(js.OutputPath, ".assembly.txt")));
+        Assert.False(File.Exists(Path.ChangeExtension(js.OutputPath, ".assembled.3mf")));
+    }
+
+    [Fact]
+    public void TheAssembledViewPutsEveryPieceBackInThePlaceItHasInTheModel()
+    {
+        var (ws, js) = Job();
+        var info = ws.Info(ws.Objects[0].Id);
+        js.Objects[0].Planes.Add(new PlaneSpec { Axis = 0, Pos = info.Mn[0] + 20 });
+        js.WriteAssembledView = true;
+        js.SourcePath = ws.SourcePath;
+        var file = Path.Combine(dir, "three.json");
+        js.Save(file);
+        Assert.Equal(0, Cytaren.Cli.Program.Main(["cut", "--job", file, "--output", js.OutputPath]));
+
+        var root = Path.Combine(dir, "assembled");
+        ZipFile.ExtractToDirectory(Path.ChangeExtension(js.OutputPath, ".assembled.3mf"), root);
+        var objs = Project.Load(root);
+        Assert.Equal(3, objs.Count);
+        var placed = objs.SelectMany(o => o.Comps.Select(c => Project.GetMesh(root, c).Transformed(c.M).Transformed(o.ItemM))).ToList();
+        Assert.All(placed, m => Assert.Equal(0, m.OpenEdges()));
+        var lo = new[] { 1e9, 1e9, 1e9 }; var hi = new[] { -1e9, -1e9, -1e9 };
+        foreach (var m in placed)
+        {
+            m.BBox(out var a, out var b);
+            for (int k = 0; k < 3; k++) { lo[k] = Math.Min(lo[k], a[k]); hi[k] = Math.Max(hi[k], b[k]); }
+        }
+        // the 90 x 40 x 30 block at 200 %
+        Assert.Equal(new[] { 180.0, 80, 60 }, Enumerable.Range(0, 3).Select(k => Math.Round(hi[k] - lo[k], 1)));
     }
 
     [Fact]
