@@ -3,7 +3,9 @@
 // 001_CytarenCore/src/ToolBool.cs (Core.Solid) declares, with the same signatures,
 // struct layouts (MeshOptions, ManifoldPair) and enum orders (Err, Op, Fill).
 // The geometry is handed to CGAL (Debian's libcgal-dev): Polygon_mesh_processing
-// corefinement for the booleans, a constrained Delaunay triangulation for polygons,
+// corefinement for the booleans (in exact constructions: a boolean's result keeps its
+// exact points for the next boolean and reports them rounded, so solids that share
+// faces or edges give a closed result), a constrained Delaunay triangulation for polygons,
 // edge collapse for simplify, box intersection for min gap. Level sets are meshed
 // by marching tetrahedra. Every triangle keeps its provenance (run original id,
 // run transform, face id) through all operations, as Manifold's MeshGL reports it.
@@ -11,6 +13,7 @@
 // Manifold beyond what Core.Solid reads back.
 
 #include <CGAL/Exact_predicates_inexact_constructions_kernel.h>
+#include <CGAL/Exact_predicates_exact_constructions_kernel.h>
 #include <CGAL/Surface_mesh.h>
 #include <CGAL/Polygon_mesh_processing/corefinement.h>
 #include <CGAL/Constrained_Delaunay_triangulation_2.h>
@@ -48,6 +51,7 @@
 namespace {
 
 typedef CGAL::Exact_predicates_inexact_constructions_kernel K;
+typedef CGAL::Exact_predicates_exact_constructions_kernel EK;
 typedef K::Point_3 P3;
 typedef CGAL::Surface_mesh<P3> SM;
 typedef SM::Face_index FI;
@@ -74,6 +78,7 @@ struct Manifold
     std::vector<uint32_t> run;      // per triangle: index into runs
     std::vector<uint64_t> face;     // per triangle: face id in its original
     std::vector<Run> runs;
+    std::vector<EK::Point_3> E;     // per vertex, the exact point a boolean made (empty: V is exact)
     int status = None;
     size_t NT() const { return T.size() / 3; }
 };
@@ -132,6 +137,7 @@ void Normalize(Manifold& m)
             {
                 vmap[v] = (int64_t)(o.V.size() / 3);
                 o.V.insert(o.V.end(), m.V.begin() + 3 * v, m.V.begin() + 3 * v + 3);
+                if (!m.E.empty()) o.E.push_back(m.E[v]);
             }
             o.T.push_back((uint64_t)vmap[v]);
         }
@@ -226,6 +232,7 @@ int CheckAndSplit(Manifold& m, bool around = false)
         {
             nvid = m.V.size() / 3;
             m.V.insert(m.V.end(), {m.V[3 * v], m.V[3 * v + 1], m.V[3 * v + 2]});
+            if (!m.E.empty()) m.E.push_back(m.E[v]);
         }
         vseen[v] = 1;
         // Walk the fan: the next corner at v is where the twin of the half-edge entering v starts.
@@ -287,6 +294,22 @@ SM ToSM(const Manifold& m, uint64_t base)
     return tm;
 }
 
+// The points in exact form (E, or else the points), for the corefinement: its new points
+// are not rounded, so faces that lie on the other solid's surface stay on it.
+SM::Property_map<SM::Vertex_index, EK::Point_3> Exact(SM& tm, const std::vector<EK::Point_3>& E = {})
+{
+    auto e = tm.add_property_map<SM::Vertex_index, EK::Point_3>("v:exact").first;
+    for (auto v : tm.vertices()) e[v] = E.empty() ? EK::Point_3(tm.point(v).x(), tm.point(v).y(), tm.point(v).z()) : E[v.idx()];
+    return e;
+}
+
+// The points set to the exact ones, rounded.
+void Round(SM& tm)
+{
+    auto e = tm.property_map<SM::Vertex_index, EK::Point_3>("v:exact").first;
+    for (auto v : tm.vertices()) tm.point(v) = P3(CGAL::to_double(e[v].x()), CGAL::to_double(e[v].y()), CGAL::to_double(e[v].z()));
+}
+
 struct ProvEntry { uint32_t run; uint64_t face; };
 
 // Back from CGAL: prov indices pick each face's run and face id from the table.
@@ -295,12 +318,14 @@ Manifold FromSM(SM& tm, const std::vector<ProvEntry>& table, const std::vector<R
     Manifold m;
     m.runs = runs;
     auto prov = Prov(tm);
+    auto exact = tm.property_map<SM::Vertex_index, EK::Point_3>("v:exact");
     std::vector<int64_t> vmap(tm.number_of_vertices() + tm.number_of_removed_vertices(), -1);
     for (auto v : tm.vertices())
     {
         vmap[v.idx()] = (int64_t)(m.V.size() / 3);
         const P3& p = tm.point(v);
         m.V.insert(m.V.end(), {p.x(), p.y(), p.z()});
+        if (exact.second) m.E.push_back(exact.first[v]);
     }
     for (FI f : tm.faces())
     {
@@ -348,12 +373,14 @@ Manifold BooleanByPatches(const Manifold& a, const Manifold& b, int op, const st
     auto ecA = A.add_property_map<SM::Edge_index, bool>("e:cut", false).first;
     auto ecB = B.add_property_map<SM::Edge_index, bool>("e:cut", false).first;
     ProvVisitor vis;
-    PMP::corefine(A, B, CGAL::parameters::visitor(vis).edge_is_constrained_map(ecA).throw_on_self_intersection(true),
-                  CGAL::parameters::edge_is_constrained_map(ecB).throw_on_self_intersection(true));
+    PMP::corefine(A, B, CGAL::parameters::visitor(vis).edge_is_constrained_map(ecA).throw_on_self_intersection(true).vertex_point_map(Exact(A, a.E)),
+                  CGAL::parameters::edge_is_constrained_map(ecB).throw_on_self_intersection(true).vertex_point_map(Exact(B, b.E)));
+    Round(A); Round(B);
     Manifold m;
     m.runs = runs;
-    std::map<std::array<double, 3>, uint64_t> vid;
+    std::map<EK::Point_3, uint64_t> vid;
     auto keepFaces = [&](SM& tm, decltype(ecA) ec, SM& other, bool first) {
+        auto exact = tm.property_map<SM::Vertex_index, EK::Point_3>("v:exact").first;
         auto patch = tm.add_property_map<FI, std::size_t>("f:patch", 0).first;
         std::size_t np = PMP::connected_components(tm, patch, CGAL::parameters::edge_is_constrained_map(ec));
         std::vector<int> keep(np, -1);  // per patch: -1 unknown, 0 drop, 1 keep, 2 keep reversed
@@ -391,10 +418,11 @@ Manifold BooleanByPatches(const Manifold& a, const Manifold& b, int op, const st
             if (k == 0) continue;
             uint64_t tri[3];
             P3 ps[3] = {p0, p1, p2};
+            SM::Vertex_index vs[3] = {tm.source(h), tm.target(h), tm.target(tm.next(h))};
             for (int i = 0; i < 3; i++)
             {
-                auto r = vid.emplace(std::array<double, 3>{ps[i].x(), ps[i].y(), ps[i].z()}, m.V.size() / 3);
-                if (r.second) m.V.insert(m.V.end(), {ps[i].x(), ps[i].y(), ps[i].z()});
+                auto r = vid.emplace(exact[vs[i]], m.V.size() / 3);
+                if (r.second) { m.V.insert(m.V.end(), {ps[i].x(), ps[i].y(), ps[i].z()}); m.E.push_back(exact[vs[i]]); }
                 tri[i] = r.first->second;
             }
             if (k == 2) std::swap(tri[1], tri[2]);
@@ -430,15 +458,42 @@ Manifold Boolean(const Manifold& a, const Manifold& b, int op)
         SM A = ToSM(a, 0), B = ToSM(b, a.NT()), out;
         out.add_property_map<FI, uint64_t>("f:prov", 0);
         ProvVisitor vis;
-        auto np1 = CGAL::parameters::visitor(vis).throw_on_self_intersection(true);
-        auto np2 = CGAL::parameters::throw_on_self_intersection(true);
-        bool ok = op == Add ? PMP::corefine_and_compute_union(A, B, out, np1, np2)
-                : op == Subtract ? PMP::corefine_and_compute_difference(A, B, out, np1, np2)
-                : PMP::corefine_and_compute_intersection(A, B, out, np1, np2);
+        auto np1 = CGAL::parameters::visitor(vis).throw_on_self_intersection(true).vertex_point_map(Exact(A, a.E));
+        auto np2 = CGAL::parameters::throw_on_self_intersection(true).vertex_point_map(Exact(B, b.E));
+        auto npo = CGAL::parameters::vertex_point_map(Exact(out));
+        bool ok = op == Add ? PMP::corefine_and_compute_union(A, B, out, np1, np2, npo)
+                : op == Subtract ? PMP::corefine_and_compute_difference(A, B, out, np1, np2, npo)
+                : PMP::corefine_and_compute_intersection(A, B, out, np1, np2, npo);
         if (!ok) return BooleanByPatches(a, b, op, table, runs);
+        Round(out);
         return FromSM(out, table, runs);
     }
     catch (...) { Manifold e; e.status = InvalidConstruction; return e; }
+}
+
+// A boolean's result as reported: its points rounded and merged where they meet, and the
+// triangles that rounding flattened dropped (a repeated corner, or two on the same corners).
+// Left as it is where that does not close.
+Manifold Rounded(const Manifold& in)
+{
+    Manifold m = in;
+    m.E.clear();
+    std::map<std::array<double, 3>, uint64_t> first;
+    for (auto& v : m.T) v = first.emplace(std::array<double, 3>{m.V[3 * v], m.V[3 * v + 1], m.V[3 * v + 2]}, v).first->second;
+    std::map<std::array<uint64_t, 3>, size_t> pair;  // sorted corners -> an unpaired triangle on them
+    for (size_t t = 0; t < m.NT(); t++)
+    {
+        std::array<uint64_t, 3> c = {m.T[3 * t], m.T[3 * t + 1], m.T[3 * t + 2]};
+        std::sort(c.begin(), c.end());
+        auto r = pair.emplace(c, t);
+        if (r.second) continue;
+        // Both get a repeated corner, so CheckAndSplit drops them.
+        for (size_t u : {t, r.first->second}) m.T[3 * u + 1] = m.T[3 * u + 2] = m.T[3 * u];
+        pair.erase(r.first);
+    }
+    if (CheckAndSplit(m) != None) return in;
+    Normalize(m);
+    return m;
 }
 
 // ---------------------------------------------------------------- measures
@@ -492,6 +547,8 @@ Manifold Transform(const Manifold& in, const Tf& M)
         for (int k = 0; k < 3; k++) m.V[i + k] = M[k] * x + M[3 + k] * y + M[6 + k] * z + M[9 + k];
     }
     for (auto& r : m.runs) r.tf = Compose(M, r.tf);
+    EK::Aff_transformation_3 A(M[0], M[3], M[6], M[9], M[1], M[4], M[7], M[10], M[2], M[5], M[8], M[11]);
+    for (auto& p : m.E) p = A.transform(p);
     double det = M[0] * (M[4] * M[8] - M[7] * M[5]) - M[3] * (M[1] * M[8] - M[7] * M[2]) + M[6] * (M[1] * M[5] - M[4] * M[2]);
     if (det < 0)
         for (size_t t = 0; t < m.NT(); t++) std::swap(m.T[3 * t + 1], m.T[3 * t + 2]);
@@ -762,7 +819,7 @@ std::vector<Manifold> Decompose(const Manifold& m)
         {
             it = comp.emplace(r, pieces.size()).first;
             Manifold p;
-            p.V = m.V; p.runs = m.runs;
+            p.V = m.V; p.E = m.E; p.runs = m.runs;
             pieces.push_back(std::move(p));
         }
         Manifold& p = pieces[it->second];
@@ -1011,6 +1068,8 @@ EXPORT Manifold* manifold_of_meshgl64(void* mem, const MeshGL64* g)
 
 EXPORT MeshGL64* manifold_get_meshgl64(void* mem, const Manifold* m)
 {
+    Manifold rounded;
+    if (!m->E.empty()) m = &(rounded = Rounded(*m));
     MeshGL64 g;
     g.vertProps = m->V;
     g.triVerts = m->T;

@@ -194,22 +194,24 @@ public class JobsATests : IDisposable
     }
 
     [Fact]
-    public void ColorPartsSplitsThePaintedTopIntoAPartOfItsOwn()
+    public void ColorPartsSplitsThePaintedRoundSideIntoAPartOfItsOwn()
     {
-        var input = Project(("cube", Box(0, 0, 0, 20, 20, 20)));
+        var input = Project(("post", Disc(0, 8, 12, 16)));
         var root = Unzip(input);
         var o = Cytaren.Formats.Project.Load(root).Single(x => x.ItemM != null);
         var mesh = Cytaren.Formats.Project.GetMesh(root, o.Comps[0]);
-        // The top two faces painted with filament 2.
-        mesh.P[2] = mesh.P[3] = Paint.Uniform(2);
+        // The round side, the first 32 triangles, painted with filament 2.
+        for (int t = 0; t < 32; t++) mesh.P[t] = Paint.Uniform(2);
         var painted = Path.Combine(dir, "painted.3mf");
         ProjectRewrite.Write(input, painted, [new MeshEdit { ModelFile = o.Comps[0].Path, MeshId = o.Comps[0].ObjectId, Mesh = mesh, OldTriangles = mesh.NT }]);
 
         var output = Path.Combine(dir, "parts.3mf");
-        Assert.Equal(0, Cli("colorparts", "--input", painted, "--output", output, "--depth", "1"));
+        var (code, text) = CliOut("colorparts", "--input", painted, "--output", output, "--depth", "1");
+        Assert.Equal(0, code);
+        Assert.DoesNotContain("not a closed solid", text);
         var parts = Placed(output);
         Assert.Equal(2, parts.Count);
-        Assert.Equal(8000, parts.Sum(p => p.Volume()), 0);
+        Assert.Equal(mesh.Volume(), parts.Sum(p => p.Volume()), 1);
         Assert.Contains("filament 2", Entry(output, "Metadata/model_settings.config"));
     }
 
