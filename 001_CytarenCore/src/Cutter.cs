@@ -276,7 +276,13 @@ public static class Cutter
                 // moved. If just one moved, both pieces end up in the same half and that cut needs
                 // no cap. A loop's first point is a cut point on both sides, so it names both
                 // bordering pieces.
-                loops = loops.Where(l => flipPos.Contains(Find(upos, l[0])) == flipNeg.Contains(Find(uneg, l[0]))).ToList();
+                var keep = loops.Select(l => flipPos.Contains(Find(upos, l[0])) == flipNeg.Contains(Find(uneg, l[0]))).ToArray();
+                if (probe != null)
+                {
+                    probe.LoopPos = probe.LoopPos.Where((_, i) => keep[i]).ToArray();
+                    probe.LoopNeg = probe.LoopNeg.Where((_, i) => keep[i]).ToArray();
+                }
+                loops = loops.Where((_, i) => keep[i]).ToList();
                 // True where both bordering pieces moved, so that loop's cap is wound the other
                 // way; indexes match the filtered loops.
                 outerFirst = loops.Select(l => flipPos.Contains(Find(upos, l[0]))).ToArray();
