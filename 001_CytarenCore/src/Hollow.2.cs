@@ -697,15 +697,15 @@ public static class Hollow
             {
                 m.Tri(bottomRing[s], topRing[s], topRing[n]);
                 m.Tri(bottomRing[s], topRing[n], bottomRing[n]);
-                m.Tri(bc, bottomRing[n], bottomRing[s]);
-                m.Tri(tc, topRing[s], topRing[n]);
+                m.Tri(bc, bottomRing[s], bottomRing[n]);
+                m.Tri(tc, topRing[n], topRing[s]);
             }
             else
             {
                 m.Tri(bottomRing[s], bottomRing[n], topRing[n]);
                 m.Tri(bottomRing[s], topRing[n], topRing[s]);
-                m.Tri(bc, bottomRing[s], bottomRing[n]);
-                m.Tri(tc, topRing[n], topRing[s]);
+                m.Tri(bc, bottomRing[n], bottomRing[s]);
+                m.Tri(tc, topRing[s], topRing[n]);
             }
         }
         return m;
