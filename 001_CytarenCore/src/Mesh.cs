@@ -100,7 +100,16 @@ public class Mesh
         return r;
     }
     public void Translate(double dx, double dy, double dz)
-    { for (int i = 0; i < V.Count; i += 3) { V[i] += dx; V[i + 1] += dy; V[i + 2] += dz; } }
+    {
+        for (int i = 0; i < V.Count; i += 3) { V[i] += dx; V[i + 1] += dy; V[i + 2] += dz; }
+        // Re-key the weld table at the moved positions so later Vert calls match them.
+        if (weld != null)
+        {
+            var w = new Dictionary<long, int>(LongMix.I);
+            foreach (int i in weld.Values) w.TryAdd(WeldKey(V[3 * i], V[3 * i + 1], V[3 * i + 2]), i);
+            weld = w;
+        }
+    }
 
     public void BBox(out double[] mn, out double[] mx)
     {
@@ -438,7 +447,12 @@ public class Mesh
             int v = r.NV, nt = r.NT;
             r.V.AddRange(m.V);
             foreach (int i in m.T) r.T.Add(i + v);
-            r.P.AddRange(m.P);
+            if (m.P.Count > 0 || r.P.Count > 0)
+            {
+                while (r.P.Count < nt) r.P.Add(null);
+                r.P.AddRange(m.P);
+                while (r.P.Count < nt + m.NT) r.P.Add(null);
+            }
             if (m.Other != null || r.Other != null)
             {
                 r.Other = r.Other ?? new List<OtherPaint?>();
