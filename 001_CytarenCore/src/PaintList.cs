@@ -39,10 +39,10 @@ public sealed class PaintList : IEnumerable<string> {
         // map[0] stays 0 because Intern(null) returns 0. Every slot of the other table is
         // re-interned, so each of its long strings adds a slot here even if no entry uses it.
         var map = new int[other.table.Count];
-        for (int i = 0; i < other.table.Count; i++) map[i] = Intern(other.table[i]);
+        for (int i = 0; i < map.Length; i++) map[i] = Intern(other.table[i]);
         // Grow once so the copy loop below does not reallocate repeatedly.
         ids.Capacity = Math.Max(ids.Capacity, ids.Count + other.ids.Count);
-        for (int i = 0; i < other.ids.Count; i++) ids.Add(map[other.ids[i]]);
+        for (int i = 0, n = other.ids.Count; i < n; i++) ids.Add(map[other.ids[i]]);
     }
     public void AddRange(IEnumerable<string> other) {
         if (other == null) return;
