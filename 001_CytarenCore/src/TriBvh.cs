@@ -173,7 +173,10 @@ public sealed class TriBvh
         // it.
         var stack = new int[128];
         int sp = 0;
-        stack[sp++] = 0;
+        if (order.Length > 0)
+        {
+            stack[sp++] = 0;
+        }
         var vert = m.V;
         var tris = m.T;
         while (sp > 0)
@@ -324,7 +327,10 @@ public sealed class TriBvh
         int bestTri = -1;
         var stack = new int[128];
         int sp = 0;
-        stack[sp++] = 0;
+        if (order.Length > 0)
+        {
+            stack[sp++] = 0;
+        }
         var vert = m.V;
         var tris = m.T;
         var q = new double[3];
@@ -426,7 +432,10 @@ public sealed class TriBvh
         double sx = 1 / d[0], sy = 1 / d[1], sz = 1 / d[2];
         var stack = new int[128];
         int sp = 0;
-        stack[sp++] = 0;
+        if (order.Length > 0)
+        {
+            stack[sp++] = 0;
+        }
         var vert = m.V;
         var tris = m.T;
         while (sp > 0)
