@@ -267,7 +267,7 @@ public partial class MainWindow
             SyncSelectionToList(); Canvas.InvalidateVisual();
         }
         // A run that returned but put none of its copies into the project placed nothing.
-        if (o is not null && !o.Copies.Any(c => proj.Items.Contains(c)))
+        if (o is not null && proj is not null && !o.Copies.Any(c => proj.Items.Contains(c)))
         {
             // Only a step pushed by this attempt is popped, so earlier undo history is untouched.
             if (undo.Count > steps) { undo.Pop(); UpdateButtons(); }
