@@ -64,6 +64,7 @@ public static class ColorPartsPipeline
             var adds = new List<PartAdd>();
             var done = new HashSet<string>();
             var splitCache = new Dictionary<string, List<(Mesh Mesh, int Filament, string Name)>>();
+            var coreCache = new Dictionary<string, Mesh>();
             var stls = new Dictionary<string, List<Mesh>>();
             foreach (var o in objects)
             {
@@ -133,6 +134,7 @@ public static class ColorPartsPipeline
                         // cached entry. A mesh that failed the closed check never gets an entry,
                         // and later references to it add nothing.
                         splitCache[skey] = plates;
+                        coreCache[skey] = res.Core.Transformed(inv);
                         Collect(stls, oname, basef, res.Core);
                         foreach (var cs in res.Colors)
                         {
@@ -162,6 +164,8 @@ public static class ColorPartsPipeline
                     }
                     else
                     {
+                        if (coreCache.TryGetValue(skey, out var coreLoc))
+                            Collect(stls, oname, basef, coreLoc.Transformed(tfull));
                         if (splitCache.TryGetValue(skey, out var plates))
                             foreach (var (loc, f, onm) in plates)
                             {
