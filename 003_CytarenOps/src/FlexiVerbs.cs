@@ -57,7 +57,7 @@ public static class FlexiPipeline
             var mesh = MeshFile.Read(path);
             run.PartName = Path.GetFileNameWithoutExtension(path);
             var done = Build(mesh, opts, run, log);
-            if (done == null) return run;
+            if (done == null) { run.OutputPath = null; return run; }
             var all = new Core.Mesh();
             foreach (var s in done.Segments) all.Add(s);
             MeshFile.Write(run.OutputPath!, all, run.PartName);
