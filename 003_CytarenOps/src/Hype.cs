@@ -121,7 +121,7 @@ public static class Hype
         // with the defaults. It runs 2.5 mm past bailD into the link.
         var lugOutl = Poly.Round(new List<V2> { new(cx - h.BailW - 3, brow), new(cx + h.BailW + 3, brow), new(cx + h.BailW, bailD + 2.5), new(cx - h.BailW, bailD + 2.5) }, 2.5, 5);
         grey.Solids.Add(new Region(Poly.ClipBelow(art, brow - 0.6))); // grey keyline backer, clipped below the bail
-        navy.Extra.Add(Prism(new Region(face), c1, a1));
+        navy.Extra.Add(Prism(new Region(face), bz1, a1));
         // The tab runs from the bed (bz0) up to a1, through every layer below the art.
         var tab = Prism(new Region(lugOutl), bz0, a1);
         navy.Extra.Add(tab);

@@ -252,6 +252,19 @@ public class JobsATests : IDisposable
     }
 
     [Fact]
+    public void MakeSetsTheChainPendantsFaceOnItsBacker()
+    {
+        var output = Path.Combine(dir, "chain.3mf");
+        Assert.Equal(0, Cli("make", "--shape", "chain", "--output-path", output, "--donor", Donor(), "--preview", "false", "--strict-checks", "false"));
+        var root = Unzip(output);
+        var chain = Cytaren.Formats.Project.Load(root).Single();
+        var navy = chain.Comps.Single(c => chain.Parts[c.ObjectId].Get("name") == "navy");
+        var mesh = Cytaren.Formats.Project.GetMesh(root, navy).Transformed(MeshInterchange.Mul(navy.M, chain.ItemM!));
+        // Between the grey backer (0 to 3.2 mm) and the art (from 4.8 mm) the navy face fills the shield's middle.
+        Assert.Contains(Section.At(mesh, 4), ring => Clipper2Lib.Clipper.PointInPolygon(new Clipper2Lib.PointD(165, 205), ring) != Clipper2Lib.PointInPolygonResult.IsOutside);
+    }
+
+    [Fact]
     public void MakeWithoutADonorSaysSo()
     {
         var (code, _) = CliOut("make", "--shape", "pendant", "--output-path", Path.Combine(dir, "p.3mf"));
