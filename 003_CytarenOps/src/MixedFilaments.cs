@@ -64,8 +64,11 @@ public static class MixedFilaments
     /// </remarks>
     public static void Resolve(IList<FilamentSlot> slots)
     {
-        // Real filaments must have unique, non-null keys here, or ToDictionary throws.
-        var byKey = slots.Where(s => !s.IsMixed).ToDictionary(s => s.Key, s => s, StringComparer.OrdinalIgnoreCase);
+        // As in Validate, real filaments with an empty key are left out and for duplicate keys the
+        // first slot wins.
+        var byKey = slots.Where(s => !s.IsMixed && !string.IsNullOrEmpty(s.Key))
+                         .GroupBy(s => s.Key, StringComparer.OrdinalIgnoreCase)
+                         .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         foreach (var s in slots.Where(x => x.IsMixed))
         {
             // A blend whose inputs are not both real filaments is skipped and keeps its old colour
