@@ -37,7 +37,8 @@ public static class MyFilaments
     public static void Save(IEnumerable<OwnedFilament> list, string? path = null)
     {
         path ??= DefaultPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var dir = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         File.WriteAllText(path, JsonSerializer.Serialize(list.ToList(), Json));
     }
     /// <summary>
