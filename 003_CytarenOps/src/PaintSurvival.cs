@@ -45,8 +45,8 @@ public static class PaintSurvival
 
         string Say(string check, string what, string boundaries)
         {
-            // with nothing counted there is nothing to report.
-            if (Kept + Split == 0) return check + ": nothing painted";
+            // with nothing counted and nothing lost there is nothing to report.
+            if (Kept + Split == 0 && Lost == 0) return check + ": nothing painted";
             string s = string.Format(IC, "{0}: {1:N0} painted triangles kept whole, {2:N0} split", check, Kept, Split);
             if (Split > 0 && Exact) s += string.Format(IC, " ({0:N0} points sampled away from {1})", Samples, boundaries);
             if (!Exact) s += " (split paint simplified to one color per triangle, as the job asks)";
