@@ -159,9 +159,9 @@ public static class PaintVerify
                 if (p.Value.ValueKind == JsonValueKind.Array && (vectorTables.Contains(p.Name) || p.Name.StartsWith("filament_")))
                 {
                     int n = p.Value.GetArrayLength();
-                    // Lengths 8 or 10 are taken as tables still sized for the old filament count.
-                    // At most 8 names are listed.
-                    if (n == 8 || n == 10) maps.Add($"{p.Name}({n})");
+                    // Lengths 8 or 10 are taken as tables still sized for the old filament count,
+                    // unless filament_self_index's variant rows hold as many. At most 8 names are listed.
+                    if ((n == 8 || n == 10) && n != sbf.Count) maps.Add($"{p.Name}({n})");
                 }
             if (maps.Count > 0) Bad($"{maps.Count} arrays still sized for 8 filaments: {string.Join(", ", maps.Take(8))}");
             else Ok("no arrays left at the old filament count");
