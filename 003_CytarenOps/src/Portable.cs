@@ -135,8 +135,8 @@ namespace Cytaren.Ops {
                     if (nt == 0) continue;               // empty object - nothing to write
                     C.Append(vols);
                     // In the plain target, the object's default material is its own extruder minus
-                    // one.
-                    P.Append("  <object id=\"" + oid + "\" type=\"model\"" + (prusa ? "" : " pid=\"1\" pindex=\"" + (oext - 1) + "\"") +
+                    // one, clamped to the last colour.
+                    P.Append("  <object id=\"" + oid + "\" type=\"model\"" + (prusa ? "" : " pid=\"1\" pindex=\"" + (Math.Min(oext, extColors.Count) - 1) + "\"") +
                         ">\n   <mesh>\n    <vertices>\n" + vp + "    </vertices>\n    <triangles>\n" + tr +
                         "    </triangles>\n   </mesh>\n  </object>\n");
                     // The build item carries the placement, since volumes only baked their
