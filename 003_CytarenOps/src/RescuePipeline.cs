@@ -154,7 +154,7 @@ public static class RescuePipeline
         mesh.BBox(out var lo, out var hi);
         // For a 40 mm tall model with HeightMm 120, s = 3.
         double s =
-            job.HeightMm  > 0 ? job.HeightMm  / (hi[2] - lo[2]) :
+            job.HeightMm  > 0 && hi[2] > lo[2] ? job.HeightMm  / (hi[2] - lo[2]) :
             job.LongestMm > 0 ? job.LongestMm / Math.Max(hi[0]-lo[0], Math.Max(hi[1]-lo[1], hi[2]-lo[2])) : 1;
 
         // The centre comes from the unscaled box, so x and y end centred on the origin and the
