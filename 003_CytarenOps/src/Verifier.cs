@@ -174,7 +174,7 @@ public static class Verifier {
                 if (notes > 0) {
                     // Open edges become only a note when there are no more than the source model
                     // already had under the same name.
-                    if (inheritedOpen != null && inheritedOpen.TryGetValue(o.Name, out int already) && notes <= already)
+                    if (inheritedOpen != null && o.Name != null && inheritedOpen.TryGetValue(o.Name, out int already) && notes <= already)
                         rep.Lines.Add($"NOTE {o.Name}: {notes} open edges, all already open in the source model");
                     else { rep.Lines.Add($"ERROR {o.Name}: open edges {notes}"); rep.Errors++; }
                 }
