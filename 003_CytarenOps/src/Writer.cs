@@ -66,7 +66,7 @@ public static class Writer
     public static string LoadProjectSettings(Workspace ws, JobSettings js)
     {
         var src = js.SettingsSourcePath;
-        if (!string.IsNullOrEmpty(src) && File.Exists(src))
+        if (!string.IsNullOrEmpty(src) && UnusableSettingsSource(js) == null)
         {
             if (src.EndsWith(".3mf", StringComparison.OrdinalIgnoreCase))
             {
@@ -177,7 +177,7 @@ public static class Writer
             var tr = string.Join(" ", new[] { pc.S * tx, pc.S * ty, 0.0, -pc.S * ty, pc.S * tx, 0.0, 0.0, 0.0, pc.S, pc.Tx, pc.Ty, tz }.Select(Project.F));
             // the container object referencing its parts
             d1.Append("  <object id=\"" + compObj + "\" p:UUID=\"" + Guid8(compObj, 0x61cb) + "\" type=\"model\">\n   <components>\n");
-            modelCfg.Append("  <object id=\"" + compObj + "\">\n    <metadata key=\"name\" value=\"" + X(pc.Name) + "\"/>\n    <metadata key=\"extruder\" value=\"" + X(pc.Src.Extruder ?? "1") + "\"/>\n");
+            modelCfg.Append("  <object id=\"" + compObj + "\">\n    <metadata key=\"name\" value=\"" + X(pc.Name) + "\"/>\n    <metadata key=\"extruder\" value=\"" + X(pc.Src?.Extruder ?? "1") + "\"/>\n");
             // source object metadata
             if (js.FullProjectRules && pc.Src != null)
                 foreach (var kv in pc.Src.Meta) if (!pc.Extra.ContainsKey(kv.Key)) modelCfg.Append("    <metadata key=\"" + X(kv.Key) + "\" value=\"" + X(kv.Value) + "\"/>\n");

@@ -55,6 +55,9 @@ public class CutTests : IDisposable
     public void BuildWritesAScaledCutProjectThatPassesItsCheck()
     {
         var (ws, js) = Job();
+        // A settings project that can't be read gives way to the project's own settings.
+        js.SettingsSourcePath = Path.Combine(dir, "broken.3mf");
+        File.WriteAllText(js.SettingsSourcePath, "not a zip");
         var res = CutPipeline.Run(ws, js, Path.Combine(dir, "preview"), true, null, null, default);
 
         var pieces = res.Pieces.Where(p => !p.IsPins).ToList();
