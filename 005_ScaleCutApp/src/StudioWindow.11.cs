@@ -144,6 +144,7 @@ public partial class StudioWindow : Window
                 }), cell, colors, out double[] mn, out double[] mx);
                 return Tuple.Create(pc, model, mn, mx);
             }).ToList());
+            if (ver != sceneVersion) return;
             // Where every piece sits between 0 and the exploded size, and the way it slides apart
             // — computed once, so moving the slider is a change of the offsets and no more.
             var lo = new[] { 1e30, 1e30, 1e30 };
