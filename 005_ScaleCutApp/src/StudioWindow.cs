@@ -220,7 +220,7 @@ public partial class StudioWindow
                 string.Format(IC, "and all of the model in them but the pin holes: {0:0.00} of {1:0.00} cm3",
                     pieceVol, br.ExpectedVolumeCm3));
             var heights = br.Pieces.Where(p => !p.IsPins && !p.IsCoupon).Select(p => p.SizeZ).OrderBy(x => x).ToList();
-            check(heights.Count == 2 && Math.Abs(heights[0] - 15 * S) < 0.05 && Math.Abs(heights[1] - 28 * S) < 0.05,
+            check(heights.Count == 2 && Math.Abs(heights[0] - 12 * S) < 0.05 && Math.Abs(heights[1] - 28 * S) < 0.05,
                 "one piece " + (heights.Count > 0 ? heights[0].ToString("0.##", IC) : "?") + " mm tall, the other "
                 + (heights.Count > 1 ? heights[1].ToString("0.##", IC) : "?") + " mm");
         }
