@@ -190,7 +190,8 @@ public sealed class AppSettings {
     public void Save() {
         try {
             var p = PathOf();
-            Directory.CreateDirectory(Path.GetDirectoryName(p));
+            var dir = Path.GetDirectoryName(p);
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(p, System.Text.Json.JsonSerializer.Serialize(this, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         } catch (Exception ex) { App.LogError(ex); }
     }
