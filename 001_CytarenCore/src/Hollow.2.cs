@@ -90,7 +90,7 @@ public static class Hollow
                 // A fixed pseudo-random value in [0, 1) per voxel index: the top 24 bits of a
                 // mixed hash, divided by 2^24. The same model therefore always gets the same
                 // values.
-                Func<long, float> jit = i2 => { ulong q = (ulong)i2 * 0x9E3779B97F4A7C15UL; q = (q ^ (q >> 31)) * 0xBF58476D1CE4E5B9UL; return (float)((q ^ (q >> 29)) >> 40) / 16777216f; };
+                Func<long, float> jit = i2 => { ulong q = (ulong)i2 * 0x9E3779B97F4A7C15UL; q = (q ^ (q >> 31)) * 0xBF58476D1CE4E5B9UL; return ((q ^ (q >> 29)) >> 40) / 16777216f; };
                 for (long i = 0; i < cells; i++)
                 {
                     // Cavity voxels next to the filled-in region get a distance counted from it

@@ -64,10 +64,10 @@ public partial class App : Application {
         string label = null;
         if (c is ButtonBase b) {
             if (b.Content is string) return;           // the button already reads its own words
-            label = (b as FrameworkElement).ToolTip as string ?? FirstText(b.Content as DependencyObject);
+            label = b.ToolTip as string ?? FirstText(b.Content as DependencyObject);
         } else if (c is Selector || c is TextBoxBase || c is RangeBase) {
             // Other control types are left unnamed.
-            label = LabelBefore(c) ?? (c as FrameworkElement).ToolTip as string;
+            label = LabelBefore(c) ?? c.ToolTip as string;
         }
         if (!string.IsNullOrEmpty(label)) AutomationProperties.SetName(c, label);
     }

@@ -109,7 +109,7 @@ public partial class MainWindow
  {
   var s = new Snapshot { Items = proj!.Items.ToList(), Plates = proj.Plates.ToList() };
   foreach (var i in proj.Items)
-   s.Poses[i] = new[] { i.X, i.Y, i.Angle, (double)i.Plate, i.Placed ? 1.0 : 0, i.LockPosition ? 1.0 : 0, i.LockRotation ? 1.0 : 0 };
+   s.Poses[i] = new[] { i.X, i.Y, i.Angle, i.Plate, i.Placed ? 1.0 : 0, i.LockPosition ? 1.0 : 0, i.LockRotation ? 1.0 : 0 };
   foreach (var p in proj.Plates)
   {
    // Maps is cloned so later edits to the plate's array do not reach the snapshot.

@@ -41,8 +41,8 @@ public partial class MainWindow : Window
 			log.Add("open: " + StatusText.Text);
 
 			// Pack, then spread. Each step logs the status, the card and the check.
-			((ToggleButton)ScopePlate).IsChecked = true;
-			((ToggleButton)GoalPack).IsChecked = true;
+			ScopePlate.IsChecked = true;
+			GoalPack.IsChecked = true;
 			if (await RunArrange(Request()) is null) throw new Exception("arrange failed");
 			await Task.Delay(300);
 			Shot(outDir, "02_arranged.png");
@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 			// last such step that failed.
 			if (lastCheck is { Errors: > 0 }) { rc = 2; log.Add("ERRORS after arrange"); }
 
-			((ToggleButton)GoalSpread).IsChecked = true;
+			GoalSpread.IsChecked = true;
 			await RunArrange(Request());
 			await Task.Delay(300);
 			Shot(outDir, "03_spread.png");
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 			log.Add("spread card: " + CardText());
 			if (lastCheck is { Errors: > 0 }) { rc = 2; log.Add("ERRORS after spread"); }
 
-			((ToggleButton)GoalPack).IsChecked = true;
+			GoalPack.IsChecked = true;
 			var first = Canvas.OnPlate.FirstOrDefault();
 			if (first != null)
 			{
@@ -84,9 +84,9 @@ public partial class MainWindow : Window
 			int count0 = Canvas.OnPlate.Count();
 			Canvas.Selection.Clear();
 			SyncSelectionToList();
-			((ToggleButton)GoalMost).IsChecked = true;
-			((Selector)MostCombo).SelectedIndex = 1;
-			((ToggleButton)MostSpreadCheck).IsChecked = true;
+			GoalMost.IsChecked = true;
+			MostCombo.SelectedIndex = 1;
+			MostSpreadCheck.IsChecked = true;
 			var outMost = await RunArrange(Request(),
 				"Filling plate " + Canvas.PlateId + "...");
 			await Task.Delay(300);
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
 			if (Canvas.OnPlate.Count() != count0)
 				{ rc = 3; log.Add("undo after print the most: " + Canvas.OnPlate.Count() + " objects, not " + count0); }
 
-			((ToggleButton)GoalPack).IsChecked = true;
+			GoalPack.IsChecked = true;
 
 			// The update check must read the version it is handed and keep
 			// an odd page out.
@@ -236,8 +236,8 @@ public partial class MainWindow : Window
 
 			// Pack onto the fewest plates; every plate must check clean and
 			// every object must be on a plate.
-			((ToggleButton)ScopeFewest).IsChecked = true;
-			((ToggleButton)GoalPack).IsChecked = true;
+			ScopeFewest.IsChecked = true;
+			GoalPack.IsChecked = true;
 			var outPack = await RunArrange(Request());
 			check(outPack is not null, "packed onto the fewest plates: " + StatusText.Text);
 			// Every plate is checked, since fewest plates may use more than one.

@@ -188,7 +188,7 @@ public partial class MainWindow
             var scale = PresentationSource.FromVisual(win) is { } s ? 96 * s.CompositionTarget.TransformToDevice.M11 : 96;
             // Only the window's content is drawn, not its frame. Content that is not a
             // FrameworkElement throws here, and the error is logged rather than stopping the test.
-            var card = (FrameworkElement)((System.Windows.Controls.ContentControl)win).Content;
+            var card = (FrameworkElement)win.Content;
             var bitmap = new RenderTargetBitmap((int)Math.Ceiling(card.ActualWidth * scale / 96), (int)Math.Ceiling(card.ActualHeight * scale / 96), scale, scale, System.Windows.Media.PixelFormats.Pbgra32);
             bitmap.Render(card);
             var encoder = new PngBitmapEncoder();

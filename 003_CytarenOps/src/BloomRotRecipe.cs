@@ -300,7 +300,7 @@ public sealed class BloomRotRecipe : PaintRecipe
             // The order decides priority: seed beats berry, which beats socket. Teeth apply only
             // where none of those is set, and highlight only on latte. Outline comes next, and the
             // back surface always wins last.
-            byte lb = Base[v]; byte col = (byte)(lb == 1 ? Charcoal : lb == 2 ? Cocoa : lb == 3 ? Green : Latte);
+            byte lb = Base[v]; byte col = lb == 1 ? Charcoal : lb == 2 ? Cocoa : lb == 3 ? Green : Latte;
             byte sem = lb == 1 ? (byte)14 : lb == 2 ? (byte)6 : lb == 3 ? (byte)5 : (byte)7;
             if (col == Charcoal && P["black_to_choc"] > 0) col = Choc;
             if (SocketMask[v]) { col = Charcoal; sem = EyeMask[v] ? (byte)1 : (byte)2; }

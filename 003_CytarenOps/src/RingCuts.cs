@@ -81,7 +81,7 @@ public static class RingCuts
             // and FlipNeg are indexed by the component order the probe in Plan saw, so both Split
             // calls need the same mesh and plane.
             var split = Cutter.Split(w.Key, F.N, F.D, true, $"CAP:{k}",
-                r.FlipPos == null ? null : (Func<bool, List<int>, List<double>, bool>)((isPos, tris, V) =>
+                r.FlipPos == null ? null : ((isPos, tris, V) =>
                     isPos ? r.FlipPos![nextPos++] : r.FlipNeg![nextNeg++]),
                 null);
             if (split.Neg.NT > 0) nw.Add(new KeyValuePair<Mesh, int>(split.Neg, w.Value));
@@ -469,7 +469,7 @@ public static class RingCuts
     private static void DecideCell(List<Item> items, List<Ring> rings, List<Node> all, RingPlan plan, double touch)
     {
         // Open shells have neither node array and contribute no nodes.
-        var nodes = items.SelectMany(it => it.WholeNode >= 0 ? (IEnumerable<int>)new[] { it.WholeNode }
+        var nodes = items.SelectMany(it => it.WholeNode >= 0 ? new[] { it.WholeNode }
             : (it.PosNode ?? new int[0]).Concat(it.NegNode ?? new int[0])).Select(i => all[i]).ToList();
 
         // a rejected cut grows the blocked set, so this terminates

@@ -71,8 +71,8 @@ public static class MeshInterchange
             }
             uint count = BitConverter.ToUInt32(b, 80);
             // The size is computed in long so a count near the uint limit cannot overflow.
-            long need0 = 84L + 50L * (long)count;
-            if ((long)b.Length < need0)
+            long need0 = 84L + 50L * count;
+            if (b.Length < need0)
             {
                 throw new InvalidDataException(
                     Path.GetFileName(path) + " claims " + count.ToString("N0", CultureInfo.InvariantCulture)

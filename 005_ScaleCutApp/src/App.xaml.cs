@@ -108,7 +108,7 @@ public partial class App : Application
             string? last = null;
             foreach (var ch in LogicalTreeHelper.GetChildren(parent))
             {
-                if (ch == (object)c) break;
+                if (ch == c) break;
                 if (ch is TextBlock tb && !string.IsNullOrEmpty(tb.Text)) last = tb.Text;
             }
             if (last != null) return last;

@@ -215,7 +215,7 @@ async Task SelfTest(string jobPath, string outDir)
     var about = BuildAboutWindow();
     about.Show();
     await Task.Delay(800);
-    Snap(Path.Combine(outDir, "10_about.png"), (FrameworkElement)((ContentControl)about).Content);
+    Snap(Path.Combine(outDir, "10_about.png"), (FrameworkElement)about.Content);
     about.Close();
     LogAsync("selftest: version " + AppVersion + ", build " + BuildDate + ", result " + (rc == 0 ? "OK" : "FAILED (" + rc + ")"));
     FlushLog();

@@ -96,7 +96,7 @@ public partial class StudioWindow
             int fi = faces.IndexOf(faces.OrderByDescending(f => f.AreaMm2).First());
             win.ShowFace(fi); await Task.Delay(400);                    // laid out, and the pins drawn
             ConnectorWindow.FaceState st = win.Current; MateFace face = st.Face; ConnectorWindow.FaceView cv = win.Canvas;
-            Snap(Path.Combine(outDir, "1_face_automatic.png"), ((ContentControl)win).Content as FrameworkElement);
+            Snap(Path.Combine(outDir, "1_face_automatic.png"), win.Content as FrameworkElement);
             check(!st.ByHand && same(st.Pins, face.Auto) && st.Bad == 0, "the face starts automatic, with the " + face.Auto.Count + " connector(s) a run would give it, all of them fitting");
             check(cv.ActualWidth > 200 && cv.Zoom > 0, string.Format(IC, "the face is drawn ({0:0} x {1:0} px, {2:0.##} px to the mm)", cv.ActualWidth, cv.ActualHeight, cv.Zoom / face.S));
             // Click: a free spot grows one connector
@@ -200,7 +200,7 @@ public partial class StudioWindow
             // spot takes.
             if (face.Sizes.Count > 1) { win.ChooseSize(smallest); check(added.Size == smallest, "picking a size changes the selected connector to " + face.SizeNamed(smallest).Label); win.ChooseSize(null); }
             await Task.Delay(300);
-            Snap(Path.Combine(outDir, "2_face_by_hand.png"), ((ContentControl)win).Content as FrameworkElement);
+            Snap(Path.Combine(outDir, "2_face_by_hand.png"), win.Content as FrameworkElement);
             // This only runs when the face had automatic pins. Removing one brings the count from
             // n0 + 1 back to n0.
             if (n0 > 0)
@@ -243,7 +243,7 @@ public partial class StudioWindow
             // Locked null still gives 0 + 1 > 0, so 2 faces.
             check(changed == 1 + (emptied >= 0 && faces[emptied].Auto.Count + (faces[emptied].Locked == null ? 1 : 0) > 0 ? 1 : 0), changed + " face(s) count as changed");
             await Task.Delay(300);
-            Snap(Path.Combine(outDir, "3_before_done.png"), ((ContentControl)win).Content as FrameworkElement);
+            Snap(Path.Combine(outDir, "3_before_done.png"), win.Content as FrameworkElement);
             // Done: the job keeps the pins, undoably
             int undoBefore = undo.Count;
             win.Accept();

@@ -255,7 +255,7 @@ public partial class StudioWindow : Window
         suppressSelection = true;
         var match = PrinterPreset.All.FirstOrDefault(p => p.Name == job.PrinterName);
         // The cast gives both branches of the conditional the type object.
-        presetCombo!.SelectedItem = match != null ? (object)match : presetCombo.Items[0];
+        presetCombo!.SelectedItem = match != null ? match : presetCombo.Items[0];
         suppressSelection = false;
     }
     FrameworkElement BuildExportStep()

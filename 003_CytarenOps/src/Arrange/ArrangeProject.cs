@@ -405,7 +405,7 @@ public sealed class ArrangeProject
                 // 1, row 2, column 3 is 16 + 8 + 3 = 27. When the array holds one matrix only,
                 // every nozzle falls back to it; missing entries read 300 and the diagonal is
                 // always 0.
-                mat[i, j] = i == j ? 0 : idx < m.Length ? (double)m[idx] : (i * f2 + j < m.Length ? m[i * f2 + j] : 300);
+                mat[i, j] = i == j ? 0 : idx < m.Length ? m[idx] : (i * f2 + j < m.Length ? m[i * f2 + j] : 300);
             }
             fs.Matrix.Add(mat);
         }

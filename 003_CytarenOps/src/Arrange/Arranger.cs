@@ -489,7 +489,7 @@ public static class Arranger
         // The tower stays where the packing put it
         mapP.Tower = from.HasTower
             ? TowerBox(plate, new[] { from.TowerX, from.TowerY }, new[] { from.TowerW, from.TowerD }, from.TowerBrim)
-            : (Box?)null;
+            : null;
         mapP.KeepOuts = req.KeepLoadLineClear && pr.LoadLine.HasValue
             ? pr.KeepOuts.Concat(new[] { new KeepOut { Name = "Load line", Area = pr.LoadLine.Value } }).ToList()
             : pr.KeepOuts;
@@ -766,7 +766,7 @@ public static class Arranger
         Func<int[]?, double[]?, PlateProblem> problem = (map, tw) => new PlateProblem
         {
             Printer = pr, Movable = movable, Fixed = fixedItems, Optional = optional, Map = map, Sets = sets,
-            Tower = tw == null ? (Box?)null : TowerBox(plate, tw, tsize, tbrim),
+            Tower = tw == null ? null : TowerBox(plate, tw, tsize, tbrim),
             KeepOuts = req.KeepLoadLineClear && pr.LoadLine.HasValue ? pr.KeepOuts.Concat(new[] { new KeepOut { Name = "Load line", Area = pr.LoadLine.Value } }).ToList() : pr.KeepOuts
         };
         // The fixed objects' outlines, which the tower must keep its gap from

@@ -63,7 +63,7 @@ namespace Cytaren.Ops.Arrange
             if (ch == null) return;
             PlateInfo plate = ch.Plate; PackResult res = ch.Result;
             // The tower box runs from its corner to corner plus width and depth.
-            Box? tower = ch.HasTower ? new Box(ch.TowerX, ch.TowerY, ch.TowerX + ch.TowerW, ch.TowerY + ch.TowerD) : (Box?)null;
+            Box? tower = ch.HasTower ? new Box(ch.TowerX, ch.TowerY, ch.TowerX + ch.TowerW, ch.TowerY + ch.TowerD) : null;
             Choice(plate, res, tower, false);
         }
 
