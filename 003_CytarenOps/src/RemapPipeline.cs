@@ -8,7 +8,7 @@ using Clipper2Lib;
 
 namespace Cytaren.Ops;
 
-#if false // RemapPart and RemapInventory stand in Ops.2.cs (the copy the build uses)
+#if false // RemapPart and RemapInventory stand in Remap.cs (the copy the build uses)
 /// <summary>One model part and the filament array its paint uses.</summary>
 public sealed class RemapPart
 {
