@@ -174,7 +174,7 @@ public partial class MainWindow : Window
         var created = proj.AddPlate();
         if (created == null)
         {
-            Status("A project holds at most " + 36
+            Status("A project holds at most " + ProjectFile.MaxPlates
                 + " plates: Bambu Studio's command line opens no more.");
             return;
         }
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
             menu.Items.Add(new Separator());
         // Disabled once the project has 36 plates, the limit the status reports when no plate can
         // be added.
-        var add = new MenuItem() { Header = "A new plate", IsEnabled = proj.Plates.Count < 36 };
+        var add = new MenuItem() { Header = "A new plate", IsEnabled = proj.Plates.Count < ProjectFile.MaxPlates };
         add.Click += async (_, _) => await MoveSelectionTo(null);
         menu.Items.Add(add);
         menu.IsOpen = true;
@@ -333,7 +333,7 @@ public partial class MainWindow : Window
         target ??= proj.AddPlate();
         if (target == null)
         {
-            Status("A project holds at most " + 36 + " plates.");
+            Status("A project holds at most " + ProjectFile.MaxPlates + " plates.");
             return false;
         }
         foreach (var it in sel)
