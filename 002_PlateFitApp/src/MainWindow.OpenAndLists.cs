@@ -214,9 +214,8 @@ public partial class MainWindow : Window
             DockPanel.SetDock(badge, Dock.Left);
             row.Children.Add(badge);
             var count = new TextBlock { Text = items.Count + (items.Count == 1 ? " object" : " objects"), Style = (Style)FindResource("Muted"), VerticalAlignment = VerticalAlignment.Center };
-            var cb = count;
-            DockPanel.SetDock(cb, Dock.Right);
-            row.Children.Add(cb);
+            DockPanel.SetDock(count, Dock.Right);
+            row.Children.Add(count);
             row.Children.Add(new TextBlock { Text = "Plate " + pl.Id + (pl.Name.Length > 0 ? " · " + pl.Name : "") + (pl.Locked ? " (locked)" : pl.IsNew ? " (new)" : ""), TextTrimming = TextTrimming.CharacterEllipsis });
             var li = new ListBoxItem { Content = row, Tag = pl };
             AutomationPropertiesHelper(li, "Plate" + pl.Id);

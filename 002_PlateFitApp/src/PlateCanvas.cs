@@ -47,9 +47,8 @@ namespace PlateFit.App
                 new LineGeometry(new Point(0, 10), new Point(10, 0))));
             // Absolute 10 px tiles keep the stripe spacing the same whatever the size of the area
             // filled.
-            var b = new DrawingBrush(g) { TileMode = TileMode.Tile, Viewport = new Rect(0, 0, 10, 10),
+            return new DrawingBrush(g) { TileMode = TileMode.Tile, Viewport = new Rect(0, 0, 10, 10),
                 ViewportUnits = BrushMappingMode.Absolute, Stretch = Stretch.None };
-            return b;
         }
 
         public ArrangeProject Project;
@@ -390,8 +389,7 @@ namespace PlateFit.App
                 var it = dd.It;
                 if (it.Design.Measured == null
                     || !it.Design.Measured.TryGetValue(SupportProbe.Key(dd.Angle), out var rings)) continue;
-                var halo = it.Design;
-                var key = Tuple.Create(halo, SupportProbe.Key(dd.Angle));
+                var key = Tuple.Create(it.Design, SupportProbe.Key(dd.Angle));
                 if (!haloCache.TryGetValue(key, out var g))
                     haloCache[key] = g = Build(rings);
                 // No rotation term: the rings are looked up by angle, so they are drawn as stored,
