@@ -33,8 +33,8 @@ public partial class MainWindow
   // later manual edit starts from it.
   if (proj != null && !manual)
   {
-   var p2 = proj.PlateById(Canvas.PlateId) ?? proj.Plates[0];
-   var now = Arranger.CurrentMap(proj, p2, proj.Filaments.Count);
+   var plate = proj.PlateById(Canvas.PlateId) ?? proj.Plates[0];
+   var now = Arranger.CurrentMap(proj, plate, proj.Filaments.Count);
    // manualMap gets its own array, so later manual edits write to it and not to the array
    // CurrentMap returned.
    manualMap = (int[])now.Clone();
@@ -304,9 +304,9 @@ public partial class MainWindow
    var choice = outcome.Notes.FirstOrDefault(n => n.Contains("Choose:") || n.Contains("has no room otherwise") || n.Contains("holds at most"));
    if (choice != null) notes.Add(Sentence(choice));
 
-   var notes2 = outcome.Notes.Where(n => n.StartsWith("supports:") || n.Contains("turns left out")).ToList();
-   MeasureText.Text = string.Join(Environment.NewLine, notes2.Select(n => n.Replace("supports: ", "")));
-   MeasureText.Visibility = notes2.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+   var measureNotes = outcome.Notes.Where(n => n.StartsWith("supports:") || n.Contains("turns left out")).ToList();
+   MeasureText.Text = string.Join(Environment.NewLine, measureNotes.Select(n => n.Replace("supports: ", "")));
+   MeasureText.Visibility = measureNotes.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
    if (shown != null && shown.MapChanged) BuildNozzles();
    // On a re-run, the starting point stays the first run's earlier state, not the layout the

@@ -363,13 +363,13 @@ namespace PlateFit.App
             }
             if (tower != null)
             {
-                var app = Project.PlateById(PlateId);
+                var plate = Project.PlateById(PlateId);
                 // The dashed outline is left off over a ghost tower.
-                if (!towerGhost && app != null && app.TowerReal.HasValue)
+                if (!towerGhost && plate != null && plate.TowerReal.HasValue)
                 {
                     // Where it stands today, before this layout moves it.
                     dc.DrawRectangle(null, new Pen(new SolidColorBrush(Color.FromArgb(200, 222, 224, 230)), 1) { DashStyle = DashStyles.Dash },
-                        R(app.TowerReal.Value.Offset(app.TowerX, app.TowerY)));
+                        R(plate.TowerReal.Value.Offset(plate.TowerX, plate.TowerY)));
                 }
                 dc.DrawRectangle(TowerBrimBrush, null, R(tower.Value.Inflate(brim)));
                 dc.DrawRectangle(TowerBrush, draggingTower ? SelectPen : null, R(tower.Value));
