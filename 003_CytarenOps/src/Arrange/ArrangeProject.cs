@@ -146,7 +146,7 @@ public sealed class ArrangeProject
     public PlateInfo? AddPlate()
     {
         // 36 is the same cap Load warns about.
-        if (Plates.Count >= 36) return null;
+        if (Plates.Count >= ProjectFile.MaxPlates) return null;
         // Example: ids 1, 2 and 4 give the new plate id 5.
         var p = new PlateInfo { Id = Plates.Select(q => q.Id).DefaultIfEmpty(0).Max() + 1, IsNew = true, MapMode = "" };
         Plates.Add(p); return p;
@@ -210,7 +210,7 @@ public sealed class ArrangeProject
         catch (Exception ex) { throw ProjectFile.Explain(fi.Name, ex); }
         log($"{fi.Name}: {(ap.Printer.Preset.Length > 0 ? ap.Printer.Preset : ap.Printer.Model)}, {ap.Plates.Count} plate{(ap.Plates.Count == 1 ? "" : "s")}, {ap.Items.Count} object{(ap.Items.Count == 1 ? "" : "s")} ({ap.Designs.Count} distinct shape{(ap.Designs.Count == 1 ? "" : "s")}), {ap.Filaments.Count} filament{(ap.Filaments.Count == 1 ? "" : "s")}");
         // Projects over the cap still load; only the note is added.
-        if (ap.Plates.Count > 36) ap.Notes.Add($"this project has {ap.Plates.Count} plates: Bambu Studio's command line stops at {36}, so its check can't slice any of them");
+        if (ap.Plates.Count > ProjectFile.MaxPlates) ap.Notes.Add($"this project has {ap.Plates.Count} plates: Bambu Studio's command line stops at {ProjectFile.MaxPlates}, so its check can't slice any of them");
         return ap;
     }
     void LoadFrom(FileInfo fi, Action<string> log, System.Threading.CancellationToken ct)

@@ -638,7 +638,7 @@ public static class Arranger
             ct.ThrowIfCancellationRequested();
             // Existing and new plates together are capped at 36. What is left is listed as
             // unplaced.
-            if (proj.Plates.Count + outc.NewPlates.Count >= 36) { outc.Notes.Add(string.Format(IC, "{0} object(s) left off: one Bambu Studio project holds at most {1} plates. Save this one, then arrange the rest in a copy", left.Count, 36)); outc.Unplaced.AddRange(left); break; }
+            if (proj.Plates.Count + outc.NewPlates.Count >= ProjectFile.MaxPlates) { outc.Notes.Add(string.Format(IC, "{0} object(s) left off: one Bambu Studio project holds at most {1} plates. Save this one, then arrange the rest in a copy", left.Count, ProjectFile.MaxPlates)); outc.Unplaced.AddRange(left); break; }
             var pl = new PlateInfo { Id = nextId++, IsNew = true, MapMode = "" };
             var ch = ArrangePlate(proj, pl, left, new List<Item>(), new HashSet<Item>(), req, S, log, ct, isNew: true);
             var placed = ch.Result.Poses.Where(kv => kv.Value.Placed).Select(kv => kv.Key).ToList();
@@ -876,7 +876,7 @@ public static class Arranger
             // The purge a Spread map may exceed the cheapest complete one by, in grams. It equals
             // how many mm the bed is wider than the shared area: a 350 mm bed with a 300 mm shared
             // area allows 50 g. It is 0 under LeastPurge.
-            double often = req.Priority == NozzlePriority.LeastPurge ? 0 : 2.0 * Math.Max(0, pr.Bed.W - shared.W) / 2;
+            double often = req.Priority == NozzlePriority.LeastPurge ? 0 : GramsPerMm * Math.Max(0, pr.Bed.W - shared.W) / 2;
             int pruned = 0;
             foreach (var m in maps)
             {
@@ -1110,7 +1110,7 @@ public static class Arranger
             double spread = same.Max(c => c.Look!.Gap), tol = Math.Max(1, 0.1 * spread);
             // Example: the widest gap is 12 mm, so tol is 1.2 mm. A map at 9 mm gaps with 4 g
             // purge costs 4 + 2 × (12 − 1.2 − 9) = 7.6 g.
-            Func<Candidate, double> cost = c => grams(c) + 2.0 * Math.Max(0, spread - tol - c.Look!.Gap);
+            Func<Candidate, double> cost = c => grams(c) + GramsPerMm * Math.Max(0, spread - tol - c.Look!.Gap);
             ordered = same.OrderBy(c => Math.Round(cost(c), 1)).ThenByDescending(gap).ThenBy(c => c == baseline ? 0 : 1);
         }
         else ordered = same.OrderBy(grams).ThenBy(c => c == baseline ? 0 : 1).ThenByDescending(gap);

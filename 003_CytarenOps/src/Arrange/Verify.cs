@@ -47,7 +47,7 @@ public static class Verify {
                 continue;
             }
             // A project with too many plates is not sliced at all.
-            if (uploaded > 36) {
+            if (uploaded > ProjectFile.MaxPlates) {
                 pr.Error = ProjectFile.TooManyPlates(uploaded);
                 pr.Lines.Add("verify plate " + p + ": " + pr.Error);
                 continue;
