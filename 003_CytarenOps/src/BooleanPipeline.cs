@@ -333,7 +333,6 @@ public static class BooleanPipeline
                 // under that component.
                 Mesh back = r.Transformed(StringPipeline.Invert(p.C.M));
                 bo.TrianglesAfter += back.NT;
-                var fromCopyer = fromCopy;
                 edits.Add(new MeshEdit
                 {
                     ModelFile = p.C.Path, MeshId = p.C.ObjectId, Mesh = back, OldTriangles = p.Local.NT,
@@ -341,8 +340,8 @@ public static class BooleanPipeline
                     {
                         // There are no extras for triangles past the map, without a source, or
                         // past the source's extras list.
-                        if (t >= fromCopyer.Length) { return null; }
-                        (var from, int local) = fromCopyer[t];
+                        if (t >= fromCopy.Length) { return null; }
+                        (var from, int local) = fromCopy[t];
                         return from == null || local >= from.Extras!.Count ? null : from.Extras[local];
                     },
                 });

@@ -550,10 +550,8 @@ public static class Features
         out double dA, out double dB, out double validArea, List<Mesh> printedA = null, List<Mesh> printedB = null)
     {
         string tag = "CAP:" + k;
-        var ciA = CapIndex(A, tag, F, out var dA_, out var ba);
-        var ciB = CapIndex(B, tag, F, out var dB_, out var bb);
-        dA = dA_;
-        dB = dB_;
+        var ciA = CapIndex(A, tag, F, out dA, out var ba);
+        var ciB = CapIndex(B, tag, F, out dB, out var bb);
         var mineA = OnlyPrinted(A, printedA, tag, F);
         var mineB = OnlyPrinted(B, printedB, tag, F);
         validArea = 0;

@@ -94,7 +94,7 @@ public static class Pack
         var rm = new StringBuilder();
         rm.Append(Head(name, c));
         rm.Append(" <resources>\n");
-        foreach (var o in objs2(objects))
+        foreach (var o in objects)
         {
             // Object ids continue after the part ids, so one id space covers both model files.
             root[o] = id;
@@ -106,7 +106,7 @@ public static class Pack
         }
         rm.Append(" </resources>\n");
         rm.Append($" <build p:UUID=\"{Uuid(9000)}\">\n");
-        foreach (var o in objs2(objects))
+        foreach (var o in objects)
             rm.Append($"  <item objectid=\"{root[o]}\" p:UUID=\"{Uuid(9000 + root[o])}\" transform=\"1 0 0 0 1 0 0 0 1 {F(o.T[0])} {F(o.T[1])} {F(o.T[2])}\" printable=\"1\"/>\n");
         rm.Append(" </build>\n</model>\n");
         File.WriteAllText(Path.Combine(stage, "3D", "3dmodel.model"), rm.ToString(), Utf8);
@@ -115,7 +115,7 @@ public static class Pack
         int totalTris = parts.Sum(p => p.Mesh.NT);
         var ms = new StringBuilder();
         ms.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<config>\n");
-        foreach (var o in objs2(objects))
+        foreach (var o in objects)
         {
             ms.Append($"  <object id=\"{root[o]}\">\n");
             ms.Append($"    <metadata key=\"name\" value=\"{Esc(o.Name)}\"/>\n");
@@ -149,7 +149,7 @@ public static class Pack
         ms.Append($"    <metadata key=\"filament_volume_maps\" value=\"{string.Join(" ", Enumerable.Repeat("0", slots.Count))}\"/>\n");
         ms.Append("    <metadata key=\"thumbnail_file\" value=\"Metadata/plate_1.png\"/>\n");
         int ii = 1;
-        foreach (var o in objs2(objects))
+        foreach (var o in objects)
         {
             ms.Append("    <model_instance>\n");
             ms.Append($"      <metadata key=\"object_id\" value=\"{root[o]}\"/>\n");
@@ -158,7 +158,7 @@ public static class Pack
             ms.Append("    </model_instance>\n");
         }
         ms.Append("  </plate>\n  <assemble>\n");
-        foreach (var o in objs2(objects))
+        foreach (var o in objects)
             ms.Append($"   <assemble_item object_id=\"{root[o]}\" instance_id=\"0\" transform=\"1 0 0 0 1 0 0 0 1 {F(o.T[0])} {F(o.T[1])} {F(o.T[2])}\" offset=\"0 0 0\" />\n");
         ms.Append("  </assemble>\n");
         ms.Append("</config>\n");
@@ -420,7 +420,6 @@ public static class Pack
         " <metadata name=\"Copyright\"></metadata>\n" +
         " <metadata name=\"License\"></metadata>\n";
 
-    private static List<PackObj> objs2(List<PackObj> o) => o;
     private static double Min(Mesh m, int axis)
     {
         // V holds flat x,y,z triples, and axis picks 0, 1 or 2. An empty mesh gives
