@@ -647,7 +647,6 @@ public sealed class ArrangeProject
         if (Math.Max(d.W, d.D) > TooLargeMm) return d;   // see ReadObjects: skipped
         FirstLayer(d, ms.Where(t => t.Item1.Subtype == "normal_part").Select(t => t.Item2).ToList(), minz, cx, cy);
 
-        var ms2 = ms;
         // Grid step: a thousandth of the size kept between 0.05 and 0.25 mm, and coarser on
         // very large parts so the grids stay bounded.
         double step = Math.Max(d.W, d.D) / 8000;                    // about 0.3 mm on a 2.5 m part
@@ -669,7 +668,7 @@ public sealed class ArrangeProject
         var topGrid = new Dictionary<int, FineGrid>();
         var senseCache = new Dictionary<string, int[]>(StringComparer.Ordinal);   // a distinct paint string is read once
         var parsed = new Dictionary<string, Cytaren.Core.PNode>(StringComparer.Ordinal);  // parsed trees of short paint strings, one per distinct string
-        foreach (var pt in ms2)
+        foreach (var pt in ms)
         {
             double mnzl = double.MaxValue, mxzl = double.MinValue;
             for (int ii = 2; ii < pt.Item2.V.Count; ii += 3) { mnzl = Math.Min(mnzl, pt.Item2.V[ii]); mxzl = Math.Max(mxzl, pt.Item2.V[ii]); }
