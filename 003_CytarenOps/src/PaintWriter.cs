@@ -109,8 +109,8 @@ public static class PaintWriter
                 int ext = list.Count / (oldN * oldN);
                 // The colours are read from the parsed input, not the rewritten list, so they
                 // index the old matrix.
-                var branim = doc.RootElement.GetProperty("filament_colour");
-                var oldColors = branim.EnumerateArray().Select(x => x.GetString()).ToList();
+                var inputColors = doc.RootElement.GetProperty("filament_colour");
+                var oldColors = inputColors.EnumerateArray().Select(x => x.GetString()).ToList();
                 res = FlushMatrix([.. slots.Select(x => x.Color)], ext, list, oldN, oldColors, log);
             }
 
