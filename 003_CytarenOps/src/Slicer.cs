@@ -119,7 +119,7 @@ public static class Slicer
         int total = ProjectFile.PlateCount(file);
         // This check comes before any attempt, so a too-large project is refused once without
         // retries.
-        if (total > 36) { r.Error = ProjectFile.TooManyPlates(total); return r; }
+        if (total > ProjectFile.MaxPlates) { r.Error = ProjectFile.TooManyPlates(total); return r; }
 
         string filamentMap = FilamentMapArg(file, plate);
 
