@@ -106,7 +106,7 @@ public partial class StudioWindow : Window
             tip: "After cutting, every piece's walls are measured at the final size against this nozzle and the thin spots are listed - a scale-down thins every wall. 0 = do not check.");
 
         var lines = Advanced(build, "Per-object overrides");
-        overridesGrid = MakeGrid(lines, HeavyFromMm);
+        overridesGrid = MakeGrid(lines, 300);
         // Rows are the job's Objects; edits write straight into them, and AfterGridEdit records
         // the checkpoint.
         overridesGrid.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(job.Objects)));

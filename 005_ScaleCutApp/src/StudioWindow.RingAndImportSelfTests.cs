@@ -259,9 +259,9 @@ namespace ScaleCut.App
             // Xyz holds x, y, z triples; stepping by 3 from 0 reads only x.
             foreach (var l in small.Loops)
                 for (int i = 0; i < l.Xyz.Length; i += 3) { lo = Math.Min(lo, l.Xyz[i]); hi = Math.Max(hi, l.Xyz[i]); }
-            // The line reaches past the ring by GlueH times its width on each side; at 0.25 a
-            // 20-unit ring gets 5 extra each side.
-            double extra = (hi - lo) * GlueH;
+            // The line reaches past the ring by 0.25 times its width on each side, so a 20-unit
+            // ring gets 5 extra each side.
+            double extra = (hi - lo) * 0.25;
             var x1 = screen(lo - extra, center[1], reference.Pos);
             var x2 = screen(hi + extra, center[1], reference.Pos);
             SetDrawMode(true);

@@ -52,7 +52,7 @@ public partial class StudioWindow : Window
             ok(got.Contains(says), $"it says: {says}");
             if (says.Contains("joined"))
                 ok(Overlay.Marks.Count > 0, "and the view points at where");
-            yaw = -55; pitch = TraceHandleMm; UpdateCamera();
+            yaw = -55; pitch = 25; UpdateCamera();
             await Task.Delay(1500);
             Snap(Path.Combine(outDir, "j1_says.png"));
             FlushLog();
@@ -93,7 +93,7 @@ public partial class StudioWindow : Window
             var o = new[] { fr.U[0] * Math.Cos(th) + fr.W[0] * Math.Sin(th),
                             fr.U[1] * Math.Cos(th) + fr.W[1] * Math.Sin(th),
                             fr.U[2] * Math.Cos(th) + fr.W[2] * Math.Sin(th) };
-            var from = G3.Add(G3.Add(ring.Center, G3.Mul(fr.N, bump)), G3.Mul(o, big * ExplodeMost));
+            var from = G3.Add(G3.Add(ring.Center, G3.Mul(fr.N, bump)), G3.Mul(o, big * 1.6));
             var back = G3.Mul(o, -1);
             double whack = double.MaxValue;
             // Keeps the nearest hit over all components. A ray that hits nothing leaves whack at
@@ -258,8 +258,8 @@ public partial class StudioWindow : Window
         var beforeNext = (double[])trace.Points[trace.Handles[(h + 1) % trace.Handles.Count]].Clone();
         PressAt(s0, MouseButton.Left);
         MoveTo(new Point(s0.X, s0.Y - 10));
-        MoveTo(new Point(s0.X, s0.Y - TraceHandleMm));
-        await ReleaseAt(new Point(s0.X, s0.Y - TraceHandleMm), MouseButton.Left, true);
+        MoveTo(new Point(s0.X, s0.Y - 25));
+        await ReleaseAt(new Point(s0.X, s0.Y - 25), MouseButton.Left, true);
         var moved = trace.Points[trace.Handles[h]];
         ok(Math.Sqrt(G3.Dist2(moved, was)) * S > 0.5, $"dragging moves it {Math.Sqrt(G3.Dist2(moved, was)) * S:F1} mm");
         double near = double.MaxValue;
@@ -340,7 +340,7 @@ public partial class StudioWindow : Window
         string verdict = string.Join(" | ", verdictPanel.Children.OfType<Border>()
             .Select(b => (b.Child as TextBlock)?.Text));
         LogAsync($"ropetest: says {verdict} / {statsDetail.Text}");
-        yaw = -55; pitch = TraceHandleMm; UpdateScene(true); await Task.Delay(1500);
+        yaw = -55; pitch = 25; UpdateScene(true); await Task.Delay(1500);
         Snap(Path.Combine(outDir, "t5_cut.png"));
         ok(verdict.Contains("Divides"), "it divides the object");
         ok(verdict.Contains("can't lie flat"), "and says a curved face can't lie flat");

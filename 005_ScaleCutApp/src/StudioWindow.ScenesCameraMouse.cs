@@ -305,7 +305,7 @@ public partial class StudioWindow : Window
         // The bed sits at −1.5, the outline at −1.2, keep-outs at −1.1 and the tower at −1. They
         // stack in a fixed order just under the pieces at z = 0.
         g.Children.Add(SceneBuilder.Rect(0, 0, js.BedW, js.BedD, -1.5, Color.FromArgb(255, 205, 210, 218)));
-        g.Children.Add(SceneBuilder.Outline(js.UsableX0, js.UsableY0, js.UsableX1, js.UsableY1, -1.2, TraceSmoothMm, Color.FromArgb(255, 0x64, 0x6E, 0x80)));
+        g.Children.Add(SceneBuilder.Outline(js.UsableX0, js.UsableY0, js.UsableX1, js.UsableY1, -1.2, 2, Color.FromArgb(255, 0x64, 0x6E, 0x80)));
         // The prime tower, where this plate printed it.
         int[] tower = res.Towers.Count > pi ? res.Towers[pi] : null;
         if (tower != null && tower[0] >= 0)
@@ -349,7 +349,7 @@ public partial class StudioWindow : Window
         // Straight down or up, the world up is ambiguous — use the other pair of axes instead.
         Camera.UpDirection = pitch > 88 ? new Vector3D(0, 1, 0) : new Vector3D(0, 0, 1);
         // Close in on a part: stop it passing through the near plane. Far out for the bed.
-        Camera.NearPlaneDistance = Math.Max(1, dist / HeavyFromMm);
+        Camera.NearPlaneDistance = Math.Max(1, dist / 300);
         Camera.FarPlaneDistance = dist * 30;
         Overlay.InvalidateVisual();
     }

@@ -50,7 +50,7 @@ namespace ScaleCut.App
             yaw = -50; pitch = 24;
             UpdateScene(true);
             await Task.Delay(5000);
-            Snap(P("01_project_overview.png"), scale: TraceSmoothMm);
+            Snap(P("01_project_overview.png"), scale: 2);
             // 02 — plane 1 selected, once the measurement has finished
             string savedStatus = StatusText.Text;
             ShowStep(2);
@@ -60,7 +60,7 @@ namespace ScaleCut.App
             await Task.Delay(800);
             verdictPanel.BringIntoView();
             await Task.Delay(700);
-            Snap(P("02_cut_planner.png"), scale: TraceSmoothMm);
+            Snap(P("02_cut_planner.png"), scale: 2);
             // 03 — tilted cut at 8°, stand on the angled plane. Snapped, then restored.
             string tm03 = job.ToJson();
             tiltASlider.Value = 8;
@@ -72,14 +72,14 @@ namespace ScaleCut.App
             await Task.Delay(1500);
             verdictPanel.BringIntoView();
             await Task.Delay(700);
-            Snap(P("03_tilted_cut.png"), scale: TraceSmoothMm);
+            Snap(P("03_tilted_cut.png"), scale: 2);
             Restore(tm03, "Restored");
             StatusText.Text = savedStatus;
             // 04 — scale
             ShowStep(1);
             yaw = 35; pitch = 18; UpdateScene(true);
             await Task.Delay(2500);
-            Snap(P("04_scale.png"), scale: TraceSmoothMm);
+            Snap(P("04_scale.png"), scale: 2);
             // 05 — pieces and connectors
             await DoRun(write: false);
             SelectObject(objectRows[0], 0, true);
@@ -87,26 +87,26 @@ namespace ScaleCut.App
             ViewPieces.IsChecked = true;
             ShowStep(3);
             await Task.Delay(6000);
-            Snap(P("05_pieces_and_connectors.png"), scale: TraceSmoothMm);
+            Snap(P("05_pieces_and_connectors.png"), scale: 2);
             // 06 — plate packing and print setup
             PlateCombo.SelectedIndex = 0;
             yaw = -62; pitch = 38;
             ViewPlate.IsChecked = true;
             ShowStep(4);
             await Task.Delay(6000);
-            Snap(P("06_plate_and_print_setup.png"), scale: TraceSmoothMm);
+            Snap(P("06_plate_and_print_setup.png"), scale: 2);
             // 07 — all plates and export
             ViewGallery.IsChecked = true;
             ShowStep(5);
             await Task.Delay(2000);
-            Snap(P("07_plates_and_export.png"), scale: TraceSmoothMm);
+            Snap(P("07_plates_and_export.png"), scale: 2);
             // 08 — assembly guide and assembling steps
             ViewAssembly.IsChecked = true;
             ShowStep(3);
             await Task.Delay(500);
             StepScroll.ScrollToBottom();
             await Task.Delay(1500);
-            Snap(P("08_assembly_guide.png"), scale: TraceSmoothMm);
+            Snap(P("08_assembly_guide.png"), scale: 2);
             // 10 — tile-grid projects only: the whole model with no plane selected
             if (job.PlanMode == CutPlanMode.Grid)
             {
@@ -117,7 +117,7 @@ namespace ScaleCut.App
                 StepScroll.ScrollToTop();
                 yaw = -62; pitch = 42; UpdateScene(true);
                 await Task.Delay(4000);
-                Snap(P("10_tile_grid.png"), scale: TraceSmoothMm);
+                Snap(P("10_tile_grid.png"), scale: 2);
             }
             ViewModel.IsChecked = true;
             SelectObject(objectRows[0], 0, true);
@@ -134,7 +134,7 @@ namespace ScaleCut.App
             await Task.Delay(600);
             StepScroll.ScrollToBottom();
             await Task.Delay(2500);
-            Snap(P("12_exploded_view.png"), scale: TraceSmoothMm);
+            Snap(P("12_exploded_view.png"), scale: 2);
             // 13 — the connector picker on its largest face, opened off-screen.
             var faces = Cytaren.Ops.MateFaces.ByHand(job) ? await FacesFor(objectRows[0]) : null;
             if (faces != null)
