@@ -56,11 +56,11 @@ public static class Arranger
                         Action<string> showProg = line =>
                         {
                             log(line);
-                            const string p1 = "measuring supports: ";
+                            const string prefix = "measuring supports: ";
                             // Only lines like "measuring supports: Cube..." reach the view, shown
                             // as "Measuring supports: Cube". TrimEnd removes every trailing dot.
-                            if (line.StartsWith(p1, StringComparison.Ordinal) && line.EndsWith("...", StringComparison.Ordinal))
-                                shown.Say(null, "Measuring supports: " + line[p1.Length..].TrimEnd('.'));
+                            if (line.StartsWith(prefix, StringComparison.Ordinal) && line.EndsWith("...", StringComparison.Ordinal))
+                                shown.Say(null, "Measuring supports: " + line[prefix.Length..].TrimEnd('.'));
                         };
                         // How far along the slicing is
                         var tally = new Told(part =>
@@ -244,12 +244,12 @@ public static class Arranger
                         req.WithMap(ch.PackedMap).Silent(), S, log, ct);
                     looked.CostNote ??= ch.CostNote;
                     // Both runs' evaluations are counted whichever layout is kept.
-                    long evBeforeColumn = ch.Result.Evaluations + looked.Result.Evaluations;
+                    long evaluationsBoth = ch.Result.Evaluations + looked.Result.Evaluations;
                     // The spread is kept only if it places every object that fit. Its options are
                     // replaced by the packing's, since it tried one map only.
                     if (looked.Result.RequiredPlaced == looked.Result.Required)
                     {
-                        looked.Result.Evaluations = evBeforeColumn;
+                        looked.Result.Evaluations = evaluationsBoth;
                         // Keep the packing's map options, with the chosen one at the spread's gap
                         looked.Options.Clear();
                         foreach (var o in ch.Options) { if (o.Chosen) o.Gap = looked.Result.Gap; looked.Options.Add(o); }
@@ -266,7 +266,7 @@ public static class Arranger
                         {
                             log(string.Format(IC, "plate {0}: spread from the filled layout, gaps {1:0.##} mm",
                                 plan.Item1.Id, spread.Result.Gap));
-                            spread.Result.Evaluations += evBeforeColumn;
+                            spread.Result.Evaluations += evaluationsBoth;
                             ch = spread;
                         }
                         else log(string.Format(IC, "  spread evenly fit {0} of the {1}: kept the tight layout",
@@ -447,12 +447,12 @@ public static class Arranger
             var b = probe.Allowed(it, ang);
             // An allowed range with X0 > X1 has no position for that turn.
             if (b.X0 > b.X1) continue;
-            double think = Math.Max(1, it.Design.Rotated(ang).H);
+            double depth = Math.Max(1, it.Design.Rotated(ang).H);
             // The copy is put at the leftmost x the map allows and its area left of the shared
             // area is measured. The next line does the same at the rightmost x, measuring to the
             // right. Depth is at least 1 mm, so a flat turn cannot divide by near zero.
-            worth = Math.Max(worth, AreaBetween(new Item { Design = it.Design, X = b.X0, Angle = ang }, double.NegativeInfinity, shared.X0) / think);
-            worth = Math.Max(worth, AreaBetween(new Item { Design = it.Design, X = b.X1, Angle = ang }, shared.X1, double.PositiveInfinity) / think);
+            worth = Math.Max(worth, AreaBetween(new Item { Design = it.Design, X = b.X0, Angle = ang }, double.NegativeInfinity, shared.X0) / depth);
+            worth = Math.Max(worth, AreaBetween(new Item { Design = it.Design, X = b.X1, Angle = ang }, shared.X1, double.PositiveInfinity) / depth);
         }
         return worth;
     }
@@ -705,7 +705,7 @@ public static class Arranger
             S.Peek = peek => shown.Sketch(plate, peek, towerShown);
         }
         else if (S.Peek != null) { S = S.Clone(); S.Peek = null; }
-        bool Live() => req.Stop.IsCancellationRequested;
+        bool Stopping() => req.Stop.IsCancellationRequested;
         var shared = pr.Shared;
         var all = movable.Concat(fixedItems).ToList();
         bool byObject = PrintsByObject(proj, plate);
@@ -758,9 +758,9 @@ public static class Arranger
             if (least >= StrandedOutline) log(string.Format(IC, "  plate {0}: no filament map reaches every object that stays where it is, so it leaves out the fewest; the check says which", plate.Id));
             // When the current map is among those stranding the fewest, the order is kept so it
             // stays first and wins ties in Rank. Otherwise the survivors are sorted by purge.
-            bool fewest = stranded(maps[0]) > least;
+            bool currentStrandsMore = stranded(maps[0]) > least;
             maps = maps.Where(m => stranded(m) == least).ToList();
-            if (fewest) maps = maps.OrderBy(m => PurgeModel.Estimate(proj, all, m).Grams).ToList();
+            if (currentStrandsMore) maps = maps.OrderBy(m => PurgeModel.Estimate(proj, all, m).Grams).ToList();
         }
         // The problem for one map, with the tower at a spot (or none), and the printer's keep-outs
         Func<int[]?, double[]?, PlateProblem> problem = (map, tw) => new PlateProblem
@@ -876,13 +876,13 @@ public static class Arranger
             // The purge a Spread map may exceed the cheapest complete one by, in grams. It equals
             // how many mm the bed is wider than the shared area: a 350 mm bed with a 300 mm shared
             // area allows 50 g. It is 0 under LeastPurge.
-            double often = req.Priority == NozzlePriority.LeastPurge ? 0 : GramsPerMm * Math.Max(0, pr.Bed.W - shared.W) / 2;
+            double allowance = req.Priority == NozzlePriority.LeastPurge ? 0 : GramsPerMm * Math.Max(0, pr.Bed.W - shared.W) / 2;
             int pruned = 0;
             foreach (var m in maps)
             {
                 ct.ThrowIfCancellationRequested();
                 // A stop request still leaves at least one probe to choose from.
-                if (Live() && probes.Count > 0) break;
+                if (Stopping() && probes.Count > 0) break;
                 // A null map without a plate manual map means Bambu groups the filaments, so it is
                 // costed by the cheapest split.
                 var f = m == null && !mixedFixed ? AutoFlush(proj, all, used, cur) : PurgeModel.Estimate(proj, all, m ?? cur);
@@ -891,7 +891,7 @@ public static class Arranger
                     var done = probes.Where(x => x.Look!.RequiredPlaced == x.Look.Required).ToList();
                     // Only probes that placed everything set the bar. So nothing is pruned until
                     // one full placement has been seen.
-                    if (done.Count > 0 && Math.Round(f.Grams, 1) > done.Min(x => Math.Round(x.Purge!.Grams, 1)) + often)
+                    if (done.Count > 0 && Math.Round(f.Grams, 1) > done.Min(x => Math.Round(x.Purge!.Grams, 1)) + allowance)
                     {
                         pruned++;
                         continue;
@@ -945,7 +945,7 @@ public static class Arranger
             foreach (var cand in tried)
             {
                 ct.ThrowIfCancellationRequested();
-                if (Live() && real.Count > 0) break;
+                if (Stopping() && real.Count > 0) break;
                 if (shown != null && real.Count > 0) shown.Say(plate, "Trying another way to share the colors between the nozzles");
                 // A candidate that is both cheapRoom and roomiest gets the finer settings, since
                 // cheapRoom is checked first.
@@ -966,7 +966,7 @@ public static class Arranger
                 .OrderBy(grams).Take(2).ToList())
             {
                 ct.ThrowIfCancellationRequested();
-                if (Live()) break;
+                if (Stopping()) break;
                 if (shown != null) shown.Say(plate, "Trying the same count with less purging");
                 var r = new Packer(problemFor(cand.Map), S, null, ct).Run(1.0, true);
                 real[cand] = r;
@@ -996,22 +996,22 @@ public static class Arranger
                         && (!real.ContainsKey(c) || c.Look!.RequiredPlaced < most.Look.RequiredPlaced || c.Look.OptionalPlaced < most.Look.OptionalPlaced))
                     .OrderBy(grams).ThenByDescending(bestRoom).Take(2).ToList()
                 : new List<Candidate>();
-            foreach (var ch2 in repairs)
+            foreach (var cand in repairs)
             {
                 ct.ThrowIfCancellationRequested();
-                if (Live()) break;
+                if (Stopping()) break;
                 if (shown != null) shown.Say(plate, string.Format(IC, "Trying to keep all {0} with less purging", most.Look.RequiredPlaced + most.Look.OptionalPlaced));
                 // The full repack may choose copies by design only when copies are not counted in
                 // whole sets.
-                var fixedR = Repair(real[most], ch2.Map!, repairProblem, fixedItems, S, ct, sets == null ? optional : null);
+                var fixedR = Repair(real[most], cand.Map!, repairProblem, fixedItems, S, ct, sets == null ? optional : null);
                 if (fixedR == null)
-                    log(string.Format(IC, "  {0}: could not keep all {1} copies", PurgeModel.Describe(proj, ch2.Map, used), most.Look.OptionalPlaced));
+                    log(string.Format(IC, "  {0}: could not keep all {1} copies", PurgeModel.Describe(proj, cand.Map, used), most.Look.OptionalPlaced));
                 else
                 {
-                    log(string.Format(IC, "  {0}: the same {1} copies with {2} piece{3} re-placed", PurgeModel.Describe(proj, ch2.Map, used), most.Look.OptionalPlaced, fixedR.Item2, fixedR.Item2 == 1 ? "" : "s"));
-                    real[ch2] = fixedR.Item1;
-                    if (!tried.Contains(ch2)) tried.Add(ch2);
-                    ch2.Look = new PackResult { Required = most.Look.Required, RequiredPlaced = most.Look.RequiredPlaced, OptionalPlaced = most.Look.OptionalPlaced, PlacedArea = most.Look.PlacedArea, Gap = fixedR.Item1.Gap, Evaluations = fixedR.Item1.Evaluations };
+                    log(string.Format(IC, "  {0}: the same {1} copies with {2} piece{3} re-placed", PurgeModel.Describe(proj, cand.Map, used), most.Look.OptionalPlaced, fixedR.Item2, fixedR.Item2 == 1 ? "" : "s"));
+                    real[cand] = fixedR.Item1;
+                    if (!tried.Contains(cand)) tried.Add(cand);
+                    cand.Look = new PackResult { Required = most.Look.Required, RequiredPlaced = most.Look.RequiredPlaced, OptionalPlaced = most.Look.OptionalPlaced, PlacedArea = most.Look.PlacedArea, Gap = fixedR.Item1.Gap, Evaluations = fixedR.Item1.Evaluations };
                     break;
                 }
             }
