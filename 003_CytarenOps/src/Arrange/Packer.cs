@@ -225,7 +225,7 @@ public sealed class Packer
         var hull = Box.Empty;
         foreach (var h in d.Hulls) hull = hull.Union(h.Rotated(ca, sa));
         // When the brim may hang over, it takes no room from the edge margin.
-        double raft = S.BrimMayOverhang ? 0 : it.Brim, by = S.EdgeMargin + raft;
+        double brim = S.BrimMayOverhang ? 0 : it.Brim, by = S.EdgeMargin + brim;
         var travel = bed;
         var reach = travel.Inflate(-by);
         // These are bounds for the centroid, and the hull is relative to it. A reach edge at 5
@@ -238,7 +238,7 @@ public sealed class Packer
             if (P.Map == null || !d.Filaments.All(f => f - 1 < P.Map.Length && pr.NozzleById(P.Map[f - 1]) != null))
             {
                 // Inside the shared area the margin is the brim, or at most 0.5.
-                travel = pr.Shared; var sharedReach = travel.Inflate(-System.Math.Max(raft, System.Math.Min(S.EdgeMargin, 0.5)));
+                travel = pr.Shared; var sharedReach = travel.Inflate(-System.Math.Max(brim, System.Math.Min(S.EdgeMargin, 0.5)));
                 lim = lim.Intersect(new Box(sharedReach.X0 - hull.X0, sharedReach.Y0 - hull.Y0, sharedReach.X1 - hull.X1, sharedReach.Y1 - hull.Y1));
             }
             else foreach (var n in pr.Nozzles)
@@ -247,7 +247,7 @@ public sealed class Packer
                 foreach (var h in d.Hulls)
                     if (h.Filaments.Any(f => P.Map[f - 1] == n.Id)) hull2 = hull2.Union(h.Rotated(ca, sa));
                 if (hull2.IsEmpty && hull2.X0 > hull2.X1) continue;
-                var r = n.Reach.Inflate(-System.Math.Max(raft, System.Math.Min(S.EdgeMargin, 0.5)));
+                var r = n.Reach.Inflate(-System.Math.Max(brim, System.Math.Min(S.EdgeMargin, 0.5)));
                 lim = lim.Intersect(new Box(r.X0 - hull2.X0, r.Y0 - hull2.Y0, r.X1 - hull2.X1, r.Y1 - hull2.Y1));
             }
         }
@@ -266,10 +266,10 @@ public sealed class Packer
             lim = lim.Intersect(new Box(bedReach.X0 - so.X0, bedReach.Y0 - so.Y0, bedReach.X1 - so.X1, bedReach.Y1 - so.Y1));
             if (pr.Nozzles.Count > 1)
             {
-                bool sharedModel = P.Map != null && d.Filaments.All(f => f - 1 < P.Map.Length && pr.NozzleById(P.Map[f - 1]) != null);
+                bool mapped = P.Map != null && d.Filaments.All(f => f - 1 < P.Map.Length && pr.NozzleById(P.Map[f - 1]) != null);
                 Dictionary<int, Box> am = null;
                 if (d.MeasuredBoxes != null) d.MeasuredBoxes.TryGetValue(SupportProbe.Key(angle), out am);
-                if (!sharedModel)
+                if (!mapped)
                 {
                     var sr = pr.Shared.Inflate(-tipsBy);
                     lim = lim.Intersect(new Box(sr.X0 - so.X0, sr.Y0 - so.Y0, sr.X1 - so.X1, sr.Y1 - so.Y1));
@@ -1000,9 +1000,9 @@ public sealed class Packer
         if (items.Count == 0) { res.Seconds = sw.Elapsed.TotalSeconds; return res; }
 
         // Coarse grid: the requested cell, finer for small objects, snapped to a multiple of the fine cell
-        var medArea = items.Select(i => System.Math.Sqrt(System.Math.Max(1, i.Design.Area))).OrderBy(x => x).ElementAt(items.Count / 2);
+        var medSide = items.Select(i => System.Math.Sqrt(System.Math.Max(1, i.Design.Area))).OrderBy(x => x).ElementAt(items.Count / 2);
         coarseCell = S.CoarseCell;
-        if (medArea < 45) coarseCell = System.Math.Min(coarseCell, 0.5);
+        if (medSide < 45) coarseCell = System.Math.Min(coarseCell, 0.5);
         // Snapped to a whole multiple of the fine cell and never finer. A 0.5 cell over a 0.2 fine
         // cell rounds 2.5 to even, giving 0.4.
         coarseCell = System.Math.Max(S.FineCell, System.Math.Round(coarseCell / S.FineCell) * S.FineCell);
@@ -1254,14 +1254,14 @@ public sealed class Packer
     // The free spot within the tower's range nearest its configured place; the tower's origin in world coordinates, or null
     private double[] TowerSpot(Grid g, Occupancy occ, double spacing)
     {
-        double w = P.TowerAfter[0], d = P.TowerAfter[1], orW = P.TowerAfter[2];
+        double w = P.TowerAfter[0], d = P.TowerAfter[1], brim = P.TowerAfter[2];
         // Masks already carry half the spacing, and one extra cell covers the rasterising error.
         double pad = System.Math.Max(0, S.TowerGap - spacing / 2) + g.Cell;
         var outline = new PathsD();
-        // The rectangle is relative to the tower's origin and extends by orW plus the pad on every
+        // The rectangle is relative to the tower's origin and extends by brim plus the pad on every
         // side.
-        var p = new PathD(); p.Add(new PointD(-orW - pad, -orW - pad)); p.Add(new PointD(w + orW + pad, -orW - pad));
-        p.Add(new PointD(w + orW + pad, d + orW + pad)); p.Add(new PointD(-orW - pad, d + orW + pad));
+        var p = new PathD(); p.Add(new PointD(-brim - pad, -brim - pad)); p.Add(new PointD(w + brim + pad, -brim - pad));
+        p.Add(new PointD(w + brim + pad, d + brim + pad)); p.Add(new PointD(-brim - pad, d + brim + pad));
         outline.Add(p);
         var mk = Mask.FromOutline(outline, 0, g.Cell);
         var r = P.TowerRange;
@@ -1350,11 +1350,11 @@ public sealed class Packer
         {
             ct.ThrowIfCancellationRequested();
             // This is the number of complete rounds.
-            int sets = bySet.Min(l => l.Count(i => st.Placed[i]));
+            int rounds = bySet.Min(l => l.Count(i => st.Placed[i]));
             // No set keeps more than one copy above the complete rounds.
-            foreach (var l in bySet) foreach (var i in l.Where(i => st.Placed[i]).Skip(sets + 1).ToList()) drop(i);
+            foreach (var l in bySet) foreach (var i in l.Where(i => st.Placed[i]).Skip(rounds + 1).ToList()) drop(i);
             // Sets at the minimum each get one more copy, largest first.
-            var todo = bySet.Where(l => l.Count(i => st.Placed[i]) == sets).OrderByDescending(l => l.Count > 0 ? st.Preps[l[0]].Area : 0).ToList();
+            var todo = bySet.Where(l => l.Count(i => st.Placed[i]) == rounds).OrderByDescending(l => l.Count > 0 ? st.Preps[l[0]].Area : 0).ToList();
             var held = new List<int>(); bool ok = todo.Count > 0;
             foreach (var l in todo)
             {
@@ -1364,7 +1364,7 @@ public sealed class Packer
             }
             // If any set cannot take its copy, the round is undone and every set is cut back to
             // the complete rounds, so all sets end equal.
-            if (!ok) { foreach (var i in held) drop(i); foreach (var l in bySet) foreach (var i in l.Where(i => st.Placed[i]).Skip(sets).ToList()) drop(i); break; }
+            if (!ok) { foreach (var i in held) drop(i); foreach (var l in bySet) foreach (var i in l.Where(i => st.Placed[i]).Skip(rounds).ToList()) drop(i); break; }
         }
     }
 
