@@ -394,18 +394,18 @@ public sealed class ArrangeProject
         globalRaft = (int)Num(Str(r, "raft_layers"), 0);
 
         var fs = Flush;
-        int f2 = Filaments.Count, nz = ps.Nozzles.Count;
+        int nf = Filaments.Count, nz = ps.Nozzles.Count;
         var m = Arr(r, "flush_volumes_matrix").Select(s => Num(s, 300)).ToArray();
         for (int k = 0; k < nz; k++)
         {
-            var mat = new double[f2, f2];
-            for (int i = 0; i < f2; i++) for (int j = 0; j < f2; j++) {
-                int idx = k * f2 * f2 + i * f2 + j;
+            var mat = new double[nf, nf];
+            for (int i = 0; i < nf; i++) for (int j = 0; j < nf; j++) {
+                int idx = k * nf * nf + i * nf + j;
                 // Flat index nozzle * n * n + row * n + column; example with 4 filaments: nozzle
                 // 1, row 2, column 3 is 16 + 8 + 3 = 27. When the array holds one matrix only,
                 // every nozzle falls back to it; missing entries read 300 and the diagonal is
                 // always 0.
-                mat[i, j] = i == j ? 0 : idx < m.Length ? m[idx] : (i * f2 + j < m.Length ? m[i * f2 + j] : 300);
+                mat[i, j] = i == j ? 0 : idx < m.Length ? m[idx] : (i * nf + j < m.Length ? m[i * nf + j] : 300);
             }
             fs.Matrix.Add(mat);
         }
@@ -428,8 +428,8 @@ public sealed class ArrangeProject
 
         var prime2 = Arr(r, "filament_prime_volume_nc").Select(s => Num(s, 30)).ToArray();
         var dens = Arr(r, "filament_density").Select(s => Num(s, 1.24)).ToArray();
-        fs.PrimeAfterSwap = Enumerable.Range(0, f2).Select(i => i < prime2.Length ? prime2[i] : 30.0).ToArray();
-        fs.Density = Enumerable.Range(0, f2).Select(i => i < dens.Length && dens[i] > 0 ? dens[i] : 1.24).ToArray();
+        fs.PrimeAfterSwap = Enumerable.Range(0, nf).Select(i => i < prime2.Length ? prime2[i] : 30.0).ToArray();
+        fs.Density = Enumerable.Range(0, nf).Select(i => i < dens.Length && dens[i] > 0 ? dens[i] : 1.24).ToArray();
         fs.LayerHeight = Num(Str(r, "layer_height"), 0.2);
         fs.FirstLayer = Num(Str(r, "initial_layer_print_height"), fs.LayerHeight);
         fs.LoadSeconds = Num(Str(r, "machine_load_filament_time"), 15);
@@ -554,7 +554,7 @@ public sealed class ArrangeProject
             if (d.Hulls.Count == 0) { Notes.Add(it.Name + ": no printable parts, skipped"); continue; }
             // Auto brim width waits until here because it needs the built design; it uses the type
             // of the design's lowest-numbered filament, or PLA when it has none.
-            it.Design = d; if (autoBrim.Contains(it)) { var d3 = d.Filaments.Length > 0 ? FilamentById(d.Filaments[0]) : null; it.Brim = AutoBrimWidth(d, d3 != null ? d3.Type : "PLA"); }
+            it.Design = d; if (autoBrim.Contains(it)) { var firstFilament = d.Filaments.Length > 0 ? FilamentById(d.Filaments[0]) : null; it.Brim = AutoBrimWidth(d, firstFilament != null ? firstFilament.Type : "PLA"); }
             // Index runs consecutively over kept items only.
             it.Index = ix2++;
             // Each design is normalised about its own footprint centre, so the pivot is turned
@@ -666,7 +666,7 @@ public sealed class ArrangeProject
         if (bedFil > Filaments.Count) bedFil = 0;
         if (bedIface > Filaments.Count) bedIface = 0;
         var topGrid = new Dictionary<int, FineGrid>();
-        var senseCache = new Dictionary<string, int[]>(StringComparer.Ordinal);   // a distinct paint string is read once
+        var stateCache = new Dictionary<string, int[]>(StringComparer.Ordinal);   // a distinct paint string is read once
         var parsed = new Dictionary<string, Cytaren.Core.PNode>(StringComparer.Ordinal);  // parsed trees of short paint strings, one per distinct string
         foreach (var pt in ms)
         {
@@ -685,7 +685,7 @@ public sealed class ArrangeProject
                 {
                     string p = i / 3 < pt.Item2.P.Count ? pt.Item2.P[i / 3] : null!;
                     if (string.IsNullOrEmpty(p)) continue;
-                    if (!senseCache.TryGetValue(p, out var sts)) senseCache[p] = sts = StatesOf(p);
+                    if (!stateCache.TryGetValue(p, out var sts)) stateCache[p] = sts = StatesOf(p);
                     int a = 3 * pt.Item2.T[i], b = 3 * pt.Item2.T[i + 1], c = 3 * pt.Item2.T[i + 2];
                     double tmin = Math.Min(pt.Item2.V[a + 2], Math.Min(pt.Item2.V[b + 2], pt.Item2.V[c + 2]));
                     double tmax = Math.Max(pt.Item2.V[a + 2], Math.Max(pt.Item2.V[b + 2], pt.Item2.V[c + 2]));
