@@ -78,7 +78,7 @@ public static class ArrangeWriter
         var extra = new Dictionary<string, byte[]>();
         // Keyed by the names entries get after renumbering, since ChangedPlates gives current
         // plate numbers.
-        var noLight = new HashSet<string>(ChangedPlates(p).Select(id => "Metadata/plate_" + id.ToString(IC) + ".json"), StringComparer.OrdinalIgnoreCase);
+        var changedJson = new HashSet<string>(ChangedPlates(p).Select(id => "Metadata/plate_" + id.ToString(IC) + ".json"), StringComparer.OrdinalIgnoreCase);
         using (var zr = ZipFile.OpenRead(p.SourcePath))
         {
             foreach (var pl in p.Plates.Where(x => x.IsNew))
@@ -102,7 +102,7 @@ public static class ArrangeWriter
                     // Names in extra are written afterwards, so source entries with those names
                     // are skipped to keep each name once in the archive. The plate_N.json files of
                     // changed plates are left out.
-                    if (name is null || extra.ContainsKey(name) || noLight.Contains(name)) continue;
+                    if (name is null || extra.ContainsKey(name) || changedJson.Contains(name)) continue;
                     var ne = zw.CreateEntry(name, CompressionLevel.Optimal);
                     ne.LastWriteTime = entry.LastWriteTime;
                     using var dst = ne.Open();
@@ -114,7 +114,7 @@ public static class ArrangeWriter
                     if (textFile)
                     {
                         string text;
-                        using (var tr2 = new StreamReader(entry.Open(), new UTF8Encoding(false))) text = tr2.ReadToEnd();
+                        using (var reader = new StreamReader(entry.Open(), new UTF8Encoding(false))) text = reader.ReadToEnd();
                         text = entry.FullName switch {
                             "3D/3dmodel.model" => Build(text, p, tr, uuids, copyIds),
                             "Metadata/model_settings.config" => Settings(text, p, tr, copyIds, numberOf, sourceIds, renumbered),
