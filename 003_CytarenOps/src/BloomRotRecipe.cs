@@ -12,9 +12,8 @@ public sealed class BloomRotRecipe : PaintRecipe
     public static readonly string[] SemNames = { "", "eye socket", "cavity", "back", "outline", "field",
         "leaf", "bone", "bone highlight", "tooth", "petal", "petal rim", "seed", "berry", "dark" };
     /// <summary>
-    /// These constants are the indices into SemNames. RunCore writes the same values as literals
-    /// (14, 6, 5, 7, 1, 2, 13, 12, 9, 8, 4, 3, 10, 11), so renumbering here means changing those
-    /// literals too.
+    /// These constants are the indices into SemNames. BloomRotPalette.Map tests the same values as
+    /// literals, so renumbering here means changing those literals too.
     /// </summary>
     public const byte SemEye = 1, SemCavity = 2, SemBack = 3, SemOutline = 4, SemField = 5, SemLeaf = 6,
         SemBone = 7, SemBoneHL = 8, SemTooth = 9, SemPetal = 10, SemPetalRim = 11, SemSeed = 12,
@@ -301,20 +300,20 @@ public sealed class BloomRotRecipe : PaintRecipe
             // where none of those is set, and highlight only on latte. Outline comes next, and the
             // back surface always wins last.
             byte lb = Base[v]; byte col = lb == 1 ? Charcoal : lb == 2 ? Cocoa : lb == 3 ? Green : Latte;
-            byte sem = lb == 1 ? (byte)14 : lb == 2 ? (byte)6 : lb == 3 ? (byte)5 : (byte)7;
+            byte sem = lb == 1 ? SemDark : lb == 2 ? SemLeaf : lb == 3 ? SemField : SemBone;
             if (col == Charcoal && P["black_to_choc"] > 0) col = Choc;
-            if (SocketMask[v]) { col = Charcoal; sem = EyeMask[v] ? (byte)1 : (byte)2; }
-            if (BerryMask[v]) { col = Berry; sem = 13; }
-            if (SeedMask[v]) { col = Seed; sem = 12; }
-            if (rtBone[FIN[v]] && !SocketMask[v] && !BerryMask[v] && !SeedMask[v]) { col = Highlight; sem = 9; }
+            if (SocketMask[v]) { col = Charcoal; sem = EyeMask[v] ? SemEye : SemCavity; }
+            if (BerryMask[v]) { col = Berry; sem = SemBerry; }
+            if (SeedMask[v]) { col = Seed; sem = SemSeed; }
+            if (rtBone[FIN[v]] && !SocketMask[v] && !BerryMask[v] && !SeedMask[v]) { col = Highlight; sem = SemTooth; }
             else if (col == Latte)
             {   // bone highlight
-                if (hl64[v] > P["hl_h64"] || hl256[v] > P["hl_h256"]) { col = Highlight; sem = 8; }
+                if (hl64[v] > P["hl_h64"] || hl256[v] > P["hl_h256"]) { col = Highlight; sem = SemBoneHL; }
             }
             // A back-facing vertex deep in z, for example normal (0,0,-1) at z = -50.
             bool flat = VN[3 * v + 2] < -.7f && m.V[3 * v + 2] < -45;
-            if (!flat && col != Charcoal && V0[v] > P["out_e"]) { col = Choc; sem = 4; } // outline pops off the dark
-            if (flat) { col = Charcoal; sem = 3; } // back surface always charcoal
+            if (!flat && col != Charcoal && V0[v] > P["out_e"]) { col = Choc; sem = SemOutline; } // outline pops off the dark
+            if (flat) { col = Charcoal; sem = SemBack; } // back surface always charcoal
             Final[v] = col; Sem[v] = sem;
         }
 
@@ -348,11 +347,11 @@ public sealed class BloomRotRecipe : PaintRecipe
             byte s = Sem[v];
             // Only vertices whose Sem is still bone or highlight become petal or petal rim.
             // Outline and back vertices keep their Sem.
-            if ((s == 7 || s == 8) && regGroup[RegE[v]] >= 0)
-            { Sem[v] = s == 7 ? (byte)10 : (byte)11; Grp[v] = (sbyte)regGroup[RegE[v]]; continue; }
-            if (s == 12) Grp[v] = (sbyte)NearestHead(m.V[3 * v], m.V[3 * v + 1], m.V[3 * v + 2]);
+            if ((s == SemBone || s == SemBoneHL) && regGroup[RegE[v]] >= 0)
+            { Sem[v] = s == SemBone ? SemPetal : SemPetalRim; Grp[v] = (sbyte)regGroup[RegE[v]]; continue; }
+            if (s == SemSeed) Grp[v] = (sbyte)NearestHead(m.V[3 * v], m.V[3 * v + 1], m.V[3 * v + 2]);
             // Berry side: |x| > 60 gives 0, otherwise y > -70 gives 1, otherwise 2.
-            if (s == 13) Grp[v] = (sbyte)(Math.Abs(m.V[3 * v]) > 60 ? 0 : m.V[3 * v + 1] > -70 ? 1 : 2);
+            if (s == SemBerry) Grp[v] = (sbyte)(Math.Abs(m.V[3 * v]) > 60 ? 0 : m.V[3 * v + 1] > -70 ? 1 : 2);
         }
         // Only Final is relabelled, so Sem and Grp keep their values on cleaned vertices. The
         // highlight pass removes islands up to clean_hl (3), and the last pass tidies what that
