@@ -129,8 +129,8 @@ public partial class StudioWindow : Window
         }
         // Unit 0 shows an imperial aside and every other unit shows millimetres. It switches to
         // feet from 914.4 mm, which is 3 ft: 600 mm reads 23.62 in and 1000 mm reads 3.28 ft.
-        string feet = unit == 0 ? SizeText(mm, mm >= 914.4 ? 3 : 2) + (mm >= 914.4 ? " ft" : " in") : SizeText(mm, 0) + " mm";
-        sizeHint!.Text = $"{r.Name} is {SizeText(mm, unit)} {SizeUnits[unit]} {SizeWords[dim]} now ({feet})." +
+        string aside = unit == 0 ? SizeText(mm, mm >= 914.4 ? 3 : 2) + (mm >= 914.4 ? " ft" : " in") : SizeText(mm, 0) + " mm";
+        sizeHint!.Text = $"{r.Name} is {SizeText(mm, unit)} {SizeUnits[unit]} {SizeWords[dim]} now ({aside})." +
             (objectRows.Count(o => o.Include) > 1 ? (r.Plan.ScaleOverride is null ? " Every object scales with it." : " It has a scale of its own, so only it changes.") : "");
     }
 
@@ -325,8 +325,8 @@ public partial class StudioWindow : Window
             BuildResult? shown = ResultFor(current, out JobSettings s, out bool k);
             live = k && ReferenceEquals(shown, liveResult) && liveTask!.IsCompleted;
         }
-        double t4 = sw.Elapsed.TotalSeconds;
-        check(live, string.Create(IC, $"Pieces followed the edit by itself in {t4:F1} s (the mark meanwhile: \"{during}\")"));
+        double follow = sw.Elapsed.TotalSeconds;
+        check(live, string.Create(IC, $"Pieces followed the edit by itself in {follow:F1} s (the mark meanwhile: \"{during}\")"));
         await Task.Delay(2500);
         check(StaleBar.Visibility != Visibility.Visible, "and shows them with no mark");
         Snap(Path.Combine(outDir, "4_pieces_followed.png"));
@@ -350,7 +350,7 @@ public partial class StudioWindow : Window
         ShowStep(5);
         await Task.Delay(1200);
         Snap(Path.Combine(outDir, "5_built.png"));
-        LogAsync(string.Create(IC, $"smooth: times in seconds: first Preview {first:F1}, same again {again:F1}, one cut moved {one:F1}, Pieces follow {t4:F1}, Build {build:F1}, Build again {rebuild:F1}"));
+        LogAsync(string.Create(IC, $"smooth: times in seconds: first Preview {first:F1}, same again {again:F1}, one cut moved {one:F1}, Pieces follow {follow:F1}, Build {build:F1}, Build again {rebuild:F1}"));
         await finish();
     }
 }

@@ -69,13 +69,13 @@ public partial class StudioWindow
                         ProgressAsync(at,
                             string.Format(IC, "Planning cuts for {0} … {1} so far", name, Interlocked.Increment(ref found)));
                 });
-                var found2 = await Task.Run(() => Engine(
+                var planned = await Task.Run(() => Engine(
                     () => Planner.Plan(w, src, S, snap, note, ct)), ct);
                 // This is called while the old planes are still in the list, before they are
                 // replaced.
                 CutsChanged(r.Plan);
                 r.Plan.Planes.Clear();
-                foreach (var s in found2) r.Plan.Planes.Add(s);
+                foreach (var s in planned) r.Plan.Planes.Add(s);
                 r.Refresh(w, job);
             }
             // One checkpoint covers the whole batch, so a cancel partway through records none.

@@ -51,8 +51,8 @@ public partial class StudioWindow
             {
                 await OpenProjectPath(path, freshJob: true, asked: false);
                 // A missing, unreadable, zero or negative scale falls back to 200.
-                if (!double.TryParse(scaleText ?? "200", NumberStyles.Float, IC, out double pSc) || pSc <= 0) pSc = 200.0;
-                if (ws != null) { job.ScaleMode = ScaleMode.PercentOfCurrent; job.ScaleValue = pSc; RebindAll(keepResults: false); await AutoPlan(true); }
+                if (!double.TryParse(scaleText ?? "200", NumberStyles.Float, IC, out double scale) || scale <= 0) scale = 200.0;
+                if (ws != null) { job.ScaleMode = ScaleMode.PercentOfCurrent; job.ScaleValue = scale; RebindAll(keepResults: false); await AutoPlan(true); }
             }
             check(ws != null, "opened: " + StatusText.Text);
             if (ws == null) { await finish(); return; }
@@ -167,7 +167,7 @@ public partial class StudioWindow
             // A click too near the surface is left out too: a half-millimetre grid around the face's centre is searched for a spot on the face
             // that is too close to its surface. If there is none, the check is just not made
             double[] tooClose = null; string why = null;
-            double cx = (fb[0] + fb[2]) / 2, cy2 = (fb[1] + fb[3]) / 2, grid = 0.5 / face.S;
+            double cx = (fb[0] + fb[2]) / 2, cy = (fb[1] + fb[3]) / 2, grid = 0.5 / face.S;
             // These are half-extents in grid steps plus two, so the search runs past the box on
             // every side. A 20 mm wide box gives 20 + 2 = 22, so ix runs from -22 to 22. Both
             // loops stop at the first hit.
@@ -175,10 +175,10 @@ public partial class StudioWindow
             for (int ix = -gx; ix <= gx && tooClose == null; ix++)
                 for (int iy = -gy; iy <= gy && tooClose == null; iy++)
                 {
-                    double qx = cx + ix * grid, qy2 = cy2 + iy * grid;
+                    double qx = cx + ix * grid, qy = cy + iy * grid;
                     // The pw reason is only read when LargestAt found no size for the spot.
-                    if (face.OnFace(qx, qy2) && face.LargestAt(qx, qy2, st.Pins, out string pw) == null && pw.StartsWith("Too close to the surface", StringComparison.Ordinal))
-                    { tooClose = new[] { qx, qy2 }; why = pw; }
+                    if (face.OnFace(qx, qy) && face.LargestAt(qx, qy, st.Pins, out string pw) == null && pw.StartsWith("Too close to the surface", StringComparison.Ordinal))
+                    { tooClose = new[] { qx, qy }; why = pw; }
                 }
             if (tooClose != null)
             {

@@ -262,11 +262,11 @@ namespace ScaleCut.App
 			}
 			else
 			{
-				PlaneSpec through3 = PlaneSpec.Through(normal, faceCentre, centre);
-				cut.Axis = through3.Axis;
-				cut.Pos = through3.Pos;
-				cut.TiltA = Math.Round(through3.TiltA, 2);
-				cut.TiltB = Math.Round(through3.TiltB, 2);
+				PlaneSpec facePlane = PlaneSpec.Through(normal, faceCentre, centre);
+				cut.Axis = facePlane.Axis;
+				cut.Pos = facePlane.Pos;
+				cut.TiltA = Math.Round(facePlane.TiltA, 2);
+				cut.TiltB = Math.Round(facePlane.TiltB, 2);
 				how = string.Format(IC, "across {0}, tilted {1:0.#}° and {2:0.#}°", cut.AxisName, cut.TiltA, cut.TiltB);
 			}
 

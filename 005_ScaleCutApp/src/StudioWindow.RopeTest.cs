@@ -235,7 +235,7 @@ public partial class StudioWindow : Window
         {
             // the handle nearest the middle of the view that the mouse can reach
             int best = -1;
-            double bestDepth = double.MaxValue;
+            double bestDist2 = double.MaxValue;
             for (int i = 0; i < trace.Handles.Count; i++)
             {
                 var s = screen(trace.Points[trace.Handles[i]]);
@@ -244,8 +244,8 @@ public partial class StudioWindow : Window
                 if (Overlay.HandleAt(s) != i) continue;
                 // This is the squared pixel distance from the view's centre (300, 300), not a
                 // depth.
-                var depth = (s.X - 300) * (s.X - 300) + (s.Y - 300) * (s.Y - 300);
-                if (depth < bestDepth) { bestDepth = depth; best = i; }
+                var dist2 = (s.X - 300) * (s.X - 300) + (s.Y - 300) * (s.Y - 300);
+                if (dist2 < bestDist2) { bestDist2 = dist2; best = i; }
             }
             return best;
         };
@@ -381,11 +381,11 @@ public partial class StudioWindow : Window
         ok(traceMode && trace.Closed && (string)traceCutButton.Content == "Update the cut", "Edit the line brings its handles back");
         for (int k = 0; k < 600 && traceTrees == null; k++) await Task.Delay(100);
         await Task.Delay(200);
-        int moved2 = 0;
+        int handleMoves = 0;
         // Steps round about twelve sides of the model (every 20th of 240). Max(1, …) keeps the
         // step above 0 when there are fewer than 12 points. The loop stops once a handle has moved
         // and the line can be cut.
-        for (int i = 0; i < aimOut.Count && (moved2 <= 0 || !TraceCanCut); i += Math.Max(1, aimOut.Count / 12))
+        for (int i = 0; i < aimOut.Count && (handleMoves <= 0 || !TraceCanCut); i += Math.Max(1, aimOut.Count / 12))
         {
             EditSeamLine();
             hover(aimOut[i]);
@@ -395,10 +395,10 @@ public partial class StudioWindow : Window
                 var s = screen(trace.Points[trace.Handles[m]]);
                 PressAt(s, MouseButton.Left); MoveTo(new Point(s.X, s.Y + 5));
                 await ReleaseAt(new Point(s.X, s.Y + 5), MouseButton.Left, true);
-                moved2++;
+                handleMoves++;
             }
         }
-        ok(TraceCanCut, $"a moved line can be cut along, after {moved2} tr{(moved2 == 1 ? "y" : "ies")}");
+        ok(TraceCanCut, $"a moved line can be cut along, after {handleMoves} tr{(handleMoves == 1 ? "y" : "ies")}");
         FinishTrace();
         plan = current.Plan!;
         // The plan still holds exactly one plane, and it is a different object from the one before

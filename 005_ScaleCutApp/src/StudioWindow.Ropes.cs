@@ -50,8 +50,8 @@ namespace ScaleCut.App
                 verdictPanel.Children.Add(cut > 0
                     ? Pill("Flat cut through " + cut + " of " + major.Count + " ring" + (major.Count == 1 ? "" : "s"), "good")
                     : Pill("Cuts nothing", "bad"));
-                double straight = SeamStray(pl, S);
-                if (straight > 0.5) verdictPanel.Children.Add(Pill("Leaves your line by up to " + straight.ToString("F1", IC) +
+                double stray = SeamStray(pl, S);
+                if (stray > 0.5) verdictPanel.Children.Add(Pill("Leaves your line by up to " + stray.ToString("F1", IC) +
                     " mm", "warn"));
                 // Area scales by S squared.
                 statsDetail.Text = "Cut face " + (r.CutArea * S * S).ToString("N0", IC) + " mm². Sides " + BoxText(r.NegBox, S) +

@@ -185,8 +185,8 @@ namespace ScaleCut.App
     static RingPlan AnalyzeRings(Workspace w, SrcObject so, List<PlaneSpec> planes, int i, double S) {
       // Only planes before i count. A traced, non-flat seam on plane i itself does not send its
       // own analysis through Engine.
-      bool cached = planes.Take(i).Any(p => p.Seam != null && p.SeamFace != SeamFace.Flat);
-      return cached ? Engine(() => RingCuts.Analyze(w, so, planes, i, S)) : RingCuts.Analyze(w, so, planes, i, S);
+      bool tracedBefore = planes.Take(i).Any(p => p.Seam != null && p.SeamFace != SeamFace.Flat);
+      return tracedBefore ? Engine(() => RingCuts.Analyze(w, so, planes, i, S)) : RingCuts.Analyze(w, so, planes, i, S);
     }
 
     /// <summary>
@@ -320,7 +320,7 @@ namespace ScaleCut.App
       if (tv == null) return;
       int hot = trace.Closed ? Overlay.HandleAt(p) : -1;
       bool onLine = trace.Closed && hot < 0 && Overlay.LineAt(p) >= 0;
-      bool look = false, anchor = false;
+      bool loose = false, anchor = false;
       if (!trace.Closed && trace.Count > 0) {
         var ray = CurrentView;
         // The start is offered only from three points on, matching the count that TraceSample
@@ -330,16 +330,16 @@ namespace ScaleCut.App
           anchor = !TraceHidden(TraceScene(trace.Anchor));
         if (!anchor && ray.Project(TraceScene(trace.LooseEnd), out var l, out _) &&
             (p - l).Length <= TraceReachPx)
-          look = !TraceHidden(TraceScene(trace.LooseEnd));
+          loose = !TraceHidden(TraceScene(trace.LooseEnd));
       }
       // onLine is not kept on the view, so hovering over the line always takes the full path below
       // to get the hand cursor.
-      if (hot == tv.HotHandle && look == tv.LooseHot && anchor == tv.AnchorHot && !onLine) {
+      if (hot == tv.HotHandle && loose == tv.LooseHot && anchor == tv.AnchorHot && !onLine) {
         ViewHost.Cursor = hot >= 0 ? Cursors.Hand : Cursors.Cross;
         return;
       }
       tv.HotHandle = hot;
-      tv.LooseHot = look;
+      tv.LooseHot = loose;
       tv.AnchorHot = anchor;
       ViewHost.Cursor = hot >= 0 || onLine ? Cursors.Hand : Cursors.Cross;
       Overlay.InvalidateVisual();

@@ -62,7 +62,7 @@ namespace ScaleCut.App
             await Task.Delay(700);
             Snap(P("02_cut_planner.png"), scale: 2);
             // 03 — tilted cut at 8°, stand on the angled plane. Snapped, then restored.
-            string tm03 = job.ToJson();
+            string beforeTilt = job.ToJson();
             tiltASlider.Value = 8;
             standCombo.SelectedIndex = 2;
             yaw = -88; pitch = 10;
@@ -73,7 +73,7 @@ namespace ScaleCut.App
             verdictPanel.BringIntoView();
             await Task.Delay(700);
             Snap(P("03_tilted_cut.png"), scale: 2);
-            Restore(tm03, "Restored");
+            Restore(beforeTilt, "Restored");
             StatusText.Text = savedStatus;
             // 04 — scale
             ShowStep(1);

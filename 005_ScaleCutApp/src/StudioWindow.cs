@@ -193,7 +193,7 @@ public partial class StudioWindow
             "a click beside the model says so and waits for another: " + StatusText.Text);
 
         // a point on the top of the step at 28 mm
-        CurrentView.Project(ToScene(info.Mn[0] + 70, info.Mn[1] + 30, info.Mn[2] + 28, info, S), out Point real, out double dscr);
+        CurrentView.Project(ToScene(info.Mn[0] + 70, info.Mn[1] + 30, info.Mn[2] + 28, info, S), out Point real, out _);
         await CutAlongFace(real);
         await Task.Delay(800);
         PlaneSpec top = row.Plan.Planes[0];
@@ -392,8 +392,8 @@ public partial class StudioWindow
         }
         // before the cards: how the pieces will be held, and why the recommended one
         int at = card.Children.IndexOf(cards);
-        TextBlock fitLabel = new() { Text = "The pieces will be", Style = St("Label"), Margin = new Thickness(0, 0, 0, 4) };
-        Border fitHost = new() { Style = St("SegmentHost"), Margin = new Thickness(0, 0, 0, 6), HorizontalAlignment = HorizontalAlignment.Left };
+        TextBlock holdLabel = new() { Text = "The pieces will be", Style = St("Label"), Margin = new Thickness(0, 0, 0, 4) };
+        Border holdHost = new() { Style = St("SegmentHost"), Margin = new Thickness(0, 0, 0, 6), HorizontalAlignment = HorizontalAlignment.Left };
         StackPanel segs = new() { Orientation = Orientation.Horizontal };
         holdButtons = new RadioButton[HoldTexts.Length];
         for (int i = 0; i < HoldTexts.Length; i++)
@@ -413,7 +413,7 @@ public partial class StudioWindow
             holdButtons[i] = seg;
             segs.Children.Add(seg);
         }
-        fitHost.Child = segs;
+        holdHost.Child = segs;
         connectorWhy = new TextBlock
         {
             Style = St("Muted"), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8)
@@ -421,7 +421,7 @@ public partial class StudioWindow
         // Each insert goes at the same index, so they are made in reverse: the label, then the
         // buttons, then the reason end up above the cards.
         card.Children.Insert(at, connectorWhy);
-        card.Children.Insert(at, fitHost);
-        card.Children.Insert(at, fitLabel);
+        card.Children.Insert(at, holdHost);
+        card.Children.Insert(at, holdLabel);
     }
 }
