@@ -40,7 +40,7 @@ namespace ScaleCut.App
       return btns;
     }
 
-    /// <summary>A cut line drawn on the model with the mouse instead of numbers (SRS-101).
+    /// <summary>A cut line drawn on the model with the mouse instead of numbers.
     /// The trace panel lets a new cut be drawn, and an existing cut's line be adjusted.</summary>
     void BuildTracePanel(Panel top) {
       var p = new StackPanel { Margin = new(0, 6, 0, 0), Visibility = Visibility.Collapsed };
@@ -526,8 +526,7 @@ namespace ScaleCut.App
     bool TraceCanCut => trace != null && trace.Closed && traceFit?.Problem == null && traceFit?.Plane != null;
 
     /// <summary>Adds the closed line as a new cut, or makes it an edit of the cut it was
-    /// adjusted from, which keeps that cut's condition and reorientation
-    /// (SRS-090..SRS-100).</summary>
+    /// adjusted from, which keeps that cut's condition and reorientation.</summary>
     void FinishTrace() {
       if (!TraceCanCut || current == null) return;
       var plan = current.Plan;
