@@ -64,8 +64,7 @@ public partial class MainWindow
         {
             // The key is raised straight on the rename box with timestamp 0. When no box is open,
             // nothing happens.
-            var handler = renameBox;
-            handler?.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice,
+            renameBox?.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice,
                 PresentationSource.FromVisual(this), 0, key) { RoutedEvent = Keyboard.KeyDownEvent });
         };
         try
