@@ -15,11 +15,11 @@ public sealed class EdgeIndex
     public EdgeIndex(Mesh mesh)
     {
         m = mesh;
-        int allTris = m.T.Count;
-        var key = new long[allTris];
-        Id = new int[allTris];
+        int corners = m.T.Count;
+        var key = new long[corners];
+        Id = new int[corners];
         int count = 0;
-        for (int c = 0; c < allTris; c++)
+        for (int c = 0; c < corners; c++)
         {
             int s = m.T[c], e = m.T[Next(c)];
             if (s == e) continue;
@@ -30,8 +30,8 @@ public sealed class EdgeIndex
         // Id[Start[g]..Start[g+1]).
         System.Array.Sort(key, Id, 0, count);
 
-        Group = new int[allTris];
-        for (int c = 0; c < allTris; c++) Group[c] = -1;
+        Group = new int[corners];
+        for (int c = 0; c < corners; c++) Group[c] = -1;
         var starts = new System.Collections.Generic.List<int>(count / 2 + 1);
         for (int i = 0; i < count; i++)
         {

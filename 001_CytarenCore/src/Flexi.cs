@@ -132,9 +132,9 @@ public static class Flexi
         var center = new[] { u[0] * s + v[0] * cx, u[1] * s + v[1] * cx };
         j.Center = center; j.Z0 = zLo; j.Z1 = zHi;
         // Smallest height of each of the three layers.
-        double tallest = 0.6;
+        double minLayer = 0.6;
         // Example: with a gap of 0.5, the joint needs at least 3·0.6 + 2·0.5 = 2.8 mm of height.
-        if (double.IsNaN(zLo) || zHi - zLo < 3 * tallest + 2 * o.VerticalGap)
+        if (double.IsNaN(zLo) || zHi - zLo < 3 * minLayer + 2 * o.VerticalGap)
         { j.Skipped = string.Format(CultureInfo.InvariantCulture, "only {0:F1} mm tall there", zHi - zLo); return j; }
         double zm = (zLo + zHi) / 2;
         var half = Section.At(m, zm);

@@ -129,16 +129,16 @@ public static class Hollow
             }
         // A shell with negative volume is a piece of material loose inside the cavity; a pocket smaller
         // than the limit (relative to the largest one) is left solid.
-        double signedSum = vol.Length == 0 ? 0 : vol.Max();
+        double largest = vol.Length == 0 ? 0 : vol.Max();
         // The pocket limit is 2% of the largest shell, capped at 200 mm3, but never below 1 mm3 or
         // eight voxels. At h = 0.5 mm with a 50 000 mm3 cavity, that gives 200 mm3.
-        double twinMm3 = Math.Max(Math.Max(1.0, 8 * h * h * h), Math.Min(200.0, 0.02 * signedSum));
+        double pocketMm3 = Math.Max(Math.Max(1.0, 8 * h * h * h), Math.Min(200.0, 0.02 * largest));
         var spur = new HashSet<int>();
-        int twins = 0, cut = 0;
+        int pockets = 0, cut = 0;
         for (int s = 0; s < before.Count; s++)
         {
             if (vol[s] < 0) { cut++; spur.UnionWith(before[s]); }
-            else if (vol[s] < twinMm3) { twins++; spur.UnionWith(before[s]); }
+            else if (vol[s] < pocketMm3) { pockets++; spur.UnionWith(before[s]); }
         }
         // When every shell would go, none is removed.
         if (spur.Count > 0 && spur.Count < inner.NT)
@@ -147,7 +147,7 @@ public static class Hollow
             kept.V.AddRange(inner.V);
             for (int t = 0; t < inner.NT; t++) if (!spur.Contains(t)) { kept.T.Add(inner.T[3 * t]); kept.T.Add(inner.T[3 * t + 1]); kept.T.Add(inner.T[3 * t + 2]); }
             inner = MeshDoctor.Compacted(kept);
-            if (twins > 0) log($"  {twins} pocket(s) under {twinMm3:F1} mm3 left solid");
+            if (pockets > 0) log($"  {pockets} pocket(s) under {pocketMm3:F1} mm3 left solid");
             if (cut > 0) log($"  {cut} loose piece(s) of material inside the cavity taken out (they would print in mid-air)");
         }
         // The cavity as a body of its own, before it is turned inside out for the shell.
@@ -423,8 +423,8 @@ public static class Hollow
         int plane = nx * ny;
         var cur = new bool[plane];
         var tmp = new bool[plane];
-        // material here marks open cavity (d > iso), not wall.
-        var material = new bool[plane];
+        // cavity marks the open cavity (d > iso), not wall.
+        var cavity = new bool[plane];
         var wide = new int[plane];
         int shaped = 0;
         for (int k = nz - 1; k >= 0; k--)
@@ -432,10 +432,10 @@ public static class Hollow
             // Two-pass chamfer distance from the edge of this layer's section of the cavity.
             for (int i = 0; i < nx; i++)
                 for (int j = 0; j < ny; j++)
-                    material[i * ny + j] = d[((long)i * ny + j) * nz + k] > iso;
+                    cavity[i * ny + j] = d[((long)i * ny + j) * nz + k] > iso;
             // Distances count 4-neighbour steps to the nearest wall or air cell in the layer; the
             // grid edge counts as one step away.
-            for (int idx = 0; idx < plane; idx++) wide[idx] = material[idx] ? FAR : 0;
+            for (int idx = 0; idx < plane; idx++) wide[idx] = cavity[idx] ? FAR : 0;
             for (int i = 0; i < nx; i++)
                 for (int j = 0; j < ny; j++)
                 {
@@ -463,7 +463,7 @@ public static class Hollow
                 {
                     int idx = i * ny + j;
                     cur[idx] = false;
-                    if (!material[idx]) continue;
+                    if (!cavity[idx]) continue;
                     // tmp holds the voxels kept open in the layer above, and is all false for the
                     // top layer. A voxel stays open only next to an open voxel above it, so going
                     // down the cavity widens by at most one voxel per layer. Apart from ridge

@@ -43,11 +43,11 @@ public static class PTree
         }
         int special = head >> 2;
         n.Split = kind; n.Special = special;
-        var corners = new[] { ax, bx, cx }; var corners2 = new[] { ay, by, cy };
+        var cornerX = new[] { ax, bx, cx }; var cornerY = new[] { ay, by, cy };
         // The corner index is taken modulo 3, so a special of 3 rotates the same as 0.
-        double ex = corners[special % 3], ey = corners2[special % 3];
-        double fx = corners[(special + 1) % 3], fy = corners2[(special + 1) % 3];
-        double gx = corners[(special + 2) % 3], gy = corners2[(special + 2) % 3];
+        double ex = cornerX[special % 3], ey = cornerY[special % 3];
+        double fx = cornerX[(special + 1) % 3], fy = cornerY[(special + 1) % 3];
+        double gx = cornerX[(special + 2) % 3], gy = cornerY[(special + 2) % 3];
         double[][] parts;
         if (kind == 1)
         {
@@ -260,16 +260,16 @@ public static class TextPaint
     {
         // The same object is returned on refusal (holding the untouched mesh) and on success,
         // where Refused stays null.
-        var fail = new TextPaintResult { Mesh = m };
+        var result = new TextPaintResult { Mesh = m };
         var d = G3.Norm(dir);
         // Up is made perpendicular to the projection. For a view along -z with up +y, r = d × u
         // comes out as +x, so the text reads unmirrored from the side it is projected from.
         var u = G3.Sub(up, G3.Mul(d, G3.Dot(up, d)));
-        if (G3.Dot(u, u) < 1e-12) { fail.Refused = "the text's up runs along the projection"; return fail; }
+        if (G3.Dot(u, u) < 1e-12) { result.Refused = "the text's up runs along the projection"; return result; }
         u = G3.Norm(u);
         var r = G3.Cross(d, u);
         var bb = Clipper.GetBounds(letters);
-        fail.WidthMm = bb.right - bb.left; fail.HeightMm = bb.bottom - bb.top;
+        result.WidthMm = bb.right - bb.left; result.HeightMm = bb.bottom - bb.top;
 
         // The outline rastered at a quarter of the shortest edge, or coarser where the text is large.
         bool[] mask = Raster(letters, bb, minEdgeMm / 4, out double px, out int W, out int H);
@@ -367,10 +367,10 @@ public static class TextPaint
             double size = Math.Sqrt(Math.Max(G3.Dist2(A, B), Math.Max(G3.Dist2(B, C), G3.Dist2(C, A))));
             var encoded = PaintGeo.Encode(pr, split, size, minEdgeMm, 14);
             // Painted counts faces re-encoded.
-            if (any) { paint.P[ft] = encoded; fail.Painted++; }
+            if (any) { paint.P[ft] = encoded; result.Painted++; }
         }
-        fail.Mesh = paint;
-        return fail;
+        result.Mesh = paint;
+        return result;
     }
 
     /// <summary>Rasters outlines by even-odd scanlines, a cell set where its centre lies inside; the pitch is

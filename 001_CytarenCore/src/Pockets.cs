@@ -65,7 +65,7 @@ public static class Pockets
 
         // pass 1: clip every candidate by every plane; keep those with a part inside the prism
         var keep = new List<int>();
-        var sign = new Dictionary<int, List<PV>>(); // the part of each kept triangle inside every plane
+        var inside = new Dictionary<int, List<PV>>(); // the part of each kept triangle inside every plane
         var poly = new Dictionary<int, List<List<PV>>>(); // the pieces of each kept triangle cut off by the planes
         foreach (int t in cand)
         {
@@ -89,7 +89,7 @@ public static class Pockets
             // cut it.
             if (pt.Count < 3 || Area(pt) < 1e-12) continue; // nothing of it lies inside the prism
             keep.Add(t);
-            sign[t] = pt;
+            inside[t] = pt;
             poly[t] = clipped;
         }
         // Nothing is changed and nothing is recorded in the section cache.
@@ -103,7 +103,7 @@ public static class Pockets
         foreach (int t in keep)
         {
             foreach (List<PV> path in poly[t]) foreach (PV v in path) cornerPts.Add(v.P);
-            foreach (PV v in sign[t]) cornerPts.Add(v.P);
+            foreach (PV v in inside[t]) cornerPts.Add(v.P);
         }
 
         // the pocket's floor and top caps, then one vertical wall face per footprint edge
@@ -134,7 +134,7 @@ public static class Pockets
             // The inside part is dropped, but its points on source edges are still recorded so
             // neighbours get split there too. Stitch also takes them so the pieces share vertices
             // with each other.
-            List<PV> all = poly[t].SelectMany(pc => pc).Concat(sign[t]).ToList();
+            List<PV> all = poly[t].SelectMany(pc => pc).Concat(inside[t]).ToList();
             foreach (PV v in all)
             {
                 // a single mask bit names the one source edge the point lies on
@@ -232,16 +232,16 @@ public static class Pockets
         foreach (var v in open) { int ra = find(v.A), rb = find(v.B); if (ra != rb) parent[ra] = rb; }
         foreach (var loop in open.GroupBy(v => find(v.A)))
         {
-            var verts = loop.ToList();
-            var boundary = verts.SelectMany(e => new[] { e.A, e.B }).Distinct().ToList();
+            var edges = loop.ToList();
+            var boundary = edges.SelectMany(e => new[] { e.A, e.B }).Distinct().ToList();
             // Loops of more than 2000 edges stay open.
-            if (boundary.Any(touchesOpen.Contains) || verts.Count > 2000) continue;
+            if (boundary.Any(touchesOpen.Contains) || edges.Count > 2000) continue;
             var deg = new Dictionary<int, int>();
             // Out-degree minus in-degree is 0 at every vertex exactly when the edges split into
             // closed directed loops.
-            foreach (var (A, B) in verts) { deg.TryGetValue(A, out int qa); deg[A] = qa + 1; deg.TryGetValue(B, out int qb); deg[B] = qb - 1; }
+            foreach (var (A, B) in edges) { deg.TryGetValue(A, out int qa); deg[A] = qa + 1; deg.TryGetValue(B, out int qb); deg[B] = qb - 1; }
             if (deg.Values.Any(c => c != 0)) continue; // not made of closed loops - leave it open
-            if (!FillFlat(w, verts, boundary)) FillFan(w, verts);
+            if (!FillFlat(w, edges, boundary)) FillFan(w, edges);
         }
     }
 
@@ -659,7 +659,7 @@ public static class Pockets
                 // The first shell with any centroid decides the answer. A closer centroid can
                 // still sit in the next shell out, so the result is not always the true nearest
                 // triangle.
-                if (bestT >= 0) return PaintRefs.ColorAt(m, bestT, p) is >= 0 and var row ? row : 0;
+                if (bestT >= 0) return PaintRefs.ColorAt(m, bestT, p) is >= 0 and var color ? color : 0;
             }
             return 0; // no painted triangle within reach
         }

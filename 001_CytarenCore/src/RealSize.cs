@@ -96,16 +96,16 @@ public static class RealSize
 
         // ---- candidates: the holes in each facet, within the width bounds ----
         var cands = new List<(int facetA, List<int> loop, List<int> corners, double w, double rw)>();
-        for (int camI = 0; camI < facetN.Count; camI++)
+        for (int fi = 0; fi < facetN.Count; fi++)
         {
-            double[] cam = facetN[camI];
+            double[] facetNormal = facetN[fi];
             var corner = new Dictionary<int, (int tail, int corner)>();
             var cornerSet = new HashSet<int>();
-            foreach (int t in facetTris[camI])
+            foreach (int t in facetTris[fi])
                 for (int a = 0; a < 3; a++)
                 {
                     int ci = 3 * t + a, p = ei.Partner(ci);
-                    if (p >= 0 && facet[p / 3] == camI) continue;
+                    if (p >= 0 && facet[p / 3] == fi) continue;
                     int tail = m.T[ci], head = m.T[EdgeIndex.Next(ci)];
                     // Each boundary edge is stored under its tail vertex. A vertex that starts two
                     // boundary edges is a pinch, and any rim through it is dropped.
@@ -141,15 +141,15 @@ public static class RealSize
                 // The summed cross products give twice the rim's vector area from any origin. An
                 // outer boundary runs the same way as the facet's normal and a hole's rim runs
                 // against it, so only holes pass.
-                if (G3.Dot(n, cam) >= 0) continue;                              // only rims running against the facet: its holes
+                if (G3.Dot(n, facetNormal) >= 0) continue;                      // only rims running against the facet: its holes
                 var pts = loop.Select(v => PaintRefs.Vtx(m, v)).ToList();
                 // On long rims only every stride-th point is measured against the later ones.
                 double w = 0;
-                // Pairs are measured only from every gate-th point, which holds the outer loop to
-                // about 400 rows. A 1000-point rim has gate 2 and 500 rows. The width is the
+                // Pairs are measured only from every stride-th point, which holds the outer loop to
+                // about 400 rows. A 1000-point rim has stride 2 and 500 rows. The width is the
                 // largest of the pairs measured.
-                int gate = Math.Max(1, pts.Count / 400);
-                for (int i = 0; i < pts.Count; i += gate)
+                int stride = Math.Max(1, pts.Count / 400);
+                for (int i = 0; i < pts.Count; i += stride)
                     for (int j = i + 1; j < pts.Count; j++)
                         w = Math.Max(w, G3.Dist2(pts[i], pts[j]));
                 w = Math.Sqrt(w);
@@ -158,7 +158,7 @@ public static class RealSize
                 {
                     var r = pts.Select(q => Apply(toReal, q)).ToList();
                     rw = 0;
-                    for (int i = 0; i < r.Count; i += gate)
+                    for (int i = 0; i < r.Count; i += stride)
                         for (int j = i + 1; j < r.Count; j++)
                             rw = Math.Max(rw, G3.Dist2(r[i], r[j]));
                     rw = Math.Sqrt(rw);
@@ -166,7 +166,7 @@ public static class RealSize
                 // The bounds apply to the real width when toReal is given. w stays the printed
                 // width, which orders the candidates and limits growth.
                 if (rw > maxWidth || rw < minWidth) continue;
-                cands.Add((camI, loop, corners, w, rw));
+                cands.Add((fi, loop, corners, w, rw));
             }
         }
         var usedTri = new HashSet<int>();

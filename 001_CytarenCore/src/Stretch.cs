@@ -106,9 +106,9 @@ public static class Stretch
             if (npush == 1) { if (B) { int tmp = a; a = b; b = c; c = tmp; } else if (C) { int tmp = a; a = c; c = b; b = tmp; } }
             else            { if (!B) { int tmp = a; a = b; b = c; c = tmp; }
                               else if (!C) { int tmp = a; a = c; c = b; b = tmp; } }
-            // ac and abC are the near cut points on edges a-b and a-c; nc and mc are their shifted
+            // ab and ac are the near cut points on edges a-b and a-c; nc and mc are their shifted
             // copies. Both rotations above are cyclic, so the winding is kept.
-            int ac = AddCut(a, b, false), abC = AddCut(a, c, false);
+            int ab = AddCut(a, b, false), ac = AddCut(a, c, false);
             int nc = AddCut(a, b, true), mc = AddCut(a, c, true);
             string refP = Ref(paint, m, t, null), shR = Ref(paint, m, t, shift);
             if (npush == 1)
@@ -116,18 +116,18 @@ public static class Stretch
                 // The pushed corner moved by the shift, so its piece joins the far copies and its
                 // paint is registered against the shifted points.
                 Tris.Add(a); Tris.Add(nc); Tris.Add(mc); faceP.Add(shR);     // the pushed corner
-                Tris.Add(ac); Tris.Add(b); Tris.Add(c); faceP.Add(refP);     // the part that stays
-                Tris.Add(ac); Tris.Add(c); Tris.Add(abC); faceP.Add(refP);
+                Tris.Add(ab); Tris.Add(b); Tris.Add(c); faceP.Add(refP);     // the part that stays
+                Tris.Add(ab); Tris.Add(c); Tris.Add(ac); faceP.Add(refP);
                 // The order of p and q differs between the two cases, while the walls below use a
                 // single vertex order for both.
-                wallA.Add((abC, ac, mc, nc, t));
+                wallA.Add((ac, ab, mc, nc, t));
             }
             else
             {
-                Tris.Add(a); Tris.Add(ac); Tris.Add(abC); faceP.Add(refP);   // the part that stays
+                Tris.Add(a); Tris.Add(ab); Tris.Add(ac); faceP.Add(refP);    // the part that stays
                 Tris.Add(nc); Tris.Add(b); Tris.Add(c); faceP.Add(shR);      // the pushed part
                 Tris.Add(nc); Tris.Add(c); Tris.Add(mc); faceP.Add(shR);
-                wallA.Add((ac, abC, nc, mc, t));
+                wallA.Add((ab, ac, nc, mc, t));
             }
         }
 
