@@ -105,7 +105,7 @@ public static class Flexi
     private static FlexiJoint Place(Mesh m, double[] u, double[] v, double s, FlexiOptions o)
     {
         var j = new FlexiJoint();
-        var cut = Clip.Regions(Section.Plane(m.V, m.T, null, new[] { u[0] * s, u[1] * s, 0 }, new[] { u[0], u[1], 0 }, v, 3, false));
+        var cut = Clip.Regions(Section.Plane(m.V, m.T, null, new[] { u[0] * s, u[1] * s, 0 }, new[] { u[0], u[1], 0 }, v, Clip.Precision, false));
         if (cut.Count == 0) { j.Skipped = "the model is not there"; j.Center = new[] { u[0] * s, u[1] * s }; return j; }
         // Absolute area, so the winding direction of a region does not decide which one is
         // largest.

@@ -329,7 +329,7 @@ public class Mesh
 
     // Ray parameters of crossings with the triangles, ascending and
     // deduplicated. Per-ray work is sequential.
-    public List<double> RayHits(double[] origin, double[] dir, double maxT = 1.7976931348623157e308)
+    public List<double> RayHits(double[] origin, double[] dir, double maxT = double.MaxValue)
     {
         var raw = new List<double>();
         for (int i = 0; i < T.Count; i += 3)

@@ -30,7 +30,7 @@ public static class PTree
     }
     private static PNode ParseNode(string s, ref int pos, double ax, double ay, double bx, double by, double cx, double cy, int depth = 0)
     {
-        if (depth > 256) throw PaintGeo.TooDeep();
+        if (depth > PaintGeo.MaxDepth) throw PaintGeo.TooDeep();
         var n = new PNode { Ax = ax, Ay = ay, Bx = bx, By = by, Cx = cx, Cy = cy };
         // The low two bits give the split (0 for a leaf, else 1 to 3 parts less one); the high two
         // bits give the corner the split turns about.

@@ -265,7 +265,7 @@ public static class RealSize
                     : fn[3 * t2] * n[0] + fn[3 * t2 + 1] * n[1] + fn[3 * t2 + 2] * n[2];
                 // A facet facing straight against the cap is the far end of a hole that runs
                 // through: it is not grown into but kept as a face of its own.
-                if (!degenerate[t2] && turn2 <= -0.99985)
+                if (!degenerate[t2] && turn2 <= -FlatCos)
                 {
                     if (sign > 0) return null; // a peg never meets one
                     through = true;

@@ -7,7 +7,7 @@ namespace Cytaren.Core;
 public static class Section
 {
     public static PathsD At(Mesh m, double z) =>
-        Plane(m.V, m.T, null, [0, 0, z], [0, 0, 1], [1, 0, 0], 3);
+        Plane(m.V, m.T, null, [0, 0, z], [0, 0, 1], [1, 0, 0], Clip.Precision);
 
     // Cut by an arbitrary plane (origin, normal) and return 2D polygons in the
     // basis formed by the given in-plane u-axis and normal x u. `precision`
