@@ -200,14 +200,14 @@ public static class MeshFile
         // Each package entry is read once, and entry names compare case-insensitively.
         Func<string, MeshInterchange.Tmf> file = p => { if (!files.TryGetValue(p, out var f)) { f = MeshInterchange.Read3mf(za, p); files[p] = f; } return f; };
         // the parts model_settings.config marks as not normal parts - they are not part of the body
-        var exact = NotShape(za);
+        var skip = NotShape(za);
         var t = file(root);
         var identity = new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 };
         // With no build items, every object with its own mesh is placed at the identity.
         // Component-only objects are then not roots.
         foreach (var (id, xf) in t.Items.Count > 0 ? t.Items
                  : t.Objects.Where(o => o.M != null).Select(o => (o.Id, identity)).ToList())
-            Place(file, root, id, xf, exact, parts, 0);
+            Place(file, root, id, xf, skip, parts, 0);
         var m = Mesh.Merge(parts);
         if (m.NT == 0)
             throw new InvalidDataException(Path.GetFileName(path) + " has no triangles");
