@@ -254,7 +254,6 @@ public partial class StudioWindow : Window
         // check, so this runs only after BuildPrintStep.
         suppressSelection = true;
         var match = PrinterPreset.All.FirstOrDefault(p => p.Name == job.PrinterName);
-        // The cast gives both branches of the conditional the type object.
         presetCombo!.SelectedItem = match != null ? match : presetCombo.Items[0];
         suppressSelection = false;
     }
