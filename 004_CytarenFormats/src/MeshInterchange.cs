@@ -808,7 +808,7 @@ public static class MeshInterchange
             // breaks.
             words = Encoding.ASCII.GetString(all, pos, all.Length - pos).Split((char[])null!, StringSplitOptions.RemoveEmptyEntries);
         }
-        double rd(string type)
+        double readValue(string type)
         {
             if (ascii)
             {
@@ -843,7 +843,6 @@ public static class MeshInterchange
                 _ => BitConverter.ToDouble(b, 0)     // double / float64
             };
         }
-        Func<string, double> readValue = rd;
         int verts = 0;
         // The welded point of each of the file's points, so faces keep naming the right ones.
         List<int> at = new();
