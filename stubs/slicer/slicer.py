@@ -494,8 +494,8 @@ def do_slice(o, outdir):
         shell = min(vol, surf * walls)
         by_fil = {f: shell * a / surf for f, a in shell_area.items()} if surf > 0 else {}
         by_fil[base - 1] = by_fil.get(base - 1, 0.0) + (vol - shell) * infill
-        lo = (min(p[0] for p in pts), min(p[1] for p in pts), max(p[0] for p in pts), max(p[1] for p in pts))
-        if lo[0] < bed[0] - 0.01 or lo[1] < bed[1] - 0.01 or lo[2] > bed[2] + 0.01 or lo[3] > bed[3] + 0.01:
+        box = (min(p[0] for p in pts), min(p[1] for p in pts), max(p[0] for p in pts), max(p[1] for p in pts))
+        if box[0] < bed[0] - 0.01 or box[1] < bed[1] - 0.01 or box[2] > bed[2] + 0.01 or box[3] > bed[3] + 0.01:
             raise Refused(-104, "Some objects are outside the printable area of plate %d" % plate)
         work.append({"label": label, "hull": hull(pts), "layers": max(1, math.ceil(zmax / lh - 1e-6)),
                      "fil": {min(f, nfil - 1): v for f, v in by_fil.items() if v > 0}})
